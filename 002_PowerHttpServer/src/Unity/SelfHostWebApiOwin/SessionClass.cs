@@ -1,7 +1,7 @@
 using System.Web.Http;
 using System.Net.Http;
 using System.Web.Http.Filters;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Net.Http.Headers;
 using Microsoft.Owin.Hosting;
 using Owin;

@@ -1,7 +1,7 @@
 using System;
 using System.Web.Http.Filters;
 using System.Web.Http.Controllers;
-using Microsoft.Practices.Unity;
+using Unity;
 using PowerHttpServer.Models;
 using System.Net.Http;
 using System.Net;
