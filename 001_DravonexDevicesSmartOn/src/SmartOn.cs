@@ -186,7 +186,7 @@ namespace Dravonex.Devices.SmartOn
 
         public SmartOn()
         {
-            Protocol = ProtocolType.Bin2;
+            Protocol = ProtocolType.BIN2;
             Kind = DeviceKind.variant_60A;
             Have_IT = false;
             AccType = AccessType.Пользователь;
@@ -690,9 +690,7 @@ namespace Dravonex.Devices.SmartOn
                 DestAddress = (ulong)NetAdress
             };
             Bin2 b = (Bin2)(Query_Execution(io, bbb));
-            // The check reads b.Code without a null check, so a missing answer throws instead of
-            // returning null.
-            if (io.IsError || (b.Code > (byte)ErrorCode.Ok) || b.Data.Length == 0)
+            if (b == null || io.IsError || (b.Code > (byte)ErrorCode.Ok) || b.Data.Length == 0)
                 return null;
             return (CalibrType)b.Data[0];
         }
@@ -716,7 +714,7 @@ namespace Dravonex.Devices.SmartOn
             Thread.Sleep(100);
             byte cal = (byte)calibr;
             Bin2 b = (Bin2)(Query_Execution(io, bbb));
-            if (!io.IsError && b.Code <= (byte)ErrorCode.Ok && b.Data.Length != 0)
+            if (b != null && !io.IsError && b.Code <= (byte)ErrorCode.Ok && b.Data.Length != 0)
             {
                 if (b.Data[0] == cal)
                 {
@@ -726,7 +724,7 @@ namespace Dravonex.Devices.SmartOn
                 {
                     bbb.Data = new byte[] { cal };
                     b = (Bin2)(Query_Execution(io, bbb));
-                    if (!io.IsError && b.Code <= (byte)ErrorCode.Ok)
+                    if (b != null && !io.IsError && b.Code <= (byte)ErrorCode.Ok)
                     {
                         bResult = true;
                     }
@@ -760,7 +758,7 @@ namespace Dravonex.Devices.SmartOn
                 DestAddress = (ulong)NetAdress
             };
             Bin2 b = (Bin2)(Query_Execution(io, bbb));
-            if (!io.IsError && b.Code <= (byte)ErrorCode.Ok && b.Data.Length != 0)
+            if (b != null && !io.IsError && b.Code <= (byte)ErrorCode.Ok && b.Data.Length != 0)
             {
                 // A value of 0 (Normal) means nothing needs writing. Otherwise a zero byte is
                 // written.
@@ -773,7 +771,7 @@ namespace Dravonex.Devices.SmartOn
                     bbb.Data = new byte[1];
                     Thread.Sleep(100);
                     b = (Bin2)(Query_Execution(io, bbb));
-                    if (!io.IsError && b.Code <= (byte)ErrorCode.Ok)
+                    if (b != null && !io.IsError && b.Code <= (byte)ErrorCode.Ok)
                     {
                         bResult = true;
                     }
@@ -820,7 +818,7 @@ namespace Dravonex.Devices.SmartOn
             Bin2 answer = (Bin2)(Query_Execution(io, query));
             // Code 5 means the meter can't do it right now. The query is retried up to 3 more
             // times with 300 ms between tries.
-            if (answer.Code == 5)
+            if ((answer != null) && (answer.Code == 5))
             {
                 int count = 3;
                 do
@@ -828,9 +826,9 @@ namespace Dravonex.Devices.SmartOn
                     callDebugMsg("Ошибка: " + answer.Code.ToString() + " выполняем повтор.");
                     Thread.Sleep(300);
                     answer = (Bin2)(Query_Execution(io, query));
-                } while ((--count > 0) && (answer.Code != 0));
+                } while ((--count > 0) && (answer != null) && (answer.Code != 0));
             }
-            if ((io.IsError) || (answer.Code > (byte)ErrorCode.Ok))
+            if ((answer == null) || (io.IsError) || (answer.Code > (byte)ErrorCode.Ok))
             {
                 return readings;
             }
@@ -953,7 +951,7 @@ namespace Dravonex.Devices.SmartOn
             // total. The session is closed because the restart ends it.
             Thread.Sleep(5000);
             OpenExchange = false;
-            Application.DoEvents();
+            Utils.DoEvents();
             var start = DateTime.Now;
             do
             {

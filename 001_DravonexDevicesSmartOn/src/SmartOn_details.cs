@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using Dravonex;
-using Devices;
 using PowerCommon;
 
 namespace Dravonex.Devices.SmartOn

@@ -13,6 +13,18 @@ namespace Dravonex
 {
 	public static class Utils
 	{
+		/// <summary>
+		/// Обработка очереди сообщений окна, если на этом потоке она запущена (иначе пауза 1 мс):
+		/// без цикла сообщений (служба, консоль, Mono без X) Application.DoEvents не нужен.
+		/// </summary>
+		public static void DoEvents()
+		{
+			if (System.Windows.Forms.Application.MessageLoop)
+				System.Windows.Forms.Application.DoEvents();
+			else
+				System.Threading.Thread.Sleep(1);
+		}
+
 		#region Byte2String (byte[] bytes)
 
 		/// <summary>
@@ -929,9 +941,9 @@ namespace Dravonex.Protocols
 		/// </summary>
 		public bool CheckCrc()
 		{
-			var b = GetBytes(false);
+			var b = Utils.HexStringToBytes(Encoding.ASCII.GetString(GetBytes(false)));
 			var cs = new CS1(b).getResult();
-			return CRC[0] != cs;
+			return CRC[0] == cs;
 		}
 
 		public byte[] GetBytes4Send(bool byte_staffing = true)
@@ -976,6 +988,20 @@ namespace Dravonex.Protocols
 		{
 			answer = null;
 			start_index = length = 0;
+			if (buffer == null) return false;
+			var s = Encoding.ASCII.GetString(buffer);
+			for (int start = s.IndexOf('/'); start >= 0; start = s.IndexOf('/', start + 1))
+			{
+				int end = s.IndexOf("\r\n", start, StringComparison.Ordinal);
+				if (end < 0) return false;
+				if (s.IndexOf('!', start, end - start) < 0) continue;
+				var rsp = new Ascii(Encoding.ASCII.GetBytes(s.Substring(start, end + 2 - start)), LenAdr);
+				if (rsp.ErrorOnLoad || !rsp.CheckCrc()) continue;
+				if (rsp.SourceAddress == DestAddress || (AnotherNet && (destAdr < 0 || (ulong)destAdr == rsp.SourceAddress)))
+				{
+					answer = rsp; start_index = start; length = end + 2 - start; return true;
+				}
+			}
 			return false;
 		}
 	}

@@ -289,6 +289,7 @@ namespace Dravonex
             _writer = null;
             _ComPort = null;
             _tcpClient = null;
+            answerWait = false;
             _timer.Dispose();
             GC.Collect();
         }
@@ -370,8 +371,8 @@ namespace Dravonex
         void threadRead_DoWork(object sender, DoWorkEventArgs e)
         {
             DateTime scavengerDate = DateTime.Now;
-            // Busy loop: there is no sleep here, only DoEvents, so the worker runs continuously
-            // while the connection is open.
+            // The loop runs continuously while the connection is open; Utils.DoEvents pumps the UI
+            // loop, or yields 1 ms when this thread has none.
             while (!threadRead.CancellationPending)
             {
                 if (ConstantlyListen || answerWait)
@@ -402,7 +403,7 @@ namespace Dravonex
                     if (_reader.Available > 0)
                         _reader.DiscardBuffer();
                 Scavenger(ref scavengerDate);
-                System.Windows.Forms.Application.DoEvents();
+                Utils.DoEvents();
             }
         }
 
@@ -491,7 +492,7 @@ namespace Dravonex
             // Queries are serialised by pumping the UI loop until the previous wait ends. A nested
             // call from an event handler would wait here for its own caller.
             while (answerWait)
-                System.Windows.Forms.Application.DoEvents();
+                Utils.DoEvents();
 
             IDravonexProtocol answer = null;
             _error = false;
@@ -548,7 +549,7 @@ namespace Dravonex
                 if (flag)
                     break;
                 Thread.Sleep(50);
-                System.Windows.Forms.Application.DoEvents();
+                Utils.DoEvents();
                 repeater++;
             }
             if (flag)
@@ -556,11 +557,8 @@ namespace Dravonex
                 StopReadTimout();
                 lock (_buffer)
                 {
-                    // The removal takes len - 1 bytes starting at start, so one byte more than len
-                    // less is removed. For example, start 2 and len 6 removes indices 2 to 6 and
-                    // needs Count of at least 7.
-                    if (_buffer.Count >= (start + len - 1))
-                        _buffer.RemoveRange(start, len - 1);
+                    if (_buffer.Count >= (start + len))
+                        _buffer.RemoveRange(start, len);
                 }
             }
             return answer;

@@ -71,10 +71,8 @@ namespace Dravonex
             }
             if (type == ConnectionType.Socket && tcp != null)
             {
-                // A readable poll result is treated as closed. A readable socket with unread data
-                // would also pass the poll and be reported as closed, even though the peer is
-                // still there.
-                if (tcp.Client.Poll(1000, SelectMode.SelectRead))
+                // Readable with no data pending means the peer has closed.
+                if (tcp.Client.Poll(1000, SelectMode.SelectRead) && tcp.Client.Available == 0)
                 {
                     timer.Dispose();
                     OnClosed();

@@ -349,7 +349,7 @@ namespace Dravonex.Protocols
         public bool CheckCrc()
         {
             if (ErrorOnLoad) return false;
-            return (new BinCRC(this.GetBytes()).getResult() == this.CRC[0]);
+            return (this.GetBytes(false, true).Last() == this.CRC[0]);
         }
 
         public byte[] GetBytes4Send(bool byte_staffing = true)
@@ -392,8 +392,8 @@ namespace Dravonex.Protocols
                 if (!brktok) return ret;
                 end = i - 1;
 
-                byte[] r = new byte[end - start + 1];
-                Array.Copy(buffer, start, r, 0, end - start + 1);
+                byte[] r = new byte[end - start - 3];
+                Array.Copy(buffer, start + 2, r, 0, end - start - 3);
 
                 Bin bin = new Bin(r, this.AdressLength);
 
