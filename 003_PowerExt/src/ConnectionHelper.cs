@@ -6,6 +6,7 @@ using DevExpress.Xpo.DB;
 using DevExpress.Xpo.Metadata;
 
 using MSSQLDrvDotNet;
+using PowerHttpServer;
 
 namespace PowerExt {
 	/// <summary>

@@ -43,7 +43,7 @@ namespace PowerExt
         /// </summary>
         public static DevExpress.Xpo.DB.IDataStore CreateProviderFromString(string connectionString, DevExpress.Xpo.DB.AutoCreateOption autoCreateOption, out System.IDisposable[] objectsToDisposeOnDisconnect)
         {
-            System.Data.IDbConnection connection = new System.Data.SqlClient.SqlConnection(connectionString);
+            System.Data.IDbConnection connection = MySqlConnectionProvider.CreateConnection(connectionString);
             objectsToDisposeOnDisconnect = new System.IDisposable[] { connection };
             return CreateProviderFromConnection(connection, autoCreateOption);
         }
@@ -319,6 +319,19 @@ namespace PowerExt
                         }
                         break;
                     }
+                // A schema created from the classes: the keys the columns above point to, and the
+                // other columns that point to them, get the same types, or MySQL refuses the keys.
+                case "adapters":
+                case "records":
+                    if (column.Name.ToLower() == "id_adapter") column.DBTypeName = "mediumint(9) unsigned";
+                    break;
+                case "adapter_parameters":
+                    if (column.Name.ToLower() == "id_adapter") column.DBTypeName = "mediumint(9) unsigned";
+                    if (column.Name.ToLower() == "id_parameter") column.DBTypeName = "int(11) unsigned";
+                    break;
+                case "param_measures":
+                    if (column.Name.ToLower() == "id_measure") column.DBTypeName = "mediumint(9) unsigned";
+                    break;
                 case "exp_operations":
                     {
                         switch (column.Name.ToLower())

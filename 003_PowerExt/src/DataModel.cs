@@ -5,7 +5,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -95,7 +94,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -169,7 +167,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -249,7 +246,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -260,7 +256,7 @@ namespace PowerExt
 	{
 		int fID_LOG;
 		[Key(true)]
-		[DbType("DbType.UInt32")]
+		[DbType("int unsigned")]
 		public int ID_LOG
 		{
 			get { return fID_LOG; }
@@ -318,7 +314,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -377,7 +372,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -459,7 +453,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -504,7 +497,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -554,7 +546,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -612,7 +603,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>
@@ -680,7 +670,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
     using PowerExt.References;
 
@@ -887,7 +876,6 @@ namespace PowerExt
     using System.Linq;
     using System.Linq.Expressions;
     using System.Windows.Forms;
-    using PowerCommon.Data;
 	using DevExpress.Xpo;
 
 	/// <summary>

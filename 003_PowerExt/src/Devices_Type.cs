@@ -2,6 +2,7 @@ using System;
 using System.Xml.Linq;
 using System.Linq;
 using DevExpress.Xpo;
+using PowerExt.References;
 using PowerExt.References.Forms;
 using System.Windows.Forms;
 

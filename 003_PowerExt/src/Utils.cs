@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using DevExpress.XtraGrid.Views.Grid;
 using MSSQLDrvDotNet;
 
 namespace PowerExt

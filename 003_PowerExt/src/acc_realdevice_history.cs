@@ -1,4 +1,3 @@
-using simple_altren;
 using System;
 using DevExpress.Xpo;
 

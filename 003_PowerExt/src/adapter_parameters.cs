@@ -1,4 +1,3 @@
-using simple_altren;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 

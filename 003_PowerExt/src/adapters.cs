@@ -1,6 +1,5 @@
 using PowerExt.References;
 using PowerExt.References.Forms;
-using simple_altren;
 using System;
 using System.Windows.Forms;
 using DevExpress.Xpo;

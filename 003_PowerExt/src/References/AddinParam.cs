@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using DevExpress.Xpo;
-using DevExpress.XtraEditors;
 
 namespace PowerExt.References
 {

@@ -10,6 +10,7 @@ namespace SQLDriver2.DravonexDataModelCode
     using DevExpress.Xpo;
     using DevExpress.Xpo.DB;
     using DevExpress.Xpo.DB.Helpers;
+    using PowerExt;
 
     /// <summary>
     /// MySQL data store that reads binary values as text, lower-cases table, column and constraint

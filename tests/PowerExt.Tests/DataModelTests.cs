@@ -1,0 +1,193 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using MSSQLDrvDotNet;
+using MySqlConnector;
+using PowerExt;
+using PowerExt.References.Forms;
+using SQLDriver2;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PowerExt.Tests
+{
+    /// <summary>
+    /// A fresh test database on the local MariaDB (user power/power), connected once through
+    /// StorageNetExt.Connect2DB as the server does.
+    /// </summary>
+    public class Db : IDisposable
+    {
+        public const string Admin = "Server=127.0.0.1;User ID=power;Password=power";
+        public const string Settings = "[Database]\r\nServer=127.0.0.1\r\nDatabase=power_ext_test\r\n";
+        public static readonly string MySqlClsid = StorageNet.ExtDBClsId
+            .First(g => StorageNet.ServerTypeOf(g.ToString("B")) == ServerTypes.MySQL).ToString("B");
+        public readonly StorageNetExt Stg;
+
+        public Db()
+        {
+            Sql("DROP DATABASE IF EXISTS power_ext_test; CREATE DATABASE power_ext_test");
+            string err;
+            Stg = StorageNetExt.Connect2DB(out err, "{TEST}", "power", true, "power", Settings, MySqlClsid, true);
+            Assert.True(Stg != null, err);
+        }
+
+        public static object Sql(string sql)
+        {
+            using (var c = new MySqlConnection(Admin))
+            {
+                c.Open();
+                return new MySqlCommand(sql, c).ExecuteScalar();
+            }
+        }
+
+        public void Dispose() { Sql("DROP DATABASE IF EXISTS power_ext_test"); }
+    }
+
+    public class DataModelTests : IClassFixture<Db>
+    {
+        readonly StorageNetExt stg;
+        public DataModelTests(Db db) { stg = db.Stg; }
+
+        static string Q(string sql) { return Convert.ToString(Db.Sql(sql)); }
+
+        [Fact]
+        public void Connect2DB_CreatesSchemaByMySqlProviderRules()
+        {
+            const string col = "SELECT COLUMN_TYPE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA='power_ext_test' AND TABLE_NAME='{0}' AND COLUMN_NAME='{1}'";
+            Assert.Equal("smallint(6) unsigned", Q(string.Format(col, "code_relations", "id_device")));
+            Assert.Equal("mediumint(9) unsigned", Q(string.Format(col, "acc_realdevice", "id_measure")));
+            Assert.Equal("int(11)", Q(string.Format(col, "acc_realdevice", "id_real_device")));
+            const string fk = "SELECT CONCAT(DELETE_RULE,'/',UPDATE_RULE) FROM information_schema.REFERENTIAL_CONSTRAINTS WHERE CONSTRAINT_SCHEMA='power_ext_test' AND TABLE_NAME='{0}' AND REFERENCED_TABLE_NAME='{1}'";
+            Assert.Equal("SET NULL/NO ACTION", Q(string.Format(fk, "acc_realdevice", "acc_postadress")));
+            Assert.Equal("NO ACTION/NO ACTION", Q(string.Format(fk, "acc_devices_parameters", "acc_ref_parameters")));
+            Assert.Equal("CASCADE/CASCADE", Q(string.Format(fk, "acc_ref_parameters", "acc_ref_adapters")));
+            Assert.Equal("0,1,2,3,4,5,6", Q("SELECT GROUP_CONCAT(type_adapters_id ORDER BY type_adapters_id) FROM power_ext_test.type_adapters"));
+            Assert.Equal("Архив мгновенных значений", Q("SELECT type_adapters_name FROM power_ext_test.type_adapters WHERE type_adapters_id=6"));
+        }
+
+        [Fact]
+        public void Connect2DB_RefusedLoginOrUnknownDriver_GivesNullAndError()
+        {
+            string err;
+            Assert.Null(StorageNetExt.Connect2DB(out err, "{TEST}", "power", true, "wrong", Db.Settings, Db.MySqlClsid, true));
+            Assert.Contains("power", err);
+            Assert.Null(StorageNetExt.Connect2DB(out err, "{TEST}", "power", true, "power", Db.Settings, Guid.NewGuid().ToString("B"), true));
+            Assert.False(string.IsNullOrEmpty(err));
+        }
+
+        [Fact]
+        public void DataModel_SavesLoadsQueriesUpdatesAndDeletes_WithReferencesAndCollections()
+        {
+            int id;
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var adr = new acc_PostAdress(db) { Name = "ул. Ленина" };
+                var real = new acc_RealDevice(db)
+                {
+                    Name = "ТТР №1", SERIAL_NUM = "1", code = "MD000108",
+                    DeviceType = new Devices_Type(db) { TYPE_NAME = "Счетчик" }, Post_Address = adr
+                };
+                var point = new acc_Point(db) { Name = "Точка 1", Id_Adress = adr };
+                new acc_Devices(db) { resurs = new acc_AP_Resurs(db) { Id_acc_Point = point }, real_device = real };
+                db.SubmitChanges();
+                id = real.Id_RealDevice;
+            }
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var real = db.GetObjectByKey<acc_RealDevice>(id);
+                Assert.Equal("Счетчик", real.DeviceType.Name);
+                Assert.Same(real, real.Post_Address.acc_RealDevices.Single());
+                var point = db.qit_acc_Point.Single(p => p.Id_Adress == real.Post_Address);
+                Assert.Same(real, point.acc_AP_Resurss.Single().acc_Devicess.Single().real_device);
+                var row = db.ExecuteQuery("SELECT N0.code FROM acc_realdevice N0 INNER JOIN `acc_postadress` N1 ON N0.`id_post_address` = N1.`id_postadress` WHERE N0.id_real_device = ?", id).ResultSet[0].Rows.Single();
+                Assert.Equal("MD000108", row.Values[0]);
+                real.code = "MD000109";
+                db.SubmitChanges();
+            }
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var real = db.qit_acc_RealDevice.Single(r => r.code == "MD000109");
+                db.Remove(db.QueryInTransaction<acc_Devices>().Single(d => d.real_device == real));
+                db.Remove(real);
+                db.SubmitChanges();
+            }
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+                Assert.Null(db.GetObjectByKey<acc_RealDevice>(id));
+        }
+
+        [Fact]
+        public void DroppedUnitOfWork_LeavesNoRow()
+        {
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                new acc_groups(db) { Name = "Группа 1", devaddr = "01020304" };
+                db.DropChanges();
+                db.SubmitChanges();
+            }
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+                Assert.Empty(db.qit_acc_groups);
+        }
+
+        [Fact]
+        public void ReferenceEdit_SavesOnOk()
+        {
+            int id;
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var street = new streets(db) { Name = "Старая", Code = "1" };
+                db.SubmitChanges();
+                id = street.StreetID;
+                var timer = new Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
+                {
+                    var form = Application.OpenForms.OfType<FReference>().FirstOrDefault();
+                    if (form == null) return;
+                    timer.Stop();
+                    form.Controls.Find("Наименование", true)[0].Text = "Новая";
+                    ((Button)form.AcceptButton).PerformClick();
+                };
+                timer.Start();
+                Assert.True(street.Edit(null));
+            }
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+                Assert.Equal("Новая", db.GetObjectByKey<streets>(id).Name);
+        }
+
+        [Fact]
+        public void V2Object_WrittenWithParameters_IsReadBackWithThem()
+        {
+            long objectId;
+            int userId;
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var account = new PowerExt.user_accounts(db) { Login = "Root", account_type = 3 };
+                db.SubmitChanges();
+                userId = account.id;
+            }
+            using (var db = new dbPowerv2((dbPowerv2.ServerTypes)stg.SType, stg.Storage))
+            {
+                var type = new objects_types(false) { name = "Опора" };
+                type.Save();
+                var par = new parameters(false) { object_type = type, name = "Высота", type = "constant" };
+                par.Save();
+                var obj = new objects(false) { name = "Опора 1", object_type = type };
+                obj.Save();
+                new data_list(false) { data = "12.5", object_id = obj, parameter = par, list_date = new DateTime(2026, 1, 2) }.Save();
+                db.commit();
+                objectId = obj.id_object;
+            }
+            using (var db = new dbPowerv2((dbPowerv2.ServerTypes)stg.SType, stg.Storage))
+            {
+                var obj = db.QueryInTransaction<objects>().Single(o => o.id_object == objectId);
+                var par = db.QueryInTransaction<parameters>().Single(p => p.object_type == obj.object_type);
+                Assert.Equal("Высота", par.name_param);
+                Assert.Equal("constant", par.type_param);
+                var value = db.QueryInTransaction<param_data>().Single(d => d.Object == obj && d.Parameter == par);
+                Assert.Equal("12.5", value.Value);
+                Assert.Equal(new DateTime(2026, 1, 2), value.datetime);
+                Assert.Equal(userId, db.QueryInTransaction<SQLDriver2.user_accounts>().Single(u => u.Login == "Root").id);
+            }
+        }
+    }
+}
