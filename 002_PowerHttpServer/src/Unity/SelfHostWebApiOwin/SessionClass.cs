@@ -9,8 +9,6 @@ using PowerHttpServer.Models;
 using System.Web.Http.Controllers;
 using PowerHttpServer;
 using PowerHttpServer.Controllers;
-using PowerData.Xpo;
-using PowerData.Xpo.DataType;
 
 namespace Unity.SelfHostWebApiOwin
 {
