@@ -9,3 +9,4 @@ using System.Reflection;
 [assembly: AssemblyTrademark("")]
 [assembly: AssemblyCulture("")]
 [assembly: AssemblyVersion("1.3.8642.17101")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PowerHttpServer.Tests")]

@@ -333,6 +333,81 @@ namespace PowerHttpServer
         public void SetLocation(acc_RealDevice real)
         {
         }
+
+        public Multicast[] GetMulticasts(string devaddr = null)
+        {
+            string result;
+            lock (DravonexPowerHttpServer.This.LockWan)
+            {
+                result = GrabResponse("/api/multicast_channels");
+            }
+            if (string.IsNullOrEmpty(result))
+                return new Multicast[0];
+
+            return JArray.Parse(result).OfType<JObject>()
+                .Where(j => devaddr == null || string.Equals((string)j["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase))
+                .Select(j => new Multicast
+                {
+                    Ref = (string)j["devaddr"],
+                    DevAddr = (string)j["devaddr"],
+                    Profiles = (j["profiles"] ?? new JArray()).Select(p => ParseProfile((string)p)).ToArray(),
+                    NwksKey = (string)j["nwkskey"],
+                    AppsKey = (string)j["appskey"]
+                }).ToArray();
+        }
+
+        public Device[] GetDevices(string devaddr)
+        {
+            string result;
+            lock (DravonexPowerHttpServer.This.LockWan)
+            {
+                result = GrabResponse("/api/nodes");
+            }
+            if (string.IsNullOrEmpty(result))
+                return new Device[0];
+
+            return JArray.Parse(result).OfType<JObject>()
+                .Where(j => devaddr == null || string.Equals((string)j["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase)
+                            || string.Equals((string)j["deveui"], devaddr, StringComparison.OrdinalIgnoreCase))
+                .Select(j => new Device
+                {
+                    DevAddr = (string)j["devaddr"],
+                    DevEUI = (string)j["deveui"],
+                    ServerProfile = (string)j["profile"],
+                    Profile = ParseProfile((string)j["profile"]),
+                    NwksKey = (string)j["nwkskey"],
+                    AppsKey = (string)j["appskey"]
+                }).ToArray();
+        }
+
+        public LoraProfiles GetLoraProfiles(string devaddr)
+        {
+            Device device = GetDevices(devaddr).FirstOrDefault();
+            return device == null ? LoraProfiles.nothing : device.Profile;
+        }
+
+        public bool SetDevice(Device device)
+        {
+            if (device == null || string.IsNullOrEmpty(device.DevAddr))
+                return false;
+            JObject json = new JObject
+            {
+                {"deveui", device.DevEUI}, {"devaddr", device.DevAddr}, {"appskey", device.AppsKey},
+                {"nwkskey", device.NwksKey}, {"profile", device.Profile.ToString()}
+            };
+            string result;
+            lock (DravonexPowerHttpServer.This.LockWan)
+            {
+                result = GrabResponse("/api/nodes", "POST", json.ToString(Formatting.None));
+            }
+            return result != null;
+        }
+
+        static LoraProfiles ParseProfile(string name)
+        {
+            LoraProfiles profile;
+            return Enum.TryParse(name, out profile) ? profile : LoraProfiles.nothing;
+        }
          
 
         #endregion

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
@@ -9,7 +10,7 @@ using System.Net.Http.Headers;
 namespace PowerHttpServer
 {
     /// <summary>
-    /// Only GrabResponse and SetLocation make HTTP calls; the other members return fixed answers.
+    /// GrabResponse, SetLocation, GetDevices and SendMessage make HTTP calls; the other members return fixed answers.
     /// </summary>
     class DravonexApiOnLora : IDigestAuthFixer
     {
@@ -127,6 +128,38 @@ namespace PowerHttpServer
         public bool SetMulticast(Multicast multicast)
         {
             return false;
+        }
+
+        public Device[] GetDevices(string devaddr)
+        {
+            string result;
+            lock (DravonexPowerHttpServer.This.LockWan)
+            {
+                result = GrabResponse("/api/devices");
+            }
+            if (string.IsNullOrEmpty(result))
+                return new Device[0];
+            var list = new System.Collections.Generic.List<Device>();
+            foreach (JObject j in JArray.Parse(result).OfType<JObject>())
+            {
+                if (devaddr != null && !string.Equals((string)j["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals((string)j["deveui"], devaddr, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                LoraProfiles profile;
+                Enum.TryParse((string)j["profile"], out profile);
+                list.Add(new Device { DevAddr = (string)j["devaddr"], DevEUI = (string)j["deveui"], ServerProfile = (string)j["profile"], Profile = profile });
+            }
+            return list.ToArray();
+        }
+
+        public bool SendMessage(Queue.QueueItem item)
+        {
+            string result;
+            lock (DravonexPowerHttpServer.This.LockWan)
+            {
+                result = GrabResponse("/in/" + item.DevAddr, "POST", item.RequestData);
+            }
+            return result != null;
         }
     }
 }

@@ -25,11 +25,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using PowerHttpServer.Controllers;
-using PowerHttpServer.DI;
 using PowerHttpServer.Models;
 using PowerHttpServer.Properties;
 using PowerHttpServer.Scheduler;
 using Unity;
+using Schedule = PowerHttpServer.Scheduler.Schedule;
 
 namespace PowerHttpServer
 {
@@ -60,9 +60,9 @@ namespace PowerHttpServer
             InitializeComponent();
 
             // Чтение Url и порта прослушивания
-            Url = Url;
+            Url = Settings.Default.Url;
 
-            TwitchGroups = new List<int>();
+            _twitch = new List<int>();
             MulticastControllers = new Dictionary<string, List<string>>();
 
             ///создание потоков для обработки очереди запросов
@@ -529,7 +529,7 @@ namespace PowerHttpServer
             {
                 {"Url", Url},
                 {"Port", Port},
-                {"DBId", DbId.id},
+                {"DBId", DbId?.id},
                 {"DBLogin", DBLogin},
                 {"DBPass", DBPass},
                 {"WanConnect", WanConnect},
@@ -1084,10 +1084,10 @@ namespace PowerHttpServer
                 if (!Directory.Exists(Path.Combine(Application.StartupPath, "logs")))
                     Directory.CreateDirectory(Path.Combine(Application.StartupPath, "logs"));
 
-                File.Copy(Path.Combine(Application.StartupPath,"current_log.log"),Path.Combine(Application.StartupPath,"logs","log_"+DateTime.Now.ToString("dd_MM_yy hh_mm_ss")+".log"));
+                File.Copy(Path.Combine(Application.StartupPath,"current_log.log"),Path.Combine(Application.StartupPath,"logs","log_"+DateTime.Now.ToString("dd_MM_yy hh_mm_ss")+".log"), true);
                 File.Delete(Path.Combine(Application.StartupPath, "current_log.log"));
             }
-            log_stream = new StreamWriter(File.Create(Path.Combine(Application.StartupPath,"current_log.log")));
+            log_stream = new StreamWriter(new FileStream(Path.Combine(Application.StartupPath,"current_log.log"), FileMode.Create, FileAccess.Write, FileShare.Read));
         }
 
         public static void AddLog(string value)
@@ -1296,7 +1296,7 @@ namespace PowerHttpServer
                                 continue;
 
                             if (j.Periodic == JobPeriodicType.Dayly && nw.Date == j.Next_Execute.Date &&
-                                nw.TimeOfDay >= j.Next_Execute.TimeOfDay || j.Periodic == JobPeriodicType.Dayly && nw >= j.Next_Execute)
+                                nw.TimeOfDay >= j.Next_Execute.TimeOfDay || j.Periodic == JobPeriodicType.Periodic && nw >= j.Next_Execute)
                                 if (!j.Run())
                                 {
                                     j.RecalcNextExec();
@@ -1526,6 +1526,7 @@ namespace PowerHttpServer
 		
         private void InitializeComponent()
         {
+            this.ServiceName = "DravonexApiServer";
         }
     }
 }

@@ -191,8 +191,8 @@ namespace PowerHttpServer
             }
             // Profiles must not be null, because Select throws on it.
             JObject obj = new JObject(
-                    new JProperty("networkAddress ", new JValue(multicast.DevAddr)),
-                    new JProperty("EUI", new JValue(multicast.DevAddr)),
+                    new JProperty("networkAddress", new JValue(multicast.DevAddr)),
+                    new JProperty("EUI", new JValue(multicast.DevEUI)),
                     new JProperty("networkSessionKey", new JValue(multicast.NwksKey)),
                     new JProperty("name", new JValue(multicast.DevAddr)),
                     new JProperty("administrativeInfo", new JArray(multicast.Profiles.Select(p => p.ToString()).ToArray()))
@@ -229,7 +229,7 @@ namespace PowerHttpServer
                         new JProperty("networkSessionKey", new JValue(device.NwksKey)),
                         new JProperty("administrativeInfo", new JValue(device.Profile.ToString())),
                         new JProperty("geoLatitude", new JValue(device.Latitude)),
-                        new JProperty("geoLongitude ", new JValue(device.Longitude)),
+                        new JProperty("geoLongitude", new JValue(device.Longitude)),
                         new JProperty("ApplicationSessionKeyRules", new JArray(new JObject(
                                         new JProperty("applicationSessionKey", new JValue(device.AppsKey)),
                                         new JProperty("sourcePorts", new JValue("*"))

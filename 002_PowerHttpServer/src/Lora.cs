@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using PowerExt;
-using PowerCommonNet;
 
-using SQL = Dravonex.SQL;
-using SQLDriver=SQLDriver2.Driver;
 using SQLDriver2;
 
 namespace PowerHttpServer

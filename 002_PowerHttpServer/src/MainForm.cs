@@ -48,7 +48,7 @@ namespace PowerHttpServer
         public MainForm(string url, int port, string dbid)
         {
             InitializeComponent();
-            DravonexPowerHttpServer.Url = url;
+            if (url != null) DravonexPowerHttpServer.Url = url;
             DravonexPowerHttpServer.Port = port;
             DBInfo[] infos = DBInfo.enumAvalDBs();
             // DbId becomes null if no available database has this id.
@@ -250,10 +250,12 @@ namespace PowerHttpServer
             if (frm.ShowDialog() == DialogResult.OK)
             {
                 Properties.Settings.Default.Save();
-                // Settings are saved before the running server is closed and replaced by a new
-                // instance.
+                // Settings are saved before the running server is closed and replaced by a new,
+                // started instance.
                 server.Close();
                 server = new DravonexPowerHttpServer();
+                server.LoadSettings();
+                server.Start();
                 
             }
         }

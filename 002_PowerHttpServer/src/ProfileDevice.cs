@@ -24,6 +24,8 @@ namespace PowerHttpServer
         public string DefaultGroupDevAddr { get; set; }
         public acc_ResursType Resurs { get; set; }
 
+        private dbPowerExtDataContext _db;
+
         /// <summary>
         /// The two-byte hardware/software code for each profile, as a new array on every read. It
         /// is null for profiles without a code, such as ixlavia_cml, bs or wristband.
@@ -240,6 +242,14 @@ namespace PowerHttpServer
                     profile = LoraProfiles.ixlavia_cml;
                     break;
             }
+        }
+
+        /// <summary>
+        /// Creates and installs a device of this profile named after the real device.
+        /// </summary>
+        internal devices NewDevice(acc_RealDevice real, int cnt = 1)
+        {
+            return NewDevice(real.Name, cnt);
         }
 
         /// <summary>

@@ -35,16 +35,16 @@ namespace PowerHttpServer
                         string s = args[i];
 
                         if (s.StartsWith("/url:"))
-                            selfurl =  s.TrimStart("/url:".ToCharArray());
+                            selfurl =  s.Substring("/url:".Length);
                         else if (s.StartsWith("/port:"))
                         {
-                            s = s.TrimStart("/port:".ToCharArray());
+                            s = s.Substring("/port:".Length);
                             int p;
                             if (int.TryParse(s, out p))
                                 port = p;
                         }
                         else if (s.StartsWith("/dbid:"))
-                            dbId = s.TrimStart("/dbid:".ToCharArray());
+                            dbId = s.Substring("/dbid:".Length);
                     }
 #if DEBUG
                     Application.EnableVisualStyles();

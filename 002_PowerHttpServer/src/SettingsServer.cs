@@ -1,6 +1,5 @@
 using DevExpress.Xpo;
 using Newtonsoft.Json;
-using PowerCommonNet;
 using PowerExt;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace PowerHttpServer
 {

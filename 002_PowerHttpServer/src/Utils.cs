@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using PowerCommonNet;
 using System;
 using System.Collections;
 using System.Collections.Generic;

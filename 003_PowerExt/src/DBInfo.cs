@@ -107,8 +107,8 @@ namespace PowerHttpServer {
         private int Pass_str_index;
         private static string configDir;
         /// <summary>
-        /// Returns null after showing a message on any failure, or when no entry has a supported
-        /// CLSID. It also sets configDir and ini_file_path, which Save_Settings, Save_in_ini and
+        /// Returns an empty array after showing a message on any failure, or when no entry has a
+        /// supported CLSID. It also sets configDir and ini_file_path, which Save_Settings, Save_in_ini and
         /// Remove_in_ini read, so it has to run first.
         /// </summary>
         public static DBInfo[] enumAvalDBs() {
@@ -119,21 +119,21 @@ namespace PowerHttpServer {
             if (string.Equals(toolspath, "") || !Directory.Exists(toolspath)) {
                 MessageBox.Show("Путь директории инсталяции программы \"Энергоресурсы\" не получен \n или директории не существует.",
                     "Ошибка!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
+                return new DBInfo[0];
             }
             // toolspath already ends with a separator, because get_install_dir_path appends one.
             configDir = toolspath + "Config\\";
             if(!Directory.Exists(configDir)) {
                 MessageBox.Show("Не найдена директория Config программы \"Энергоресурсы\"!",
                     "Ошибка!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
+                return new DBInfo[0];
             }
 
             string f_name=configDir+"Power.ini";
             if(!File.Exists(f_name)) {
                 MessageBox.Show("Не найден файл Power.ini!",
                     "Ошибка!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
+                return new DBInfo[0];
             }
             ini_file_path = f_name;
             List<string> ini_source = open_file_as_text(f_name);
@@ -142,13 +142,13 @@ namespace PowerHttpServer {
             if(ini_source==null) {
                 MessageBox.Show("Ошибка при чтении файла Power.ini!",
                     "Ошибка!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
+                return new DBInfo[0];
             }
             List<SortedList<int, string>> bases = get_bases_records(ini_source);
             if(bases==null) {
                 MessageBox.Show("Ошибка при обработке записей о базах данных!",
                     "Ошибка!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
+                return new DBInfo[0];
             }
             for(int i=0; i<bases.Count; i++) {
                 SortedList<int, string> base_rec = bases[i];
@@ -158,7 +158,7 @@ namespace PowerHttpServer {
                 // malformed CLSID makes new Guid throw FormatException.
                 if(Enumerable.Contains(MSSQLDrvDotNet.StorageNet.ExtDBClsId,new Guid(rec.clsid))) infos.Add(rec);
                 }
-            if(infos.Count==0) return null ;
+            if(infos.Count==0) return new DBInfo[0];
             DBInfo[] mass =new DBInfo[infos.Count];
             for(int i=0 ; i<infos.Count ;i++) {
                 mass[i]=infos[i];

@@ -9,6 +9,8 @@ namespace PowerHttpServer.Admin
 {
     public partial class BindingUsers : BindingList<user_accounts>
     {
+        private PowerExt.dbPowerExtDataContext _db;
+
         public BindingUsers(List<user_accounts> list)
             : base(list)
         {

@@ -89,6 +89,10 @@ namespace PowerHttpServer.Admin
             {
                 return _rdevice;
             }
+            set
+            {
+                _rdevice = value;
+            }
         }
 
         public string RealDeviceStr

@@ -2,17 +2,9 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using DevExpress.XtraEditors;
-using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraGrid;
-using DevExpress.XtraGrid.Repository;
-using DevExpress.XtraGrid.Views.Grid;
 using MqttLib;
-using MqttLib.Packets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PowerCommonNet;
 using PowerExt;
 using PowerHttpServer.Models;
 using Unity.SelfHostWebApiOwin;
@@ -119,8 +111,8 @@ namespace PowerHttpServer.Controllers
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Недоступно для пользователя", "")); // Недоступно для роли
 
             // The "mqtt" key carries the scheduler flag.
-            var mqttIsWork = DravonexPowerHttpServer.DravonexPowerHttpServer.scheduleIsWork;
-            var serverIsWork = DravonexPowerHttpServer.DravonexPowerHttpServer.This.IsWorking;
+            var mqttIsWork = DravonexPowerHttpServer.scheduleIsWork;
+            var serverIsWork = DravonexPowerHttpServer.This.IsWorking;
 
             return Request.CreateResponse(
                 HttpStatusCode.OK,
@@ -146,13 +138,13 @@ namespace PowerHttpServer.Controllers
             if (Session.SessParam.User.User_Type != UserRole.Администратор)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Недоступно для пользователя", "")); // Недоступно для роли
 
-            DravonexPowerHttpServer.DravonexPowerHttpServer.This.RunScheduler();
+            DravonexPowerHttpServer.This.RunScheduler();
 
             // Blocks the request thread for 1.5 s so scheduleIsWork has time to reflect the
             // restart. A scheduler that takes longer to come up is reported as false.
             System.Threading.Thread.Sleep(1500);
 
-            var mqttIsWork = DravonexPowerHttpServer.DravonexPowerHttpServer.scheduleIsWork;
+            var mqttIsWork = DravonexPowerHttpServer.scheduleIsWork;
 
             return Request.CreateResponse(HttpStatusCode.OK, new { mqtt = mqttIsWork});
         }
@@ -168,14 +160,14 @@ namespace PowerHttpServer.Controllers
             if (Session.SessParam.User.User_Type != UserRole.Администратор)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Недоступно для пользователя", "")); // Недоступно для роли
 
-            // Start runs synchronously on the request thread; the method then returns null rather
-            // than a status body.
-            DravonexPowerHttpServer.DravonexPowerHttpServer.This.Start();
+            // The running server is stopped and started again after this answer has gone out, since
+            // stopping closes the listener that carries this request.
+            System.Threading.Tasks.Task.Delay(500).ContinueWith(t => { DravonexPowerHttpServer.This.Stoping(); DravonexPowerHttpServer.This.Start(); });
 
-            var mqttIsWork = DravonexPowerHttpServer.DravonexPowerHttpServer.scheduleIsWork;
-            var serverIsWork = DravonexPowerHttpServer.DravonexPowerHttpServer.This.IsWorking;
+            var mqttIsWork = DravonexPowerHttpServer.scheduleIsWork;
+            var serverIsWork = DravonexPowerHttpServer.This.IsWorking;
 
-            return null;
+            return Request.CreateResponse(HttpStatusCode.OK, new { server = serverIsWork, mqtt = mqttIsWork });
         }
 
         /// <summary>

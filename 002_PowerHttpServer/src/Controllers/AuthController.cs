@@ -77,7 +77,7 @@ namespace PowerHttpServer.Controllers
             var login = new LoginViewModel();
             // A missing "attributes" object and a missing username or password both get the same
             // 400 message.
-            if (!model.Data.ContainsKey("attributes"))
+            if (model?.Data == null || !model.Data.ContainsKey("attributes"))
                 return Request.CreateResponse(HttpStatusCode.BadRequest, ServerErrorsModel.NewError("Нет атрибутов"));
 
             if (!model.Data["attributes"].ContainsKey("username") || !model.Data["attributes"].ContainsKey("password"))
@@ -158,14 +158,15 @@ namespace PowerHttpServer.Controllers
                 return Request.CreateResponse(HttpStatusCode.BadRequest, ServerErrorsModel.NewError("Контент неправильного вида"));
             }
             var login = new LoginViewModel();
-            if (!model.Data.ContainsKey("attributes"))
+            if (model?.Data == null || !model.Data.ContainsKey("attributes"))
                 return Request.CreateResponse(HttpStatusCode.BadRequest, ServerErrorsModel.NewError("Нет атрибутов"));
 
             if (!model.Data["attributes"].ContainsKey("refresh_token"))
                 return Request.CreateResponse(HttpStatusCode.BadRequest, ServerErrorsModel.NewError("Нет атрибутов"));
-            // A value that is not a GUID makes new Guid throw FormatException, which this method
-            // does not catch.
-            Guid refr = new Guid(model.Data["attributes"]["refresh_token"]);
+            // A value that is not a GUID is a token that cannot be found.
+            Guid refr;
+            if (!Guid.TryParse(model.Data["attributes"]["refresh_token"], out refr))
+                return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Не найден токен")); //Unauthorized 401
             // The lookup uses the refresh token alone. Login and remote IP are not compared here.
             var a = DravonexPowerHttpServer.SessionsList.Find(s => s.Tokens.Refresh_token == refr);
             if (a == null)

@@ -79,7 +79,7 @@ namespace PowerHttpServer.Controllers {
         private DataModel DailyData(System.Collections.Generic.List<PowerExt.acc_Point> points, DateTime begdate, DateTime enddate, bool increments = false, EAdapterType archiveType = EAdapterType.Суточный) {
             enddate = enddate.AddDays(1);
             DataModel data = new DataModel(begdate, enddate) { increments_data = increments };
-            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue)
+            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue.AddDays(1))
                 begdate = enddate = DateTime.Today;
             foreach(var point in points) {
                 foreach(var resurs in point.acc_AP_Resurss) {
@@ -95,7 +95,7 @@ namespace PowerHttpServer.Controllers {
             enddate = enddate.AddDays(1);
             var data = new DataModel(begdate, enddate) { increments_data = increments };
             data.data = new List<SupplyDataModel>();
-            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue)
+            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue.AddDays(1))
                 begdate = enddate = DateTime.Today;
 
             foreach(var adr in adrList) {
@@ -114,7 +114,7 @@ namespace PowerHttpServer.Controllers {
                             foreach(var resurs in point.acc_AP_Resurss) {
                                 var dlist = new List<SupplyDataModel>();
                                 foreach(var deviceric in resurs.acc_Devicess) {
-                                    dlist = ReadDeviceData(resurs, deviceric, archiveType, begdate, enddate, !data.increments_data, archiveType == EAdapterType.Суточный || archiveType == EAdapterType.Месячный).Select<CustomerDataModel, SupplyDataModel>(c => c).ToList();
+                                    dlist.AddRange(ReadDeviceData(resurs, deviceric, archiveType, begdate, enddate, !data.increments_data, archiveType == EAdapterType.Суточный || archiveType == EAdapterType.Месячный).Select<CustomerDataModel, SupplyDataModel>(c => c));
                                 }
                                 collection.AddSupply(dlist, adr.Session);
                             }
@@ -287,7 +287,7 @@ namespace PowerHttpServer.Controllers {
             enddate = enddate.AddDays(1);
             var data = new DataModel(begdate, enddate) { increments_data = true };
             data.data = new List<SupplyDataModel>();
-            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue)
+            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue.AddDays(1))
                 begdate = enddate = DateTime.Today;
 
             foreach(var adr in adrList) {
@@ -305,7 +305,7 @@ namespace PowerHttpServer.Controllers {
                         foreach(var resurs in point.acc_AP_Resurss) {
                             var dlist = new List<SupplyDataModel>();
                             foreach(var deviceric in resurs.acc_Devicess) {
-                                dlist = ReadDeviceData(resurs, deviceric, begdate, enddate).Select<CustomerDataModel, SupplyDataModel>(c => c).ToList();
+                                dlist.AddRange(ReadDeviceData(resurs, deviceric, begdate, enddate).Select<CustomerDataModel, SupplyDataModel>(c => c));
                             }
                             collection.AddSupply(dlist, adr.Session);
                         }
@@ -323,7 +323,7 @@ namespace PowerHttpServer.Controllers {
             enddate = enddate.AddDays(1);
             var data = new DataModel(begdate, enddate) { increments_data = true };
             data.data = new List<SupplyDataModel>();
-            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue)
+            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue.AddDays(1))
                 begdate = enddate = DateTime.Today;
 
 
@@ -339,7 +339,7 @@ namespace PowerHttpServer.Controllers {
             enddate = enddate.AddDays(1);
             var data = new DataModel(begdate, enddate) { increments_data = increments };
             data.data = new List<SupplyDataModel>();
-            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue)
+            if(begdate == DateTime.MinValue || enddate == DateTime.MinValue.AddDays(1))
                 begdate = enddate = DateTime.Today;
             var dataModels = new DataTree(tree);
             data.data = dataModels;

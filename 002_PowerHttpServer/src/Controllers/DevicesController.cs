@@ -392,6 +392,7 @@ namespace PowerHttpServer.Controllers
         /// <param name="id">id типа ресурса</param>
         /// <returns></returns>
         [System.Web.Http.HttpDelete]
+        [System.Web.Http.Route("api/devices/resurs_types/{id}")]
         [System.Web.Http.ActionName("resurs_types")]
         public object ResursTypesDel(int id)
         {

@@ -6,7 +6,6 @@ namespace PowerHttpServer.Controllers
     using PowerExt;
     using PowerHttpServer.Models;
     using DevExpress.Xpo;
-    using PowerCommonNet;
     using DevExpress.Xpo.DB;
     internal static class Extantion
     {
@@ -16,7 +15,7 @@ namespace PowerHttpServer.Controllers
         /// per report_date into current, or into children_sum when children is true. The source is
         /// always outer's current.
         /// </summary>
-        public static void AddSupply(this List<SupplyDataModel> inner, List<SupplyDataModel> outer, Session session, bool children)
+        public static void AddSupply(this List<SupplyDataModel> inner, List<SupplyDataModel> outer, Session session, bool children = false)
         {
             foreach (var supply in outer)
             {

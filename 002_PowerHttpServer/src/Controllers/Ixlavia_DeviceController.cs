@@ -429,7 +429,7 @@ namespace PowerHttpServer.Controllers
             {
                 string strData = Request.Content.ReadAsStringAsync().Result;
                 if (string.IsNullOrEmpty(strData))
-                    return new HttpError("Нет данных");
+                    return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Нет данных");
                 string[] split_id = id.Split('_');
                 if (split_id.Length != 3) split_id = new[] { "1", "2", "3" };
                 decimal[] columns = split_id.Select(s => decimal.Parse(s) - 1).ToArray(); // № столбцов devaddr, width, latitud
@@ -456,7 +456,7 @@ namespace PowerHttpServer.Controllers
                 List<string> lst = new List<string>(); // не зарегистрированные приборы и приборы не в базе
                 string[] auth = Auth(address, name, pass); // авторизируемся на сервере регистрации
                 if (auth.Length == 0)
-                    return new HttpError("Не авторизовался на apiServer");
+                    return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Не авторизовался на apiServer");
                 using (StringReader sr = new StringReader(strData)) // разбираем строки и их значения, полученные от клиента
                 {
                     string sstr = "";
@@ -999,7 +999,7 @@ namespace PowerHttpServer.Controllers
             {
                 DateTime date;
                 if (!DateTime.TryParse(id, out date))
-                    return Request.CreateResponse(HttpStatusCode.InternalServerError,
+                    return Request.CreateResponse(HttpStatusCode.BadRequest,
                         ErrorsModel.NewError("Ошибка", "Неверная дата в запросе", "", HttpStatusCode.BadRequest));
                 schedule_ixlavia schedule = new schedule_ixlavia(File.ReadAllLines(fileName));
                 TimeSpan? off = schedule.Off(date);

@@ -1,7 +1,7 @@
 namespace PowerHttpServer.Controllers
 {
     using Dravonex;
-    using DravonexPowerHttpServer;
+    using static PowerHttpServer.DravonexPowerHttpServer;
     using PowerExt;
     using PowerHttpServer.Models;
     using PowerHttpServer.Queue;
@@ -138,7 +138,7 @@ namespace PowerHttpServer.Controllers
                     // Skips the status byte. dt[0] to dt[5] are second, minute, hour, day, month
                     // and two-digit year. The year is offset by 2000, so only 2000 to 2099 fit. A
                     // field out of range, such as month 0, makes the DateTime constructor throw.
-                    var dt = Utils.BCDToBytes(Answer.Skip(1).ToArray());
+                    var dt = Dravonex.Utils.BCDToBytes(Answer.Skip(1).ToArray());
                     var date = new DateTime(dt[5] + 2000, dt[4], dt[3], dt[2], dt[1], dt[0]);
                     // The "G" format follows the server's current culture, so the text can differ
                     // between machines.

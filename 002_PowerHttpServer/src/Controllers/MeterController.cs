@@ -175,7 +175,7 @@ namespace PowerHttpServer.Controllers
                 // day. February with 29 days gets 2 slots.
                 while (cur_day < 31)
                 {
-                    total.AddRange(new List<byte>() { (byte)(cur.time.Hours), (byte)(cur.time.Minutes), (byte)((cur.dimm) / 10) });
+                    total.AddRange(new List<byte>() { (byte)(cur.time.Minutes), (byte)(cur.time.Hours), (byte)((cur.dimm) / 10) });
                     cur_day++;
                 }
             }
@@ -197,7 +197,7 @@ namespace PowerHttpServer.Controllers
             {
                 {"port",2},
                 {"time","immediately"},
-                {"data",Utils.ToByteString(((IEnumerable<byte>)(new byte[] { 0x07, 0x0A, 0x30, (byte)events_on_day})).Data_with_CryptoLora(devaddr)) }
+                {"data",Utils.ToByteString(((IEnumerable<byte>)(new byte[] { 0x07, 0x0A, 0x30, (byte)events_on_day})).ToArray().Data_with_CryptoLora(devaddr), 0) }
             };
             Queue.QueueItem item = new Queue.QueueItem(devaddr, (short)2, LoraProfiles.ixlavia_nema_v2, jobj.ToString(Formatting.None), 0, false, true,false);
             yield return item;
@@ -213,7 +213,7 @@ namespace PowerHttpServer.Controllers
                         {
                             {"port",2},
                             {"time","immediately"},
-                            {"data",Utils.ToByteString(data.Data_with_CryptoLora(devaddr)) }
+                            {"data",Utils.ToByteString(data.Data_with_CryptoLora(devaddr), 0) }
                         };
                         item = new Queue.QueueItem(devaddr, (short)2, LoraProfiles.ixlavia_nema_v2, jobj.ToString(Formatting.None), 0, false, true,false);
                         yield return item;
@@ -225,7 +225,7 @@ namespace PowerHttpServer.Controllers
             {
                 {"port",3},
                 {"time","immediately"},
-                {"data",Utils.ToByteString(((IEnumerable<byte>)(new byte[] { 0x07, 0x0A, 0x31})).Data_with_CryptoLora(devaddr)) }
+                {"data",Utils.ToByteString(((IEnumerable<byte>)(new byte[] { 0x07, 0x0A, 0x31})).ToArray().Data_with_CryptoLora(devaddr), 0) }
             };
             item = new Queue.QueueItem(devaddr, (short)3, LoraProfiles.ixlavia_nema_v2, jobj.ToString(Formatting.None), 0, false, true,false);
             yield return item;

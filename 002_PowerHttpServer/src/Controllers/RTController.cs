@@ -8,7 +8,6 @@ using System.Data.SqlClient;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
-using System.Storage.FileDriverProvider;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Xml.Linq;

@@ -126,7 +126,7 @@ namespace PowerHttpServer.Controllers
                     // A binding that belongs to another user gets the same 404 as one that does
                     // not exist.
                     var bins = context.GetObjectByKey<device_binding>(new Guid(rm.Id_device_bind));
-                    if (bins == null || bins.ID_DEVICE_USER != Session.User.UserId)
+                    if (bins == null || bins.ID_DEVICE_USER != Session.SessParam.User.id)
                         return Request.CreateResponse(HttpStatusCode.NotFound, ErrorsModel
                             .NewError("id_device_bind", "Не найдена привязка", "Не найдена привязка по id = " + rm.Id_device_bind + " ", HttpStatusCode.NotFound));
                     // Takes the child real devices of the binding's real device.
@@ -150,7 +150,7 @@ namespace PowerHttpServer.Controllers
                         id = rep_idmax;
                         rep_idmax++;
                         reports.Add(id, smartrep);
-                        reportOwners.Add(id, Session.User.UserId);
+                        reportOwners.Add(id, Session.SessParam.User.id);
                     }
                     // The client gets the run id and the ids of all generated files, which
                     // download needs.
@@ -194,7 +194,7 @@ namespace PowerHttpServer.Controllers
                     object owner;
                     // A run owned by someone else is treated as not found. Both cases end as 409
                     // below.
-                    if (!reportOwners.TryGetValue(repId, out owner) || !Equals(owner, Session.User.UserId))
+                    if (!reportOwners.TryGetValue(repId, out owner) || !Equals(owner, Session.SessParam.User.id))
                         throw new KeyNotFoundException();
                     // The run is removed on its first download, so only one download request per
                     // run id succeeds, even if the run produced several files.

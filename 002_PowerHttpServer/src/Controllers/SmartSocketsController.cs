@@ -1,8 +1,7 @@
 #define DSGSDL
 #define adfasDSGSDL
-using DravonexPowerHttpServer;
+using static PowerHttpServer.DravonexPowerHttpServer;
 using DevExpress.Xpo;
-using ExcellReport;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
@@ -274,10 +273,10 @@ namespace PowerHttpServer.Controllers
         ///     см. api/devices
         /// </summary>
         /// <param name="id">Идентификатор адреса</param>
-        [System.Web.Http.HttpGet]
+        [System.Web.Http.NonAction]
         public object Addresses(uint id)
         {
-            if (Session.Authority && Session.AccessExpired)
+            if (!Session.Authority && Session.AccessExpired)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен", ""));
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
@@ -313,7 +312,9 @@ namespace PowerHttpServer.Controllers
         [System.Web.Http.HttpGet]
         public object Addresses(string id = null)
         {
-            if (Session.Authority && Session.AccessExpired)
+            uint adrId;
+            if (uint.TryParse(id, out adrId)) return Addresses(adrId);
+            if (!Session.Authority && Session.AccessExpired)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен", ""));
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
@@ -341,10 +342,10 @@ namespace PowerHttpServer.Controllers
             return Ok(retObj);
         }
 
-        [System.Web.Http.HttpGet]
+        [System.Web.Http.NonAction]
         public object Model(int id)
         {
-            if (Session.Authority && Session.AccessExpired)
+            if (!Session.Authority && Session.AccessExpired)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен", ""));
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
@@ -362,7 +363,9 @@ namespace PowerHttpServer.Controllers
         [System.Web.Http.HttpGet]
         public object Model(string id = null)
         {
-            if (Session.Authority && Session.AccessExpired)
+            int modelId;
+            if (int.TryParse(id, out modelId)) return Model(modelId);
+            if (!Session.Authority && Session.AccessExpired)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен", ""));
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
@@ -428,7 +431,7 @@ namespace PowerHttpServer.Controllers
             {
                 rnd.NextBytes(bytesId3);
                 Addr = "01" + BitConverter.ToString(bytesId3).Replace("-", "");
-                bytesId3 = Utils.ToByteArray(Addr);
+                bytesId3 = Utils.ToByteArray(Addr).Skip(1).ToArray();
                 byte[] bytesAppSkey = new byte[16];
                 byte[] bytesNwkSkey = new byte[16];
                 keyRng.GetBytes(bytesAppSkey);
@@ -445,9 +448,9 @@ namespace PowerHttpServer.Controllers
                         Profiles = new LoraProfiles[] { LoraProfiles.modbus_lora },
                         DevEUI = "02" + "010101" + Addr
                     };
-                    if (!digest.SetMulticast(newmc)) throw new Exception();
+                    if (!digest.SetMulticast(newmc)) throw new HttpResponseException(HttpStatusCode.Forbidden);
                     Thread.Sleep(2000);
-                    if (!digest.GetMulticasts(Addr).Any()) throw new Exception();
+                    if (!digest.GetMulticasts(Addr).Any()) throw new HttpResponseException(HttpStatusCode.Forbidden);
                     result.Add(new JProperty("multicast_devaddr", Addr));
                     result.Add(new JProperty("appskey", newmc.AppsKey));
                     result.Add(new JProperty("nwkskey", newmc.NwksKey));
@@ -522,12 +525,13 @@ namespace PowerHttpServer.Controllers
                         Thread.Sleep(200);
                     }
                     var res = SmartSocketModel.answers[0];
-                    if (res.ResponseContent.ToUpper().StartsWith("0B0FF30A") == false) SmartSocketModel.answers.RemoveAt(0);
+                    if (res.ResponseContent.ToUpper().StartsWith("0B0FF30A") == false || !string.Equals(res.DevAddr, dvxs[0].DevAddr, StringComparison.OrdinalIgnoreCase)) SmartSocketModel.answers.RemoveAt(0);
                     else break;
                 }
                 var x = SmartSocketModel.answers[0];
+                SmartSocketModel.answers.RemoveAt(0);
                 byte[] b = Utils.ToByteArray(x.ResponseContent);
-                if (b[4] > 0 || b.Length < 9)
+                if (b.Length < 9 || b[4] > 0)
                     return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(b[4].ToString(), "Ошибка в ответе.", "Ошибка:" + smrtdev.ErrorCode(b[4]), HttpStatusCode.Forbidden));
                 if (scheduleParam.CalculateCRC() == BitConverter.ToUInt16(b, 5) && device.old_group == device.group)
                 {

@@ -52,7 +52,7 @@ curl -X GET http://127.0.0.1/tp
         public object Get()
         {
             // Answers 403 rather than 500 when the metering database cannot be reached.
-            using (dbPowerExtDataContext db = dbPowerExtDataContext.PowerExt(Session.SessParam.Stg))
+            using (dbPowerExtDataContext db = dbPowerExtDataContext.PowerExt(DravonexPowerHttpServer.Stg))
             {
                 if (!db.IsConnected)
                     return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError("", "Нет подключения к БД", "Нет подключения к БД", HttpStatusCode.Forbidden));

@@ -11,7 +11,6 @@ using PowerHttpServer.Models;
 using PowerHttpServer.Queue;
 using MqttLib;
 using DevExpress.Xpo;
-using PowerExt.Enums;
 using PowerCommon;
 
 namespace PowerHttpServer.Controllers

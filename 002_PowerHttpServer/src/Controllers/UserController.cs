@@ -30,6 +30,9 @@ namespace PowerHttpServer.Controllers
             string data = (string)((dynamic)e.Argument).Params;
             
             OperationModel obj;
+            // The device is released on every way out, so a failed run does not keep it locked.
+            try
+            {
             try
             {
                 obj = JsonConvert.DeserializeObject<OperationModel>(data);
@@ -39,7 +42,7 @@ namespace PowerHttpServer.Controllers
                 return;
             }
 
-			using (var stg = dbPowerExtDataContext.PowerExt(Session.SessParam.Stg))
+			using (var stg = dbPowerExtDataContext.PowerExt((StorageNetExt)((dynamic)e.Argument).Stg))
             {
                 IDevice pDev = (IDevice)stg.Storage.Devices.ByID(DevID);
                 if (pDev == null)
@@ -69,6 +72,12 @@ namespace PowerHttpServer.Controllers
                 int removed;
                 bool removeok = DravonexPowerHttpServer.ActiveDevList.TryRemove(DevID, out removed);
             }
+            }
+            finally
+            {
+                int removed;
+                DravonexPowerHttpServer.ActiveDevList.TryRemove(DevID, out removed);
+            }
         }
 
         /// <summary> Запустить операцию устройства</summary>
@@ -81,7 +90,7 @@ namespace PowerHttpServer.Controllers
             else if (!Session.Authority)
                 return Request.CreateResponse(System.Net.HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
             else if (Session.SessParam==null)
-                return ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError);
+                return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError));
             else
             {
                 if (DravonexPowerHttpServer.ActiveDevList == null)
@@ -89,12 +98,12 @@ namespace PowerHttpServer.Controllers
                 if (!DravonexPowerHttpServer.ActiveDevList.TryAdd(id, id))
                 {
                     Debug.WriteLine("not TryAdd ");
-                    return ErrorsModel.NewError("server", "Ошибка выполнения", "Для этого устройства уже запущена операция", HttpStatusCode.InternalServerError);
+                    return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка выполнения", "Для этого устройства уже запущена операция", HttpStatusCode.InternalServerError));
                 }
 
                 var backWork = new BackgroundWorker();
                 backWork.DoWork += new DoWorkEventHandler(backWork_ExecOperation); 
-                backWork.RunWorkerAsync(new { DevID=id, Params=Request.Content.ReadAsStringAsync().Result});
+                backWork.RunWorkerAsync(new { DevID=id, Params=Request.Content.ReadAsStringAsync().Result, Stg=Session.SessParam.Stg});
                 return Ok();
 			}
         }
@@ -138,7 +147,7 @@ namespace PowerHttpServer.Controllers
             LogData log;
             var key = id+(id2<<24);
             if ((DravonexPowerHttpServer.ActionsLogs == null) || !DravonexPowerHttpServer.ActionsLogs.TryGetValue(key, out log))
-                return ErrorsModel.NewError("server", "Ошибка лога", "Нет лога для этого устройства", HttpStatusCode.InternalServerError);
+                return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка лога", "Нет лога для этого устройства", HttpStatusCode.InternalServerError));
             else
             {
                 lock (log)
@@ -241,7 +250,7 @@ namespace PowerHttpServer.Controllers
 			else if (!Session.Authority)
 				return Request.CreateResponse(System.Net.HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
 			else if (Session.SessParam == null)
-				return ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError);
+				return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError));
 			else
 			{
                 var queryParams = Request.GetQueryNameValuePairs();
@@ -326,7 +335,9 @@ namespace PowerHttpServer.Controllers
                                     if (addr_pnt == null)
                                         return NotFound();
 
-                                    return new DevicesObjectTree(addr_pnt);
+                                    var tree = new DevicesObjectTree(addr_pnt);
+                                    tree.FillDevices();
+                                    return tree;
                                 }
                                 else
                                 { 
@@ -453,7 +464,7 @@ namespace PowerHttpServer.Controllers
 
                         return supply_types;
 					default:
-						return ErrorsModel.NewError("Не поддерживается", "Не поддерживается для администратора", "", HttpStatusCode.BadRequest);
+						return Request.CreateResponse(HttpStatusCode.BadRequest, ErrorsModel.NewError("Не поддерживается", "Не поддерживается для администратора", "", HttpStatusCode.BadRequest));
 				}
 
 			}
@@ -534,7 +545,7 @@ namespace PowerHttpServer.Controllers
 			else if (!Session.Authority)
 				return Request.CreateResponse(System.Net.HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
 			else if (Session.SessParam.Stg == null)
-                return ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError);
+                return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка соединения", "Ошибка подключения к серверу Энергоресурсов", HttpStatusCode.InternalServerError));
 			else
 			{
 				using (var stg = dbPowerExtDataContext.PowerExt(Session.SessParam.Stg))

@@ -43,13 +43,16 @@ namespace PowerHttpServer.Models
         public string RemoteIp { get; set; }
         public List<int> Devices { get; set; }
         public List<int> Utils { get; set; }
+        /// <summary> Время записи значений v2: текущее, а сдвинутое вперед (по 1 с на значение) - пока не наступило </summary>
+        public DateTime CurDateTime { get { return _curDateTime > DateTime.Now ? _curDateTime : DateTime.Now; } set { _curDateTime = value; } }
+        private DateTime _curDateTime;
         public static AuthUser CreateSession(LoginViewModel login)
         {
             AuthUser user = new AuthUser();
             using (var db = dbPowerExtDataContext.PowerExt(DravonexPowerHttpServer.Stg))
             {
                 if(!db.IsConnected)
-                    return user;
+                    return null;
                 var u = db.QueryInTransaction<user_accounts>().FirstOrDefault((_u) => _u.Login.ToUpper() == login.Username.ToUpper());
                 if (u == null)
                     return null;

@@ -78,10 +78,9 @@ namespace PowerHttpServer.Models
                 address_id = -1;
                 address = "";
             }
-            // pnt must not be null when dev_par is set. A missing customer gives id -1 and an
-            // empty name.
-            customer_id = pnt.Id_cusromer == null ? -1 : pnt.Id_cusromer.CustomerID;
-            customer = pnt.Id_cusromer == null ? "" : pnt.Id_cusromer.FullName;
+            // A missing point or customer gives id -1 and an empty name.
+            customer_id = pnt?.Id_cusromer == null ? -1 : pnt.Id_cusromer.CustomerID;
+            customer = pnt?.Id_cusromer == null ? "" : pnt.Id_cusromer.FullName;
         }
         /// <summary>
         /// Internal fields that are not written to the reply.

@@ -23,6 +23,24 @@ namespace PowerHttpServer.Models
         public List<DevicesObjectTree> childrens;
         [DataMember]
         public List<DeviceModel> Devices { get; set; }
+
+        /// <summary> Заполнить устройства точек учета узла и всех дочерних узлов </summary>
+        public void FillDevices()
+        {
+            var obj = GetObject();
+            var points = obj is acc_PostAdress ? ((acc_PostAdress)obj).acc_Points.ToList()
+                : obj is acc_Point ? new List<acc_Point> { (acc_Point)obj } : new List<acc_Point>();
+            foreach (var point in points)
+                foreach (var ap in point.acc_AP_Resurss)
+                    foreach (var dev_acc in ap.acc_Devicess)
+                        if (dev_acc.real_device != null && !Devices.Any(d => d.id == dev_acc.real_device.Id_RealDevice))
+                            Devices.Add(new DeviceModel(dev_acc.real_device, point));
+            if (obj is acc_PostAdress)
+                foreach (var real in ((acc_PostAdress)obj).acc_RealDevices.Where(r => !Devices.Any(d => d.id == r.Id_RealDevice)).ToList())
+                    Devices.Add(new DeviceModel(real, points.FirstOrDefault()));
+            foreach (var child in childrens)
+                child.FillDevices();
+        }
     }  
 
     [Serializable]

@@ -63,6 +63,16 @@ namespace PowerHttpServer.Models
                 errors["errors"][0].Add("detail", detail);
             return errors;
         }
+
+        /// <summary>
+        /// Same shape as NewError, with code and status set to 400.
+        /// </summary>
+        public static ServerErrorsModel NewBadRequestError(string title, string detail = "")
+        {
+            ServerErrorsModel errors = NewError(title, detail);
+            errors["errors"][0]["code"] = errors["errors"][0]["status"] = "400";
+            return errors;
+        }
     }
 
     public class ErrorsModel : ServerErrorsModel

@@ -6,6 +6,7 @@ using PowerExt;
 using SQLDriver2.DravonexDataModelCode;
 using SQLDriver2;
 using DevExpress.Xpo;
+using user_accounts = SQLDriver2.user_accounts;
 
 namespace PowerHttpServer.Models
 {
@@ -575,47 +576,5 @@ namespace PowerHttpServer.Models
             myroot.Add(tree);
             this.InsertTree(myroot);
         }
-    }
-
-    [Serializable]
-    public class TreeItemCollection : System.Collections.ObjectModel.Collection<ObjectsTree>
-    {
-        [NonSerialized]
-        private ObjectsTree Parent;
-
-        public TreeItemCollection(ObjectsTree objectsTree)
-        {
-            this.Parent = objectsTree;
-        }
-
-        /// <summary>
-        /// As in DataTreeCollection, the parent is set only through this type's Add or indexer.
-        /// </summary>
-        public new void Add(ObjectsTree item)
-        {
-            item.SetParent(Parent);
-            base.Add(item);
-        }
-
-        public new ObjectsTree this[int i]
-        {
-            get
-            {
-                return base[i];
-            }
-            set
-            {
-                if (value != null)
-                    value.SetParent(Parent);
-                base[i] = value;
-            }
-        }
-
-
-        public new bool Contains(ObjectsTree item)
-        {
-            return Items.Any(i => i.Equals(item));
-        }
-
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.Serialization;
 using PowerExt;
 
@@ -22,5 +23,21 @@ namespace PowerHttpServer.Models
         public uint lamp_power { get; set; }
         [DataMember]
         public string type { get; set; }
+
+        /// <summary> Модель и ее пользовательские поля (производитель, количество и мощность ламп) </summary>
+        public SetupModel(modifications model)
+        {
+            id = (uint)model.id;
+            name = model.name;
+            type = model.device_type == null ? "" : model.device_type.Name;
+            producer = Field(model, "Производитель")?.value_text ?? "";
+            lamp_count = (uint)(Field(model, "Количество ламп")?.value_int ?? 0);
+            lamp_power = (uint)(Field(model, "Мощность лампы")?.value_int ?? 0);
+        }
+
+        private static modification_user_field_values Field(modifications model, string name)
+        {
+            return model.modification_user_field_valuess.FirstOrDefault(v => v.definition != null && v.definition.field_name == name);
+        }
     }
 }

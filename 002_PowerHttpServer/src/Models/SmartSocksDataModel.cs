@@ -4,8 +4,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using PowerExt;
-using PowerExt.DynamicData;
-using PowerExt.UI;
 using PowerHttpServer.Models;
 
 #endregion

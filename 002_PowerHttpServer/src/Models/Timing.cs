@@ -1,6 +1,5 @@
 using Dravonex.Checksums;
 using PowerExt;
-using PowerExt.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

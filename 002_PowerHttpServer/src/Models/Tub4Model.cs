@@ -9,7 +9,6 @@ using PowerExt;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Threading;
-using PowerCommonNet;
 
 namespace PowerHttpServer.Models
 {
@@ -195,9 +194,15 @@ namespace PowerHttpServer.Models
 
         internal static bool SendCommand(string devaddr, ETub4_Command command, byte sub_comm, object data = null, bool individual = true)
         {
-            List<byte> list = new List<byte> { 0x0B, 0x0F, 0x01, 0x00 };
+            List<byte> list = new List<byte> { 0x03, 0x01, 0x01, 0x00 };
             list.AddRange(Command(command, sub_comm));
-
+            JObject lora_packet = new JObject(
+                new JProperty("devaddr", devaddr),
+                new JProperty("port", individual ? 3 : 2),
+                new JProperty("time", "immediately"),
+                new JProperty("data", Utils.ToByteString(Utils.Data_with_CryptoLora(list.ToArray(), devaddr), 0, -1)));
+            var item = new QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.pulse_tub4, lora_packet.ToString(Formatting.None), 0, !individual);
+            DravonexPowerHttpServer.CurrentQueue.Add(item);
             return true;
         }
 

@@ -6,11 +6,10 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Linq;
 using Newtonsoft.Json;
-using PowerCommonNet;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraPrinting;
-using DravonexPowerHttpServer;
+using static PowerHttpServer.DravonexPowerHttpServer;
 
 namespace PowerHttpServer.Models
 {
@@ -87,6 +86,20 @@ namespace PowerHttpServer.Models
         public int customer_id { get; set; }
         public string Customer { get; private set; }
         public List<UtilityDeviceModel> Devices { get; private set; }
+
+        public UtilityModel(acc_AP_Resurs utility, dbPowerExtDataContext db)
+        {
+            var point = utility.Id_acc_Point;
+            SupplyId = utility.Id_AP_Resurs;
+            SupplyName = utility.Id_ResursType?.Name ?? "";
+            SupplyTypeId = utility.Id_ResursType?.Id_Resurs ?? -1;
+            address_id = point?.Id_Adress?.Id_PostAdress ?? -1;
+            Address = point?.Id_Adress?.ToFullString() ?? "";
+            customer_id = point?.Id_cusromer?.CustomerID ?? -1;
+            Customer = point?.Id_cusromer?.FullName ?? "";
+            Devices = utility.acc_Devicess.Where(d => d.real_device != null)
+                .Select(d => new UtilityDeviceModel(db.GetObjectByKey<acc_RealDevice>(d.real_device.Id_RealDevice), utility)).ToList();
+        }
     }
 
     public class UtilityDeviceModel : DeviceModel
@@ -127,7 +140,7 @@ namespace PowerHttpServer.Models
 
         public int GetHashCode(SupplyType obj)
         {
-            return obj.supply_type.GetHashCode() ^ obj.supply_name.GetHashCode();
+            return obj.supply_type.GetHashCode();
         }
     }
 }

@@ -89,7 +89,7 @@ namespace PowerHttpServer.Queue
         /// A wait of -1 means the server-wide DravonexPowerHttpServer.WaitResponce value. Any other
         /// value, including 0, is kept as given.
         /// </summary>
-        public QueueItem(string devaddr, int port, LoraProfiles profile, string request, int priority, bool multicast = false, bool Once = false, bool nonvolatile = false, int wait = -1)
+        public QueueItem(string devaddr, int port, LoraProfiles profile, string request, int priority = 0, bool multicast = false, bool Once = false, bool nonvolatile = false, int wait = -1)
         {
             DevAddr = devaddr;
             RequestData = request;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 
 using System.Windows.Forms;
@@ -15,6 +14,7 @@ namespace PowerHttpServer.Scheduler
     public partial class FSchedulerList : XtraForm
     {
         private List<Schedule> listsched = new List<Schedule>();
+        private dbPowerExtDataContext _db;
         
 
         public FSchedulerList()

@@ -1,10 +1,8 @@
 using System;
-using System.Data.SqlClient;
 using DevExpress.Xpo;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
-using PowerHttpServer.Dravonex;
 
 namespace PowerHttpServer.Scheduler
 {

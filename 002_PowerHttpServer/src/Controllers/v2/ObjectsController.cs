@@ -13,7 +13,7 @@ using PowerHttpServer.Models;
 using SQLDriver2;
 using SQLDriver2.DravonexDataModelCode;
 using Unity.SelfHostWebApiOwin;
-using static DravonexPowerHttpServer.Stg;
+using static PowerHttpServer.DravonexPowerHttpServer;
 using JProperty = Newtonsoft.Json.Linq.JProperty;
 using user_accounts = SQLDriver2.user_accounts;
 
@@ -97,9 +97,9 @@ namespace PowerHttpServer.Controllers.v2 {
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен"));
             #endregion
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 var objectList = new List<ObjectModel>();
 
@@ -129,9 +129,9 @@ namespace PowerHttpServer.Controllers.v2 {
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен"));
             #endregion
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 var o = dbPower.QueryInTransaction<objects>().FirstOrDefault(j => !(j.deleted ?? false) && j.id_object == id);
 
@@ -187,9 +187,9 @@ namespace PowerHttpServer.Controllers.v2 {
             #endregion
             #region запрос к БД
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 var o = dbPower.QueryInTransaction<objects>().FirstOrDefault(j => j.id_object == id && !(j.deleted ?? false));
 
@@ -233,9 +233,9 @@ namespace PowerHttpServer.Controllers.v2 {
             if (!Session.Authority)
                 return Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен"));
             #endregion
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 var ans = new JArray();
 
@@ -294,9 +294,9 @@ namespace PowerHttpServer.Controllers.v2 {
 
             #endregion
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 var o = dbPower.QueryInTransaction<objects>().FirstOrDefault(u => u.id_object == id);
                 if (o == null || !o.CanRead(user)) return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Объект не найден");
@@ -370,10 +370,10 @@ namespace PowerHttpServer.Controllers.v2 {
             #endregion
 
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
 
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 if (!(user.authority ?? false)) return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Требуется роль администратора");
                 var type = dbPower.QueryInTransaction<objects_types>().FirstOrDefault(t=>t.id_type==id);
@@ -412,18 +412,24 @@ namespace PowerHttpServer.Controllers.v2 {
             }
 
             if ( !(json.ContainsKey("name") && json["name"] is JToken)) return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Не указано имя");
+            int type_id;
+            if ( !(json.ContainsKey("type_id") && int.TryParse(json["type_id"].ToString(), out type_id))) return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Не указан тип");
 
             #endregion
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
 
 
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 if (!((user.send ?? false) == false && !(user.authority ?? false) != false))
                     return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Недостатчно прав для создания объекта");
 
+                var type = dbPower.QueryInTransaction<objects_types>().FirstOrDefault(t => t.id_type == type_id);
+                if (type == null) return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Не найден тип");
+
                 var o = new objects(false) {
+                    object_type = type,
                     deleted = false,
                     label = (json.ContainsKey("label") && json["label"] is JToken) ? json["label"].ToString() : "",
                     name = json["name"].ToString(),
@@ -477,10 +483,10 @@ namespace PowerHttpServer.Controllers.v2 {
             #endregion
 
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
 
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 if (!(user.authority ?? false)) return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Требуется роль администратора");
                 var type = dbPower.QueryInTransaction<objects_types>().FirstOrDefault(t=>t.id_type==id);
@@ -489,6 +495,7 @@ namespace PowerHttpServer.Controllers.v2 {
                     return Request.CreateResponse(HttpStatusCode.NotFound, ErrorsModel.NewError(id.ToString(), "Не найден тип", "Не найден тип", HttpStatusCode.NotFound));
 
                 type.Delete();
+                dbPower.commit();
 
                 return Ok();
             }
@@ -510,10 +517,10 @@ namespace PowerHttpServer.Controllers.v2 {
             #endregion
 
 
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
 
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 if (!(user.authority ?? false)) return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Требуется роль администратора");
                 var param = dbPower.QueryInTransaction<parameters>().FirstOrDefault(t=>t.id_parameter==id);
@@ -524,6 +531,7 @@ namespace PowerHttpServer.Controllers.v2 {
                     return Request.CreateResponse(HttpStatusCode.NotFound, ErrorsModel.NewError(id.ToString(), "Не найдн параметр", "Параметр не найден", HttpStatusCode.NotFound));
 
                 param.Delete();
+                dbPower.commit();
 
                 return Ok();
             }
@@ -553,11 +561,11 @@ namespace PowerHttpServer.Controllers.v2 {
             if ( !(json.ContainsKey("name") && json["name"] is JToken)) return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Не указано имя");
 
             #endregion
-            using (var dbPower = new dbPowerv2(SType, Storage)) {
+            using (var dbPower = new dbPowerv2((dbPowerv2.ServerTypes)Stg.SType, Stg.Storage)) {
 
 
                 //Получить пользователя
-                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.User.id);
+                var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
                 if (!(user.authority ?? false)) return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Требуется роль администратора");
 
@@ -607,7 +615,7 @@ namespace PowerHttpServer.Controllers.v2 {
                                  list_date = Session.SessParam.CurDateTime
                              };
                              l.Save();
-                             Session.SessParam.CurDateTime.AddSeconds(1);
+                             Session.SessParam.CurDateTime = Session.SessParam.CurDateTime.AddSeconds(1);
                          }
                      }
     
@@ -617,7 +625,7 @@ namespace PowerHttpServer.Controllers.v2 {
         }
         private void InsertType(JToken p, objects_types t, dbPowerv2 dbPower) {
 
-            if (!(p is JArray)) Request.CreateErrorResponse(HttpStatusCode.InternalServerError, "Неверный формат запроса списка параметров");
+            if (!(p is JArray)) throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, "Неверный формат запроса списка параметров"));
             if (!t.Exists) t.Save();
                 foreach (var j in p) {
                     var jt = (JObject) j;

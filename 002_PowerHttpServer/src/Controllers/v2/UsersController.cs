@@ -135,7 +135,7 @@ namespace PowerHttpServer.Controllers.v2
                 return
                     Session.AccessExpired ? Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен"))
                     : Request.CreateResponse(HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен"));
-            if (Session.SessParam.User.account_type != 3)
+            if (Session.SessParam.User.account_type != 3 && !(id == Session.SessParam.User.id && Session.SessParam.User.User_Type == UserRole.Администратор))
                 return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Недостаточно прав");
 
 
