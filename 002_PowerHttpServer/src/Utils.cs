@@ -284,8 +284,8 @@ namespace PowerHttpServer
         public static bool IsGuid(this string str)
         {
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions
-                .Regex(@"^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            return regex.IsMatch(str);
+                .Regex(@"^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return str != null && regex.IsMatch(str);
         }
 
         public static void JLoadIgnoreProfiles( this JObject jcfg)
