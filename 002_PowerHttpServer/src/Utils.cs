@@ -9,7 +9,6 @@ using System.Text;
 using System.Windows.Forms;
 using PowerExt;
 using Newtonsoft.Json;
-using DevExpress.XtraEditors;
 
 namespace PowerHttpServer
 {

@@ -1,5 +1,3 @@
-using DevExpress.Utils;
-using DevExpress.XtraGrid.Columns;
 using PowerExt;
 using System.Collections.Generic;
 using System.Linq;

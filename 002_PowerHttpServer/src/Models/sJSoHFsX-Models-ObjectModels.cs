@@ -7,8 +7,6 @@ using System.Runtime.Serialization.Json;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Windows.Forms;
-using DevExpress.XtraEditors;
-using DevExpress.XtraPrinting;
 using static PowerHttpServer.DravonexPowerHttpServer;
 
 namespace PowerHttpServer.Models
