@@ -383,7 +383,7 @@ namespace PowerHttpServer.Controllers.v2 {
                 var ans = new JArray();
 
                 InsertType(json, type, dbPower);
-                return Ok(type.parameters);
+                return Ok(type.parameters.Select(p => new ObjectParameter(p)).ToList());
             }
 
         }
@@ -422,7 +422,7 @@ namespace PowerHttpServer.Controllers.v2 {
                 //Получить пользователя
                 var user = dbPower.QueryInTransaction<user_accounts>().First(u => u.id == Session.SessParam.User.id);
 
-                if (!((user.send ?? false) == false && !(user.authority ?? false) != false))
+                if (!((user.send ?? false) == false && (user.authority ?? false) != false))
                     return Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Недостатчно прав для создания объекта");
 
                 var type = dbPower.QueryInTransaction<objects_types>().FirstOrDefault(t => t.id_type == type_id);
@@ -580,7 +580,7 @@ namespace PowerHttpServer.Controllers.v2 {
                    dbPower.commit();
                 }
 
-                return Ok(t);
+                return Ok(new ObjectTypeModel(t.id_type, dbPower, user));
             }
         }
 
