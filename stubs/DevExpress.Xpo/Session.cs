@@ -613,6 +613,25 @@ namespace DevExpress.Xpo
                 IQueryable loaded = root.LoadRoot();
                 return Expression.Constant(loaded, typeof(IQueryable<>).MakeGenericType(loaded.ElementType));
             }
+
+            // SQL semantics: a member or instance call on a null reference gives null (default), not an exception.
+            protected override Expression VisitMember(MemberExpression node)
+            {
+                Expression obj = Visit(node.Expression);
+                return NullSafe(obj, node.Update(obj));
+            }
+
+            protected override Expression VisitMethodCall(MethodCallExpression node)
+            {
+                Expression obj = Visit(node.Object);
+                return NullSafe(obj, node.Update(obj, Visit(node.Arguments)));
+            }
+
+            static Expression NullSafe(Expression obj, Expression access)
+            {
+                if (obj == null || obj.Type.IsValueType || obj is ConstantExpression) return access;
+                return Expression.Condition(Expression.ReferenceEqual(obj, Expression.Constant(null, obj.Type)), Expression.Default(access.Type), access);
+            }
         }
     }
 }

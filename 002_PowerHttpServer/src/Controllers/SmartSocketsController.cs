@@ -532,7 +532,7 @@ namespace PowerHttpServer.Controllers
                 SmartSocketModel.answers.RemoveAt(0);
                 byte[] b = Utils.ToByteArray(x.ResponseContent);
                 if (b.Length < 9 || b[4] > 0)
-                    return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(b[4].ToString(), "Ошибка в ответе.", "Ошибка:" + smrtdev.ErrorCode(b[4]), HttpStatusCode.Forbidden));
+                    return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(b.ElementAtOrDefault(4).ToString(), "Ошибка в ответе.", "Ошибка:" + smrtdev.ErrorCode(b.ElementAtOrDefault(4)), HttpStatusCode.Forbidden));
                 if (scheduleParam.CalculateCRC() == BitConverter.ToUInt16(b, 5) && device.old_group == device.group)
                 {
                     device.old_group = null;
