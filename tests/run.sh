@@ -4,6 +4,8 @@
 set -u
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
+# one run at a time: the tests share a database, port 8080 and the registry value InstallDir
+exec 9>/tmp/PowerHttpServer.tests.lock; flock 9
 names=("$@")
 if [ ${#names[@]} -eq 0 ]; then
   flock /tmp/build.lock dotnet build PowerHttpServer.sln -nologo -v q || exit 1
