@@ -17,7 +17,7 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 passed=0; failed=0; rc=0
 for n in "${names[@]}"; do
   out=$(mktemp)
-  (cd "tests/$n/bin/Debug" && mono "$runner" "$n.dll" -noshadow -verbose) 2>&1 | tee "$out"
+  (cd "tests/$n/bin/Debug" && timeout 1800 mono "$runner" "$n.dll" -noshadow -verbose) 2>&1 | tee "$out"
   [ "${PIPESTATUS[0]}" -eq 0 ] || rc=1
   line=$(grep -E "^=== TEST EXECUTION SUMMARY|Total: [0-9]+" "$out" | tail -1)
   t=$(echo "$line" | sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p')
