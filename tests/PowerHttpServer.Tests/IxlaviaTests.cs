@@ -23,7 +23,7 @@ namespace PowerHttpServer.Tests
         /// <summary>Root address, a child, a grandchild; a controller of type guid on the child; ids root, child, grandchild.</summary>
         int[] Tree(string dev, string guid = NemaGuid)
         {
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 var root = new acc_PostAdress(db) { Name = "Город " + dev };
                 var child = new acc_PostAdress(db) { Name = "Улица " + dev, Parent_Id = root, Latitude = 55.75, Longitude = 37.61 };
@@ -34,24 +34,16 @@ namespace PowerHttpServer.Tests
             }
         }
 
-        string Get(string path, HttpStatusCode status = HttpStatusCode.OK)
-        {
-            HttpResponseMessage r = f.Send(HttpMethod.Get, path, f.AdminToken);
-            string body = r.Content.ReadAsStringAsync().Result;
-            Assert.True(status == r.StatusCode, r.StatusCode + " " + body);
-            return body;
-        }
-
         [Fact]
         public void AddressesTreeAndLocations()
         {
             string dev = LoraHelp.NewAddr();
             Tree(dev);
-            string tree = Get("api/ixlavia_device/addresses");
+            string tree = f.Get("api/ixlavia_device/addresses");
             Assert.Contains("Город " + dev, tree);
             Assert.Contains("Опора " + dev, tree);
             Assert.Contains("Контроллер " + dev, tree);
-            var loc = JArray.Parse(Get("api/ixlavia_device/locations")).Single(l => (string)l["devaddr"] == dev);
+            var loc = JArray.Parse(f.Get("api/ixlavia_device/locations")).Single(l => (string)l["devaddr"] == dev);
             Assert.Equal(55.75, (double)loc["lat"]);
         }
 
@@ -88,14 +80,14 @@ namespace PowerHttpServer.Tests
         {
             string dev = LoraHelp.NewAddr();
             int[] ids = Tree(dev);
-            string code = (string)JObject.Parse(Get("api/ixlavia_device/in_group/all/" + ids[0]))["data"];
+            string code = (string)JObject.Parse(f.Get("api/ixlavia_device/in_group/all/" + ids[0]))["data"];
             Assert.Matches("^01[0-9A-F]{6}$", code);
             Assert.Contains(f.Lora.MulticastChannels, c => (string)c["devaddr"] == code && (string)c["profiles"][0] == "ixlavia_nema_v2");
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
                 Assert.Equal(code, db.GetObjectByKey<acc_PostAdress>(ids[0]).Code);
-            Assert.NotNull(JObject.Parse(Get("api/ixlavia_device/multicast_status/" + code))["auto_mode"]);
-            Assert.Contains("devaddr не Multicast", Get("api/ixlavia_device/multicast_status/" + dev, HttpStatusCode.BadRequest));
-            Get("api/ixlavia_device/in_group/all/999999", HttpStatusCode.BadRequest);
+            Assert.NotNull(JObject.Parse(f.Get("api/ixlavia_device/multicast_status/" + code))["auto_mode"]);
+            Assert.Contains("devaddr не Multicast", f.Get("api/ixlavia_device/multicast_status/" + dev, HttpStatusCode.BadRequest));
+            f.Get("api/ixlavia_device/in_group/all/999999", HttpStatusCode.BadRequest);
         }
 
         [Fact]
@@ -103,14 +95,14 @@ namespace PowerHttpServer.Tests
         {
             string dev = LoraHelp.NewAddr();
             int[] ids = Tree(dev);
-            var near = JArray.Parse(Get("api/ixlavia_device/group_data/" + ids[0])).Single();
+            var near = JArray.Parse(f.Get("api/ixlavia_device/group_data/" + ids[0])).Single();
             JToken child = near["child"].Single();
             Assert.Equal("Улица " + dev, (string)child["name"]);
             Assert.Equal(dev, (string)child["devices"].Single()["devaddr"]);
             Assert.Null(child["child"]);
-            var all = JArray.Parse(Get("api/ixlavia_device/group_data/all/" + ids[0])).Single();
+            var all = JArray.Parse(f.Get("api/ixlavia_device/group_data/all/" + ids[0])).Single();
             Assert.Equal("Опора " + dev, (string)all["child"].Single()["child"].Single()["name"]);
-            Get("api/ixlavia_device/group_data/999999", HttpStatusCode.BadRequest);
+            f.Get("api/ixlavia_device/group_data/999999", HttpStatusCode.BadRequest);
         }
 
         [Fact]
@@ -121,10 +113,10 @@ namespace PowerHttpServer.Tests
             System.IO.File.WriteAllLines(file, new[] { "2020-03-05;06:30;0;x;0%", "2020-03-05;18:10;1;x;80%" });
             try
             {
-                var res = JObject.Parse(Get("api/ixlavia_device/sheduler/2021-03-05"));
+                var res = JObject.Parse(f.Get("api/ixlavia_device/sheduler/2021-03-05"));
                 Assert.Equal("18:10:00", (string)res["time_on"]);
                 Assert.Equal("06:30:00", (string)res["time_off"]);
-                Get("api/ixlavia_device/sheduler/nodate", HttpStatusCode.BadRequest);
+                f.Get("api/ixlavia_device/sheduler/nodate", HttpStatusCode.BadRequest);
             }
             finally { System.IO.File.Delete(file); }
         }
@@ -135,17 +127,17 @@ namespace PowerHttpServer.Tests
             string dev = LoraHelp.NewAddr(), nema = LoraHelp.NewAddr();
             Tree(dev, CmlGuid);
             Tree(nema);
-            Task<string> call = Task.Run(() => Get("api/ixlavia_cml/time/" + dev));
+            Task<string> call = Task.Run(() => f.Get("api/ixlavia_cml/time/" + dev));
             Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, dev).Length == 1));
             Assert.Equal("0c", (string)LoraHelp.Downlinks(f, dev)[0]["body"]["data"]);
             f.Lora.PostUplink(dev, 13, "00301512131226");
             Assert.Equal(new DateTime(2026, 12, 13, 12, 15, 30).ToString("G"), (string)JObject.Parse(call.Result)["data"]);
-            call = Task.Run(() => Get("api/ixlavia_cml/time/" + dev, HttpStatusCode.Forbidden));
+            call = Task.Run(() => f.Get("api/ixlavia_cml/time/" + dev, HttpStatusCode.Forbidden));
             Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, dev).Length == 2));
             f.Lora.PostUplink(dev, 13, "01");
             Assert.Contains("Устройсво вернуло ошибку", call.Result);
-            Assert.Contains("Не найдено устройство с devaddr", Get("api/ixlavia_cml/time/0B000000", HttpStatusCode.BadRequest));
-            Assert.Contains("не поддерживаемого типа", Get("api/ixlavia_cml/time/" + nema, HttpStatusCode.BadRequest));
+            Assert.Contains("Не найдено устройство с devaddr", f.Get("api/ixlavia_cml/time/0B000000", HttpStatusCode.BadRequest));
+            Assert.Contains("не поддерживаемого типа", f.Get("api/ixlavia_cml/time/" + nema, HttpStatusCode.BadRequest));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace PowerHttpServer.Tests
 
         int Post(string name, out int parentId)
         {
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 var type = new new_entities(db) { name = "Опора освещения" };
                 var field = new new_entities_fields(db) { id_entity_type = type, field_name = "Высота", field_type = "Целое" };
@@ -51,7 +51,7 @@ namespace PowerHttpServer.Tests
         {
             int id = Post("Снос " + LoraHelp.NewAddr(), out _);
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "api/lampposts/" + id, f.AdminToken).StatusCode);
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
                 Assert.Null(db.GetObjectByKey<new_entities_rows>(id));
             Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Delete, "api/lampposts/" + id, f.AdminToken).StatusCode);
         }

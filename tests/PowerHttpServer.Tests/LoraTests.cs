@@ -65,7 +65,7 @@ namespace PowerHttpServer.Tests
         {
             string dev = LoraHelp.NewAddr(), old = DravonexPowerHttpServer.MqttTopic;
             int paramId;
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 // A SmartOn meter (ee1) whose adapter 0 holds the parameter of register 96 (logic id 28).
                 var prof = new ProfileDevice(DravonexPowerHttpServer.profiles.First(p => p.profile == LoraProfiles.uart_comm_ee1));
@@ -88,7 +88,7 @@ namespace PowerHttpServer.Tests
                 {
                     DravonexPowerHttpServer.MqttTopic = "test/topic";
                     Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(dev, 2, "0506" + "00000457", -71));
-                    using (var db = LoraHelp.Db())
+                    using (var db = Api.Db())
                         Assert.Contains(db.QueryInTransaction<data>().ToList(), d => d.ID_PARAMETER == paramId && Math.Abs(d.PARAM_VALUE - 1111) < 1e-6);
                     Assert.True(LoraHelp.WaitFor(() => sub.Messages.Any(m => m.Contains(dev))));
                     JObject msg = JObject.Parse(sub.Messages.First(m => m.Contains(dev)));
@@ -148,8 +148,6 @@ namespace PowerHttpServer.Tests
     static class LoraHelp
     {
         static readonly Random rnd = new Random();
-
-        public static dbPowerExtDataContext Db() => dbPowerExtDataContext.PowerExt(DravonexPowerHttpServer.Stg);
 
         public static string NewAddr(string prefix = "0A")
         {

@@ -108,6 +108,15 @@ namespace PowerHttpServer.Tests
         public string AdminToken => Login("Admin", "<admin-password>");
         public string RootToken => Login("Root", "<root-password>");
 
+        /// <summary>GET as Admin; the body, once the status is the one expected</summary>
+        public string Get(string path, HttpStatusCode status = HttpStatusCode.OK)
+        {
+            HttpResponseMessage r = Send(HttpMethod.Get, path, AdminToken);
+            string body = r.Content.ReadAsStringAsync().Result;
+            Assert.True(status == r.StatusCode, r.StatusCode + " " + body);
+            return body;
+        }
+
         public HttpResponseMessage Send(HttpMethod method, string path, string token = null, JToken body = null)
         {
             var req = new HttpRequestMessage(method, BaseUrl + path);

@@ -22,7 +22,7 @@ namespace PowerHttpServer.Tests
         /// <summary>A smart socket on an address of its own; with a group whose schedule is File; on the LoRa server as a node.</summary>
         int Socket(string dev, bool schedule = true, bool node = true)
         {
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 var adr = new acc_PostAdress(db) { Name = "Розетки " + dev };
                 var grp = new acc_groups(db) { Name = "Группа " + dev, devaddr = "01" + dev.Substring(2), nwskey = "11", appskey = "22" };
@@ -36,14 +36,6 @@ namespace PowerHttpServer.Tests
             }
         }
 
-        string Get(string path, HttpStatusCode status = HttpStatusCode.OK)
-        {
-            HttpResponseMessage r = f.Send(HttpMethod.Get, path, f.AdminToken);
-            string body = r.Content.ReadAsStringAsync().Result;
-            Assert.True(status == r.StatusCode, r.StatusCode + " " + body);
-            return body;
-        }
-
         [Fact]
         public void ListsAddressesModelsGroupsAndSchedules()
         {
@@ -51,7 +43,7 @@ namespace PowerHttpServer.Tests
             Socket(dev);
             int adrId, modId;
             string full;
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 var real = db.qit_acc_RealDevice.First(r => r.code == dev);
                 adrId = real.Post_Address.Id_PostAdress;
@@ -61,15 +53,15 @@ namespace PowerHttpServer.Tests
                 db.SubmitChanges();
                 modId = mod.id;
             }
-            var list = JArray.Parse(Get("api/smartsockets"));
+            var list = JArray.Parse(f.Get("api/smartsockets"));
             Assert.Contains(list, s => (string)s["devaddr"] == dev && (string)s["serial"] == "SN" + dev);
-            Assert.Contains("Розетки " + dev, Get("api/smartsockets/addresses?id=" + adrId));
-            Assert.Contains("Розетки " + dev, Get("api/smartsockets/addresses?id=" + Uri.EscapeDataString(full)));
-            var byId = JArray.Parse(Get("api/smartsockets/model?id=" + modId));
+            Assert.Contains("Розетки " + dev, f.Get("api/smartsockets/addresses?id=" + adrId));
+            Assert.Contains("Розетки " + dev, f.Get("api/smartsockets/addresses?id=" + Uri.EscapeDataString(full)));
+            var byId = JArray.Parse(f.Get("api/smartsockets/model?id=" + modId));
             Assert.Equal("Завод " + dev, (string)byId.Single()["producer"]);
-            Assert.Contains(JArray.Parse(Get("api/smartsockets/model?id=" + Uri.EscapeDataString("модель" + dev.Substring(0, 4)))), m => (int)m["id"] == modId);
-            Assert.Contains(JArray.Parse(Get("api/smartsockets/multicast")), m => (string)m["name"] == "Группа " + dev && (string)m["nwkskey"] == "11");
-            var sched = JArray.Parse(Get("api/smartsockets/schedule")).Single(s => (string)s["name"] == "Расписание " + dev);
+            Assert.Contains(JArray.Parse(f.Get("api/smartsockets/model?id=" + Uri.EscapeDataString("модель" + dev.Substring(0, 4)))), m => (int)m["id"] == modId);
+            Assert.Contains(JArray.Parse(f.Get("api/smartsockets/multicast")), m => (string)m["name"] == "Группа " + dev && (string)m["nwkskey"] == "11");
+            var sched = JArray.Parse(f.Get("api/smartsockets/schedule")).Single(s => (string)s["name"] == "Расписание " + dev);
             Assert.Equal(2, (int)sched["count_event"]);
             Assert.Equal("Розетка " + dev, (string)sched["devices"].Single()["name"]);
         }
@@ -79,15 +71,15 @@ namespace PowerHttpServer.Tests
         {
             string dev = LoraHelp.NewAddr();
             int id = Socket(dev, node: false);
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
             {
                 var type = new acc_EventType(db) { Name = "Замена лампы " + dev };
                 new acc_realdevice_history(db) { event_type = type, device = db.GetObjectByKey<acc_RealDevice>(id), event_begin = new DateTime(2019, 3, 14, 10, 0, 0) };
                 db.SubmitChanges();
             }
-            Assert.Contains(JArray.Parse(Get("api/smartsockets/servicetypes")), t => (string)t["name"] == "Замена лампы " + dev);
-            Assert.Contains(new DateTime(2019, 3, 14).ToShortDateString(), JArray.Parse(Get("api/smartsockets/events_on_month?id=2019-03-20")).Select(t => (string)t));
-            Get("api/smartsockets/events_on_month?id=nodate", HttpStatusCode.Forbidden);
+            Assert.Contains(JArray.Parse(f.Get("api/smartsockets/servicetypes")), t => (string)t["name"] == "Замена лампы " + dev);
+            Assert.Contains(new DateTime(2019, 3, 14).ToShortDateString(), JArray.Parse(f.Get("api/smartsockets/events_on_month?id=2019-03-20")).Select(t => (string)t));
+            f.Get("api/smartsockets/events_on_month?id=nodate", HttpStatusCode.Forbidden);
         }
 
         [Fact]
@@ -118,7 +110,7 @@ namespace PowerHttpServer.Tests
             Assert.Equal(crc, (ushort)res["full_crc_in_device"]);
             Assert.Equal((int)res["full_crc"], (int)res["full_crc_in_device"]);
             Assert.Equal(1, (int)res["scene_count_in_device"]);
-            using (var db = LoraHelp.Db())
+            using (var db = Api.Db())
                 Assert.Null(db.GetObjectByKey<acc_RealDevice>(id).old_group);
         }
 
@@ -141,12 +133,12 @@ namespace PowerHttpServer.Tests
             try
             {
                 DravonexPowerHttpServer.WaitResponce = 1;
-                Assert.Contains("Не получен ответ", Get("api/smartsockets/schedulecontrol/" + silentId, HttpStatusCode.Forbidden));
+                Assert.Contains("Не получен ответ", f.Get("api/smartsockets/schedulecontrol/" + silentId, HttpStatusCode.Forbidden));
             }
             finally { DravonexPowerHttpServer.WaitResponce = old; }
-            Assert.Contains("Не найдено устройство в БД", Get("api/smartsockets/schedulecontrol/999999", HttpStatusCode.NotFound));
-            Assert.Contains("Не найдено расписание", Get("api/smartsockets/schedulecontrol/" + noSchedule, HttpStatusCode.NotFound));
-            Assert.Contains("Не найдено устройство в Lora-сервере", Get("api/smartsockets/schedulecontrol/" + noNode, HttpStatusCode.NotFound));
+            Assert.Contains("Не найдено устройство в БД", f.Get("api/smartsockets/schedulecontrol/999999", HttpStatusCode.NotFound));
+            Assert.Contains("Не найдено расписание", f.Get("api/smartsockets/schedulecontrol/" + noSchedule, HttpStatusCode.NotFound));
+            Assert.Contains("Не найдено устройство в Lora-сервере", f.Get("api/smartsockets/schedulecontrol/" + noNode, HttpStatusCode.NotFound));
         }
     }
 }
