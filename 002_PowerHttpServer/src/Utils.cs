@@ -35,8 +35,9 @@ namespace PowerHttpServer
 
             OutputFile = Error = null;
 
-            // The JSON is passed as one quoted argument, with inner quotes escaped by a backslash.
-            System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(DravonexPowerHttpServer.SmartReporterPath, "\"" + jobj.Replace("\"", "\\\"") + "\"");
+            // The JSON is passed as one quoted argument: inner quotes escaped by a backslash, the
+            // backslashes before them doubled, as the command line is split.
+            System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(DravonexPowerHttpServer.SmartReporterPath, "\"" + System.Text.RegularExpressions.Regex.Replace(jobj, @"(\\*)""", m => m.Groups[1].Value + m.Groups[1].Value + "\\\"") + "\"");
             psInfo.UseShellExecute = false;
             psInfo.RedirectStandardOutput = true;
             psInfo.RedirectStandardError = true;

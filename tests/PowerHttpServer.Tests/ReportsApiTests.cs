@@ -25,7 +25,7 @@ namespace PowerHttpServer.Tests
             Guid binding = Guid.NewGuid();
             using (var db = Api.Db())
             {
-                var rep = new reports(db) { REPORT_NAME = "Отчет " + u, ID_RESOURCETYPE = new acc_ResursType(db) { Name = "Тепло" }, DATE_CREATED = DateTime.Now, DATE_MODIFIED = DateTime.Now };
+                var rep = new reports(db) { REPORT_NAME = "Отчет " + u, REPORT_LAYOUT = "<report page=\"A4\" path=\"c:\\\\r\" />", ID_RESOURCETYPE = new acc_ResursType(db) { Name = "Тепло" }, DATE_CREATED = DateTime.Now, DATE_MODIFIED = DateTime.Now };
                 var parent = new acc_RealDevice(db) { Name = "Узел " + u };
                 new device_binding(db) { ID = binding, ID_DEVICE_USER = db.QueryInTransaction<user_accounts>().First(a => a.Login == "Admin").id, ID_REALDEVICE = parent };
                 db.CommitChanges();
