@@ -363,6 +363,14 @@ namespace PowerHttpServer
             {
                 result = GrabResponse("/api/nodes");
             }
+            return ParseDevices(result, devaddr);
+        }
+
+        /// <summary>
+        ///     Устройства из ответа Lora-сервера (JSON-массив), отобранные по devaddr или deveui
+        /// </summary>
+        internal static Device[] ParseDevices(string result, string devaddr)
+        {
             if (string.IsNullOrEmpty(result))
                 return new Device[0];
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using System;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
@@ -137,19 +136,7 @@ namespace PowerHttpServer
             {
                 result = GrabResponse("/api/devices");
             }
-            if (string.IsNullOrEmpty(result))
-                return new Device[0];
-            var list = new System.Collections.Generic.List<Device>();
-            foreach (JObject j in JArray.Parse(result).OfType<JObject>())
-            {
-                if (devaddr != null && !string.Equals((string)j["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals((string)j["deveui"], devaddr, StringComparison.OrdinalIgnoreCase))
-                    continue;
-                LoraProfiles profile;
-                Enum.TryParse((string)j["profile"], out profile);
-                list.Add(new Device { DevAddr = (string)j["devaddr"], DevEUI = (string)j["deveui"], ServerProfile = (string)j["profile"], Profile = profile });
-            }
-            return list.ToArray();
+            return DigestAuthFixer.ParseDevices(result, devaddr);
         }
 
         public bool SendMessage(Queue.QueueItem item)
