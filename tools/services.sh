@@ -19,7 +19,9 @@ mysql -e "CREATE USER IF NOT EXISTS 'power'@'localhost' IDENTIFIED BY 'power'; G
 if ! (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null; then
   /usr/sbin/mosquitto -d -p 1883 2>/dev/null || mosquitto -d -p 1883
 fi
-if [ ! -e /tmp/.X11-unix/X99 ]; then
+# a socket left by an Xvfb that has ended is not a display: ask it
+if ! python3 -c 'import socket; socket.socket(socket.AF_UNIX).connect("/tmp/.X11-unix/X99")' 2>/dev/null; then
+  rm -f /tmp/.X11-unix/X99 /tmp/.X99-lock
   (Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 &)
-  sleep 1
+  for i in $(seq 30); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 1; done
 fi
