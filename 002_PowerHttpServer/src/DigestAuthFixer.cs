@@ -411,7 +411,7 @@ namespace PowerHttpServer
             return result != null;
         }
 
-        static LoraProfiles ParseProfile(string name)
+        internal static LoraProfiles ParseProfile(string name)
         {
             LoraProfiles profile;
             return Enum.TryParse(name, out profile) ? profile : LoraProfiles.nothing;

@@ -29,7 +29,7 @@ namespace PowerHttpServer
                     DevEUI = (string)j["EUI"],
                     NwksKey = (string)j["networkSessionKey"],
                     Profiles = (j["administrativeInfo"] as JArray ?? new JArray())
-                        .Select(p => { LoraProfiles prof; return Enum.TryParse((string)p, out prof) ? prof : LoraProfiles.nothing; })
+                        .Select(p => DigestAuthFixer.ParseProfile((string)p))
                         .ToArray()
                 }).ToArray();
         }
@@ -50,16 +50,11 @@ namespace PowerHttpServer
             return ToArray(resp)
                 .Where(j => devaddr == null || string.Equals((string)j["networkAddress"], devaddr, StringComparison.OrdinalIgnoreCase)
                             || string.Equals((string)j["EUI"], devaddr, StringComparison.OrdinalIgnoreCase))
-                .Select(j =>
+                .Select(j => new Device
                 {
-                    LoraProfiles prof;
-                    Enum.TryParse((string)j["administrativeInfo"], out prof);
-                    return new Device
-                    {
-                        DevAddr = (string)j["networkAddress"], DevEUI = (string)j["EUI"],
-                        ServerProfile = (string)j["deviceProfileId"], Profile = prof,
-                        NwksKey = (string)j["networkSessionKey"]
-                    };
+                    DevAddr = (string)j["networkAddress"], DevEUI = (string)j["EUI"],
+                    ServerProfile = (string)j["deviceProfileId"], Profile = DigestAuthFixer.ParseProfile((string)j["administrativeInfo"]),
+                    NwksKey = (string)j["networkSessionKey"]
                 }).ToArray();
         }
 
