@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PowerExt;
@@ -112,6 +113,33 @@ namespace PowerHttpServer.Tests
             Assert.Equal(1, (int)res["scene_count_in_device"]);
             using (var db = Api.Db())
                 Assert.Null(db.GetObjectByKey<acc_RealDevice>(id).old_group);
+        }
+
+        [Fact]
+        public void SocketQueue_AnsweredCommandLeavesAtOnceAfterItsAnswerIsTaken_UnansweredWaitsItsTime()
+        {
+            string dev = LoraHelp.NewAddr(), silent = LoraHelp.NewAddr();
+            Socket(dev);
+            Socket(silent);
+            Func<bool> empty = () => { lock (SmartSocketModel.queue) return SmartSocketModel.queue.Count == 0; };
+            Assert.True(SmartSocketModel.SendCommand(DravonexPowerHttpServer.digest.GetDevices(dev)[0], ESmart_Command.Read_schedule_crc, 0, 0, true));
+            Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, dev).Length == 1));
+            f.Lora.PostUplink(dev, 3, "0B0FF30A0400000000");
+            lock (SmartSocketModel.answers)     // taken by its reader, as ScheduleControl does
+                SmartSocketModel.answers.RemoveAll(a => a.DevAddr == dev);
+            Assert.True(LoraHelp.WaitFor(empty, 5));    // not after WaitResponse (30 s)
+
+            ushort old = DravonexPowerHttpServer.WaitResponce;
+            try
+            {
+                DravonexPowerHttpServer.WaitResponce = 2;
+                Assert.True(SmartSocketModel.SendCommand(DravonexPowerHttpServer.digest.GetDevices(silent)[0], ESmart_Command.Read_schedule_crc, 0, 0, true));
+                Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, silent).Length == 1));
+                Thread.Sleep(1000);
+                Assert.False(empty());
+                Assert.True(LoraHelp.WaitFor(empty, 5));
+            }
+            finally { DravonexPowerHttpServer.WaitResponce = old; }
         }
 
         [Fact]

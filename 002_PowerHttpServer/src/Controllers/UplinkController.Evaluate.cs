@@ -49,8 +49,13 @@ namespace PowerHttpServer.Controllers
             DravonexPowerHttpServer.This?.OnOnActivityChange(new ActivityEventArgs(DateTime.Now, loraDev.DevAddr, port, loraDev.Profile, hex.ToUpper(), rssi, 0));
 
             if (loraDev.Profile == LoraProfiles.smart_socket)
+            {
                 lock (SmartSocketModel.answers)
                     SmartSocketModel.answers.Add(new QueueItem(loraDev.DevAddr, port, loraDev.Profile, null) { ResponseContent = hex.ToUpper(), RequestTime = DateTime.Now });
+                lock (SmartSocketModel.queue)
+                    foreach (var sent in SmartSocketModel.queue.Where(q => q.RequestTime != null && string.Equals(q.DevAddr, loraDev.DevAddr, StringComparison.OrdinalIgnoreCase)))
+                        sent.ResponseContent = hex.ToUpper();
+            }
 
             if (DravonexPowerHttpServer.Stg != null)
                 using (var db = dbPowerExtDataContext.PowerExt(DravonexPowerHttpServer.Stg))

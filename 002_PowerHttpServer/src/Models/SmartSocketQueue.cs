@@ -8,8 +8,8 @@ namespace PowerHttpServer.Models
     {
         /// <summary>
         /// Отправка очереди команд розеток на Lora-сервер. Команда остается в очереди, пока не
-        /// придет ответ устройства (его кладет в answers обработчик uplink) или не выйдет время
-        /// ожидания; групповые команды ответа не ждут.
+        /// придет ответ устройства (обработчик uplink записывает его в ResponseContent отправленной
+        /// команды) или не выйдет время ожидания; групповые команды ответа не ждут.
         /// </summary>
         static void SendQueue()
         {
@@ -33,9 +33,8 @@ namespace PowerHttpServer.Models
                     var end = item.RequestTime.Value.AddSeconds(item.WaitResponse > 0 ? item.WaitResponse : 30);
                     while (DateTime.Now < end)
                     {
-                        lock (answers)
-                            if (answers.Any(a => a.DevAddr == item.DevAddr && a.RequestTime >= item.RequestTime))
-                                break;
+                        if (item.ResponseContent != null)
+                            break;
                         System.Threading.Thread.Sleep(100);
                     }
                 }
