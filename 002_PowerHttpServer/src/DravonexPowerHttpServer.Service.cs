@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
+using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
@@ -140,7 +141,7 @@ namespace PowerHttpServer
                 foreach (JObject ls in (cfg["LightnessMAC"] as JArray ?? new JArray()).OfType<JObject>())
                     LightnessMAC[(string) ls["ls"]] = ls["macs"].ToObject<List<string>>();
                 foreach (JObject ms in (cfg["MotionMAC"] as JArray ?? new JArray()).OfType<JObject>())
-                    MotionMAC[(string) ms["ls"]] = ms["macs"].Children().Cast<object>().ToList();
+                    MotionMAC[(string) ms["ls"]] = ms["macs"].Select(m => (object) m.ToObject<ExpandoObject>()).ToList();
             }
 
             if (_savingHandler != null) s.SettingsSaving -= _savingHandler;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
 using PowerHttpServer.Models;
 using Xunit;
 using MeterSchedule = PowerHttpServer.Controllers.Schedule;
@@ -15,55 +17,64 @@ namespace PowerHttpServer.Tests
         public DimmingTests(ServerFixture f) { this.f = f; f.EnsureStarted(); }
 
         [Fact]
-        public void DimmingTimer_SendsBandOfSensorAverageThroughQueue()
+        public void SensorUplinks_LightLevelsDimTheirLampsAtTheNextTick_MotionBoostsItsLamps_UnknownChangesNothing()
         {
-            string dev = LoraHelp.NewAddr();
-            DateTime from = DravonexPowerHttpServer.TimeQueueFrom, to = DravonexPowerHttpServer.TimeQueueTo;
-            bool use = DravonexPowerHttpServer.UseLightness;
-            LightnessDimming[] bands = DravonexPowerHttpServer.SetLightnessDimming;
+            string light1 = LoraHelp.NewAddr("0C"), light2 = LoraHelp.NewAddr("0C"), motion = LoraHelp.NewAddr("0D"), unknown = LoraHelp.NewAddr("0E");
+            string lamp1 = LoraHelp.NewAddr(), lamp2 = LoraHelp.NewAddr(), lamp3 = LoraHelp.NewAddr();
             var seen = new List<ActivityEventArgs>();
             EventHandler<ActivityEventArgs> h = (s, e) => { lock (seen) seen.Add(e); };
             f.Server.OnActivityChange += h;
-            try
-            {
-                // Night: the queue window opened an hour ago and closed two hours before that.
-                DravonexPowerHttpServer.TimeQueueFrom = DateTime.Now.AddHours(-1);
-                DravonexPowerHttpServer.TimeQueueTo = DateTime.Now.AddHours(-3);
-                DravonexPowerHttpServer.SetLightnessDimming = new[] { new LightnessDimming(100, 0, 30), new LightnessDimming(60, 30, 50) };
-                DravonexPowerHttpServer.LightnessWork.Start(DravonexPowerHttpServer.LightnessWait);
-                DravonexPowerHttpServer.LightnessWork.Controllers.Add(new LightnessItem(DateTime.Now, dev, new List<float> { 40, 42, 41, 39 }));
-                DravonexPowerHttpServer.UseLightness = true;
-                f.Server.StartDimming();
-                Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, dev).Length == 1));
-                Assert.StartsWith("070A033C", (string)LoraHelp.Downlinks(f, dev)[0]["body"]["data"]);
-                Assert.Equal(2, (int)LoraHelp.Downlinks(f, dev)[0]["body"]["port"]);
-                Assert.Contains(f.Lora.MulticastChannels, c => (string)c["devaddr"] == dev);
-                lock (seen)
-                    Assert.Contains(seen, e => e.DevAddr == dev && e.Data.StartsWith("Рассчитанная сред. освещ"));
-            }
-            finally
-            {
-                DravonexPowerHttpServer.UseLightness = use;
-                f.Server.StartDimming();
-                DravonexPowerHttpServer.TimeQueueFrom = from;
-                DravonexPowerHttpServer.TimeQueueTo = to;
-                DravonexPowerHttpServer.SetLightnessDimming = bands;
-                f.Server.OnActivityChange -= h;
-            }
-        }
+            using (new SavedSettings(f))
+                try
+                {
+                    File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northbridge Labs", "APIServer", "config.cfg"), new JObject
+                    {
+                        ["UseLightnessBS"] = true, ["UseMotionSens"] = true,
+                        ["LightnessMAC"] = new JArray(new JObject { ["ls"] = light1, ["macs"] = new JArray(lamp1) }, new JObject { ["ls"] = light2, ["macs"] = new JArray(lamp2) }),
+                        ["MotionMAC"] = new JArray(new JObject { ["ls"] = motion, ["macs"] = new JArray(new JObject { ["mac"] = lamp3, ["wait"] = 30 }) })
+                    }.ToString());
+                    f.Server.LoadSettings();
+                    foreach (string sensor in new[] { light1, light2 })
+                        Assert.True(DravonexPowerHttpServer.digest.SetDevice(new Device { DevAddr = sensor, DevEUI = "EE" + sensor, Profile = LoraProfiles.bs }));
+                    // Night: the queue window opened an hour ago and closed two hours before that.
+                    DravonexPowerHttpServer.TimeQueueFrom = DateTime.Now.AddHours(-1);
+                    DravonexPowerHttpServer.TimeQueueTo = DateTime.Now.AddHours(-3);
+                    DravonexPowerHttpServer.SetLightnessDimming = new[] { new LightnessDimming(100, 0, 30), new LightnessDimming(60, 30, 50) };
+                    DravonexPowerHttpServer.UseLightness = true;
+                    f.Server.StopDimming();
+                    f.Server.StartDimming();
+                    Assert.True(LoraHelp.WaitFor(() => DravonexPowerHttpServer.LightnessWork.Working));
 
-        [Fact]
-        public void MotionSens_StartAction_SendsManualModeAndFullDimmThroughQueue()
-        {
-            string dev = LoraHelp.NewAddr();
-            IDictionary<string, object> lamp = new ExpandoObject();
-            lamp["mac"] = dev;
-            lamp["wait"] = 30;
-            MotionSens.StartAction("MS" + dev, new List<dynamic> { lamp });
-            Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, dev).Length == 2));
-            string[] data = LoraHelp.Downlinks(f, dev).Select(d => (string)d["body"]["data"]).ToArray();
-            Assert.Contains(data, d => d.StartsWith("070A0500"));
-            Assert.Contains(data, d => d.StartsWith("070A0364"));
+                    foreach (string data in new[] { "0012", "0016" })
+                        Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(light1, 2, data));
+                    Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(light2, 2, "0028"));
+                    Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(unknown, 2, "0028"));
+                    Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(motion, 2, "01"));
+                    Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, lamp3).Length == 2));
+                    string[] boost = LoraHelp.Downlinks(f, lamp3).Select(d => (string)d["body"]["data"]).ToArray();
+                    Assert.Contains(boost, d => d.StartsWith("070A0500"));
+                    Assert.Contains(boost, d => d.StartsWith("070A0364"));
+
+                    // the next tick: each sensor's band goes to its lamps through the light-sensor group 010ED67F
+                    int sent = LoraHelp.Downlinks(f, "010ED67F").Length;
+                    f.Server.StartDimming();
+                    Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(f, "010ED67F").Length == sent + 2));
+                    string[] dimms = LoraHelp.Downlinks(f, "010ED67F").Skip(sent).Select(d => ((string)d["body"]["data"]).Substring(0, 8)).ToArray();
+                    Assert.Equal(new[] { "070A033C", "070A0364" }, dimms.OrderBy(d => d));
+                    lock (seen)
+                    {
+                        Assert.Contains(seen, e => e.DevAddr == light1 && e.Data.StartsWith("Рассчитанная сред. освещ: " + 20f.ToString("N2")));
+                        Assert.Contains(seen, e => e.DevAddr == light2 && e.Data.StartsWith("Рассчитанная сред. освещ: " + 40f.ToString("N2")));
+                    }
+                    Assert.DoesNotContain(DravonexPowerHttpServer.LightnessWork.Controllers.ToArray(), c => c.Id == unknown);
+                    Assert.Empty(LoraHelp.Downlinks(f, unknown));
+                }
+                finally
+                {
+                    DravonexPowerHttpServer.UseLightness = false;
+                    f.Server.StartDimming();
+                    f.Server.OnActivityChange -= h;
+                }
         }
 
         [Fact]

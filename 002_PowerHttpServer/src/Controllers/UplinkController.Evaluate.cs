@@ -33,7 +33,8 @@ namespace PowerHttpServer.Controllers
 
         /// <summary>
         /// Разбор одного uplink: профиль по данным, событие активности, ответ ждущим командам
-        /// розеток, запись показаний в БД, публикация в MQTT.
+        /// розеток, показание датчика освещенности для диммирования, включение светильников по
+        /// датчику движения, запись показаний в БД, публикация в MQTT.
         /// </summary>
         static void Evaluate(string devaddr, string deveui, int port, string hex, float rssi)
         {
@@ -56,6 +57,21 @@ namespace PowerHttpServer.Controllers
                     foreach (var sent in SmartSocketModel.queue.Where(q => q.RequestTime != null && string.Equals(q.DevAddr, loraDev.DevAddr, StringComparison.OrdinalIgnoreCase)))
                         sent.ResponseContent = hex.ToUpper();
             }
+
+            // Датчик освещенности: формат его данных в коде не описан; предполагается, что весь
+            // payload - одно беззнаковое число big-endian (уровень освещенности).
+            if (loraDev.Profile == LoraProfiles.bs)
+                lock (DravonexPowerHttpServer.LightnessWork.Controllers)
+                {
+                    var sensor = DravonexPowerHttpServer.LightnessWork.Controllers.FirstOrDefault(c => c.Id == loraDev.DevAddr);
+                    if (sensor == null)
+                        DravonexPowerHttpServer.LightnessWork.Controllers.Add(sensor = new LightnessItem(DateTime.Now, loraDev.DevAddr, null));
+                    (sensor.Value ?? (sensor.Value = new List<float>())).Add(bytes.Aggregate(0UL, (v, b) => v << 8 | b));
+                }
+
+            List<object> lamps;
+            if (DravonexPowerHttpServer.UseMotionSens && DravonexPowerHttpServer.MotionMAC.TryGetValue(loraDev.DevAddr, out lamps))
+                MotionSens.StartAction(loraDev.DevAddr, lamps);
 
             if (DravonexPowerHttpServer.Stg != null)
                 using (var db = dbPowerExtDataContext.PowerExt(DravonexPowerHttpServer.Stg))
