@@ -130,28 +130,77 @@ namespace PowerExt.Tests
         }
 
         [Fact]
-        public void ReferenceEdit_SavesOnOk()
+        public void ReferenceEdit_SavesChangesOnOk_OkWithoutChangesKeepsTheRecord_NonNumberLimitIsRefused()
         {
-            int id;
+            int streetId, customerId, typeId;
             using (var db = dbPowerExtDataContext.PowerExt(stg))
             {
-                var street = new streets(db) { Name = "Старая", Code = "1" };
+                var town = new streets(db) { Name = "г. Череповец", Code = "0" };
                 db.SubmitChanges();
-                id = street.StreetID;
-                var timer = new Timer { Interval = 50 };
-                timer.Tick += (s, e) =>
+                var street = new streets(db) { Name = "Старая" };
+                street.set_GroupId((uint)town.StreetID);
+                var customer = new customers(db) { IsPerson = true, Surname = "Иванов", Name = "Иван", Patronymic = "Иванович" };
+                var type = new Devices_Type(db) { Type_Guid = "{" + Guid.NewGuid() + "}", Name = "Счетчик" };
+                db.SubmitChanges();
+                streetId = street.StreetID;
+                customerId = customer.CustomerID;
+                typeId = type.ID;
+                Assert.Equal("г. Череповец, Старая", street.FullName);
+
+                Assert.True(Edit(() => street.Edit(null), form => ((Button)form.AcceptButton).PerformClick()));
+                Assert.Equal(new[] { "Старая", null }, new[] { street.Name, street.Code });
+                Assert.True(Edit(() => customer.Edit(null), form =>
                 {
-                    var form = Application.OpenForms.OfType<FReference>().FirstOrDefault();
-                    if (form == null) return;
-                    timer.Stop();
+                    form.Controls.Find("Наименование", true)[0].Text = "Петров Петр Петрович";
+                    ((Button)form.AcceptButton).PerformClick();
+                }));
+                Assert.True(Edit(() => type.Edit(null), form =>
+                {
+                    var close = new Timer { Interval = 50 };
+                    close.Tick += (s, e) =>
+                    {
+                        var box = Application.OpenForms.Cast<Form>().FirstOrDefault(w => !(w is FReference) && w.Visible);
+                        if (box == null) return;
+                        close.Dispose();
+                        box.Close();
+                    };
+                    close.Start();
+                    form.Controls.Find("Макс. значение", true)[0].Text = "много";
+                    ((Button)form.AcceptButton).PerformClick();
+                    Assert.Equal(DialogResult.None, form.DialogResult);
+                    form.Controls.Find("Макс. значение", true)[0].Text = "12";
+                    ((Button)form.AcceptButton).PerformClick();
+                }));
+                Assert.True(Edit(() => street.Edit(null), form =>
+                {
                     form.Controls.Find("Наименование", true)[0].Text = "Новая";
                     ((Button)form.AcceptButton).PerformClick();
-                };
-                timer.Start();
-                Assert.True(street.Edit(null));
+                }));
             }
             using (var db = dbPowerExtDataContext.PowerExt(stg))
-                Assert.Equal("Новая", db.GetObjectByKey<streets>(id).Name);
+            {
+                var street = db.GetObjectByKey<streets>(streetId);
+                Assert.Equal("Новая", street.Name);
+                var customer = db.GetObjectByKey<customers>(customerId);
+                Assert.Equal(new[] { "Петров", "Петр", "Петрович" }, new[] { customer.Surname, customer.Name, customer.Patronymic });
+                Assert.Equal(12, db.GetObjectByKey<Devices_Type>(typeId).MAX_VAL);
+            }
+        }
+
+        /// <summary>Runs edit while a timer does act on the reference dialog that it opens.</summary>
+        static bool Edit(Func<bool> edit, Action<FReference> act)
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<FReference>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                timer.Stop();
+                act(form);
+            };
+            timer.Start();
+            try { return edit(); }
+            finally { timer.Dispose(); }
         }
 
         [Fact]
