@@ -117,6 +117,46 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void SettingsSaved_AreReadByTheNextProcessOnTheProgramsConfig()
+        {
+            // each process of the program: an application domain on the program's config file that has run
+            // its Main ("install" does nothing), so the settings are kept for the program as in its own process
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PowerHttpServer.exe");
+            Func<AppDomain> process = () =>
+            {
+                AppDomain d = AppDomain.CreateDomain("PowerHttpServer", null, new AppDomainSetup
+                    { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = exe + ".config" });
+                d.ExecuteAssembly(exe, new[] { "install" });
+                return d;
+            };
+            AppDomain first = process(), next = process();
+            try
+            {
+                first.DoCallBack(SavePortAndBands);
+                next.DoCallBack(ReadAndResetPortAndBands);
+                Assert.Equal("8123 [{\"Dimming\":40,\"Min\":0,\"Max\":30}]", next.GetData("read"));
+            }
+            finally
+            {
+                AppDomain.Unload(first);
+                AppDomain.Unload(next);
+            }
+        }
+
+        static void SavePortAndBands()
+        {
+            Settings.Default.Port = 8123;
+            Settings.Default.LightnessDimming = "[{\"Dimming\":40,\"Min\":0,\"Max\":30}]";
+            Settings.Default.Save();
+        }
+
+        static void ReadAndResetPortAndBands()
+        {
+            AppDomain.CurrentDomain.SetData("read", Settings.Default.Port + " " + Settings.Default.LightnessDimming);
+            Settings.Default.Reset();
+        }
+
+        [Fact]
         public void SchedulerWorker_RunsTheDueJob_LampOnReachesTheDevice() => Ui.Run(() =>
         {
             string dev = "0B" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpper();
