@@ -1,8 +1,12 @@
 // Stand-in for the LoRa network server that the program talks to: the HTTP API used by DigestAuthFixer
 // (protocol DravonexLoraWAN: Digest auth in the RFC 2069 form the client computes, /api/servers, /api/devices,
 // /api/nodes, /api/multicast_channels, POST /in/{devaddr}) and by DravonexApiOnLora (protocol DravonexApi,
-// no auth: PUT /api/devices/{serial}). It keeps only what clients send it and posts uplinks to the
-// program's /uplink in the form UplinkController.EvaluatePost reads. Loopback only.
+// no auth: PUT /api/devices/{serial}), and the ER-Telecom ThingPark API used by ERAuthFixer (protocol ERTelecom:
+// client-credentials token POST /admin/latest/api/oauth/token, Bearer on /core/latest/api/devices,
+// /core/latest/api/multicastGroups[/{ref}] and POST /thingpark/lrc/rest/downlink?DevEUI=&FPort=&Payload=) over the
+// same devices, channels and downlinks. It keeps only what clients send it and posts uplinks to the program's
+// /uplink in the form UplinkController.EvaluatePost reads, or as ThingPark JSON to the ER-Telecom listener
+// (UplinkController.ErTelecomPost). Loopback only.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +18,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -24,6 +29,7 @@ namespace LoraNetwork
         readonly HttpListener listener = new HttpListener();
         readonly object sync = new object();
         readonly HashSet<string> nonces = new HashSet<string>();
+        readonly Dictionary<string, DateTime> tokens = new Dictionary<string, DateTime>();
         readonly List<JObject> devices = new List<JObject>(), nodes = new List<JObject>(), channels = new List<JObject>(),
             downlinks = new List<JObject>(), uplinks = new List<JObject>();
 
@@ -35,6 +41,10 @@ namespace LoraNetwork
         public string Realm { get; set; } = "LoraNetworkServer";
         /// <summary>The program's uplink address, e.g. http://127.0.0.1:8000/uplink.</summary>
         public string UplinkTarget { get; set; }
+        /// <summary>"thingpark" posts uplinks as {"DevEUI_uplink":{...}} (the ER-Telecom listener); otherwise DravonexLoraWAN JSON.</summary>
+        public string UplinkFormat { get; set; }
+        /// <summary>Seconds a ThingPark token lives (its expires_in).</summary>
+        public int TokenLifetime { get; set; } = 3600;
         public string Url { get { return "http://127.0.0.1:" + Port; } }
         public event Action<string> Log;
 
@@ -75,9 +85,10 @@ namespace LoraNetwork
             return this;
         }
 
+        /// <summary>Stops listening; Start serves the same state again.</summary>
         public void Stop()
         {
-            listener.Close();
+            listener.Stop();
         }
 
         void Listen()
@@ -114,13 +125,15 @@ namespace LoraNetwork
             JToken reply = null;
             try
             {
-                // /test/* is this stand-in's own control (uplinks, listings), outside the server's API.
-                if (!path.StartsWith("/test/") && !Authorized(request))
+                // /test/* is this stand-in's own control (uplinks, listings), outside the server's API. The ThingPark
+                // routes take the Bearer token that the token route gives for the client credentials.
+                bool bearer = path.StartsWith("/core/") || path.StartsWith("/thingpark/");
+                if (!path.StartsWith("/test/") && path != "/admin/latest/api/oauth/token" && !(bearer ? BearerAuthorized(request) : Authorized(request)))
                 {
                     string nonce = Guid.NewGuid().ToString("N");
                     lock (sync)
                         nonces.Add(nonce);
-                    context.Response.AddHeader("WWW-Authenticate", "Digest realm=\"" + Realm + "\", nonce=\"" + nonce + "\"");
+                    context.Response.AddHeader("WWW-Authenticate", bearer ? "Bearer realm=\"" + Realm + "\"" : "Digest realm=\"" + Realm + "\", nonce=\"" + nonce + "\"");
                     status = 401;
                 }
                 else
@@ -181,6 +194,17 @@ namespace LoraNetwork
             string ha1 = Md5(User + ":" + Realm + ":" + Password);
             string ha2 = Md5(request.HttpMethod + ":" + uri);
             return Md5(ha1 + ":" + nonce + ":" + ha2) == answer;
+        }
+
+        /// <summary>Bearer check as ERAuthFixer sends it: a token from the token route that has not expired.</summary>
+        bool BearerAuthorized(HttpListenerRequest request)
+        {
+            if (string.IsNullOrEmpty(User))
+                return true;
+            string header = request.Headers["Authorization"] ?? "";
+            DateTime expires;
+            lock (sync)
+                return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && tokens.TryGetValue(header.Substring(7).Trim(), out expires) && expires > DateTime.Now;
         }
 
         static string Md5(string text)
@@ -254,6 +278,61 @@ namespace LoraNetwork
                     downlinks.Add(downlink);
                 return 204;
             }
+            if (method == "POST" && string.Join("/", s) == "admin/latest/api/oauth/token")
+            {
+                // ERAuthFixer.GetToken: a form with grant_type client_credentials, client_id "ertelecom-api/"+login, client_secret.
+                var form = HttpUtility.ParseQueryString(body);
+                if (form["grant_type"] != "client_credentials" || form["client_id"] != "ertelecom-api/" + User || form["client_secret"] != Password)
+                {
+                    reply = new JObject { { "error", "invalid_client" } };
+                    return 401;
+                }
+                string token = Guid.NewGuid().ToString("N");
+                lock (sync)
+                    tokens[token] = DateTime.Now.AddSeconds(TokenLifetime);
+                reply = new JObject { { "access_token", token }, { "token_type", "bearer" }, { "expires_in", TokenLifetime } };
+                return 200;
+            }
+            // ThingPark core API: devices are the nodes (ABP sessions), multicast groups the channels, under the
+            // ThingPark field names; the ref of either is its devaddr.
+            if (first == "core" && s.Length >= 4 && second == "latest" && s[2] == "api" && (s[3] == "devices" || s[3] == "multicastGroups"))
+            {
+                bool groups = s[3] == "multicastGroups";
+                var list = groups ? channels : nodes;
+                var names = new Dictionary<string, string>
+                    { { "networkAddress", "devaddr" }, { "EUI", "deveui" }, { "networkSessionKey", "nwkskey" }, { "administrativeInfo", groups ? "profiles" : "profile" } };
+                if (s.Length == 4 && method == "GET")
+                {
+                    var back = names.ToDictionary(n => n.Value, n => n.Key);
+                    reply = new JArray(Copy(list).Select(j => { var view = Renamed(j, back); view["ref"] = j["devaddr"]; return view; }));
+                    return 200;
+                }
+                if (s.Length == 4 && method == "POST")
+                {
+                    var item = Renamed(JObject.Parse(body), names);
+                    if (!groups)
+                        item["appskey"] = item.SelectToken("ApplicationSessionKeyRules[0].applicationSessionKey");
+                    return Store(list, "devaddr", item, out reply);
+                }
+                if (s.Length == 5 && groups && method == "DELETE")
+                    lock (sync)
+                        return channels.Remove(Find(channels, "devaddr", s[4])) ? 204 : 404;
+                return 405;
+            }
+            if (method == "POST" && string.Join("/", s) == "thingpark/lrc/rest/downlink")
+            {
+                // ERAuthFixer.SendMessage: the EUI of a device or of a multicast group, the port and the hex payload.
+                JObject target;
+                lock (sync)
+                    target = Find(nodes, "deveui", query["DevEUI"] ?? "") ?? Find(channels, "deveui", query["DevEUI"] ?? "");
+                if (target == null)
+                    return 404;
+                var downlink = new JObject { { "devaddr", target["devaddr"] }, { "time", DateTime.Now },
+                    { "body", new JObject { { "port", int.Parse(query["FPort"]) }, { "data", query["Payload"] } } } };
+                lock (sync)
+                    downlinks.Add(downlink);
+                return 204;
+            }
             if (first == "test" && s.Length == 2 && method == "GET" && (second == "downlinks" || second == "uplinks"))
             {
                 string devaddr = query["devaddr"];
@@ -296,13 +375,24 @@ namespace LoraNetwork
             return list.FirstOrDefault(j => Same((string)j[key], id));
         }
 
+        /// <summary>A copy of item with the fields the map names renamed (ThingPark and DravonexLoraWAN names); others as they are.</summary>
+        static JObject Renamed(JObject item, Dictionary<string, string> names)
+        {
+            var result = new JObject();
+            string name;
+            foreach (var p in item.Properties())
+                result[names.TryGetValue(p.Name, out name) ? name : p.Name] = p.Value.DeepClone();
+            return result;
+        }
+
         static bool Same(string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
-        /// Posts one uplink to UplinkTarget as {"devaddr","deveui","port","data"(hex),"rssi"}; deveui is taken
+        /// Posts one uplink to UplinkTarget as {"devaddr","deveui","port","data"(hex),"rssi"}, or with UplinkFormat
+        /// "thingpark" as {"DevEUI_uplink":{"DevAddr","DevEUI","FPort","payload_hex","LrrRSSI"}}; deveui is taken
         /// from the node (or the device linked by "node") with this devaddr. Returns the program's status.
         /// </summary>
         public HttpStatusCode PostUplink(string devaddr, int port, string data, double? rssi = null)
@@ -319,7 +409,9 @@ namespace LoraNetwork
                 uplink.Add("rssi", rssi.Value);
             using (var client = new HttpClient())
             {
-                var response = client.PostAsync(UplinkTarget, new StringContent(uplink.ToString(Formatting.None), Encoding.UTF8, "application/json")).Result;
+                JObject sent = UplinkFormat != "thingpark" ? uplink : new JObject { { "DevEUI_uplink", new JObject {
+                    { "DevAddr", devaddr }, { "DevEUI", deveui }, { "FPort", port }, { "payload_hex", data }, { "LrrRSSI", rssi } } } };
+                var response = client.PostAsync(UplinkTarget, new StringContent(sent.ToString(Formatting.None), Encoding.UTF8, "application/json")).Result;
                 var kept = (JObject)uplink.DeepClone();
                 kept.Add("time", DateTime.Now);
                 kept.Add("status", (int)response.StatusCode);

@@ -7,12 +7,13 @@ namespace LoraNetwork
     static class Program
     {
         /// <summary>
-        /// LoraNetworkServer.exe [--port 8080] [--user U --password P] [--uplink http://127.0.0.1:8000/uplink]
-        /// Without --user the API is served without auth (protocol DravonexApi).
+        /// LoraNetworkServer.exe [--port 8080] [--user U --password P] [--uplink http://127.0.0.1:8000/uplink] [--uplink-format thingpark]
+        /// Without --user the API is served without auth (protocol DravonexApi). For ER-Telecom (protocol ERTelecom) the
+        /// token's client_id is "ertelecom-api/"+U and its secret P; uplinks go as ThingPark JSON with --uplink-format thingpark.
         /// </summary>
         static int Main(string[] args)
         {
-            string port = "8080", user = null, password = null, uplink = null;
+            string port = "8080", user = null, password = null, uplink = null, format = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
                 switch (args[i])
                 {
@@ -20,15 +21,16 @@ namespace LoraNetwork
                     case "--user": user = args[i + 1]; break;
                     case "--password": password = args[i + 1]; break;
                     case "--uplink": uplink = args[i + 1]; break;
+                    case "--uplink-format": format = args[i + 1]; break;
                     default:
                         Console.Error.WriteLine("Неизвестный параметр " + args[i]);
                         return 1;
                 }
-            var server = new LoraNetworkServer(int.Parse(port), user, password, uplink);
+            var server = new LoraNetworkServer(int.Parse(port), user, password, uplink) { UplinkFormat = format };
             server.Log += text => Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + text);
             server.Start();
-            Console.WriteLine("LoRa-сервер (имитатор): {0}, {1}, uplink -> {2}", server.Url,
-                string.IsNullOrEmpty(user) ? "без авторизации" : "Digest, пользователь " + user, uplink ?? "не задан");
+            Console.WriteLine("LoRa-сервер (имитатор): {0}, {1}, uplink -> {2} {3}", server.Url,
+                string.IsNullOrEmpty(user) ? "без авторизации" : "Digest и ThingPark, пользователь " + user, uplink ?? "не задан", format);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
