@@ -14,7 +14,7 @@ namespace PowerHttpServer.Tests
         readonly ServerFixture f;
         public DevicesApiTests(ServerFixture f) { this.f = f; f.EnsureStarted(); }
 
-        const string NemaGuid = "{199149C1-09AE-4D68-B72C-C3929B08E3BF}";
+        internal const string NemaGuid = "{199149C1-09AE-4D68-B72C-C3929B08E3BF}";
 
         [Fact]
         public void Create_RegistersOnLoraServerAndStoresRealDeviceWithReferences()

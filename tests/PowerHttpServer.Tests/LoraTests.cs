@@ -10,6 +10,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using PowerHttpServer.Controllers;
+using PowerHttpServer.Properties;
 using PowerHttpServer.Queue;
 using Xunit;
 
@@ -143,6 +144,82 @@ namespace PowerHttpServer.Tests
                 f.Server.OnActivityChange -= h;
             }
         }
+
+        [Fact]
+        public void ErTelecom_ConnectsCreatesDeviceAndGroupOnThingPark_DownlinkCompletedByListenerUplink_WrongPasswordNotConnected() => Ui.Run(() =>
+        {
+            string dev = LoraHelp.NewAddr(), eui = "0011" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
+            const string connected = "Lora-сервер подключен.", failed = "Lora-сервер - нет подключения";
+            // the stand-in on a port of its own: the program's ER-Telecom uplink listener takes 8080
+            var er = new LoraNetwork.LoraNetworkServer(0, ServerFixture.LoraUser, ServerFixture.LoraPassword, "http://127.0.0.1:8080/") { UplinkFormat = "thingpark" }.Start();
+            var seen = new List<ActivityEventArgs>();
+            EventHandler<ActivityEventArgs> h = (s, e) => { lock (seen) seen.Add(e); };
+            try
+            {
+                using (new SavedSettings(f))
+                    try
+                    {
+                        int connectedBefore, failedBefore;
+                        using (var db = Api.Db())
+                        {
+                            connectedBefore = ServerCoreTests.Logged(db, connected);
+                            LoraHelp.DevType(db, DevicesApiTests.NemaGuid);
+                        }
+                        f.Server.Stoping();
+                        f.Lora.Stop();
+                        Settings.Default.WanProtokol = (byte) LoraWanProtokol.ERTelecom;
+                        Settings.Default.WanConnect = er.Url;
+                        f.Server.LoadSettings();
+                        f.Server.Start();
+                        using (var db = Api.Db())
+                        {
+                            Assert.Equal(connectedBefore + 1, ServerCoreTests.Logged(db, connected));
+                            failedBefore = ServerCoreTests.Logged(db, failed);
+                        }
+
+                        var body = new JObject { ["serial"] = eui, ["code"] = dev, ["type"] = DevicesApiTests.NemaGuid, ["appkey"] = Guid.NewGuid().ToString("N"),
+                            ["appskey"] = Guid.NewGuid().ToString("N"), ["nwkskey"] = Guid.NewGuid().ToString("N"), ["profile"] = "ixlavia_nema_v2" };
+                        f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken, body).Json();
+                        Assert.Contains(er.Nodes, n => (string) n["devaddr"] == dev && (string) n["deveui"] == eui && (string) n["nwkskey"] == (string) body["nwkskey"]
+                            && (string) n["appskey"] == (string) body["appskey"] && (string) n["profile"] == "ixlavia_nema_v2");
+
+                        string group = (string) f.Send(HttpMethod.Put, "api/smartsockets/newmulticast", f.AdminToken, new JObject()).Json()["multicast_devaddr"];
+                        Assert.Contains(er.MulticastChannels, c => (string) c["devaddr"] == group && (string) c["deveui"] == "02010101" + group);
+                        Assert.True(DravonexPowerHttpServer.digest.DeleteMulticast(group));
+                        Assert.DoesNotContain(er.MulticastChannels, c => (string) c["devaddr"] == group);
+
+                        f.Server.OnActivityChange += h;
+                        DravonexPowerHttpServer.CurrentQueue.Add(new QueueItem(dev, 3, LoraProfiles.ixlavia_nema_v2, "{\"port\":3,\"data\":\"02\"}"));
+                        Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(er, dev).Length == 1));
+                        Assert.Equal("02", (string) LoraHelp.Downlinks(er, dev)[0]["body"]["data"]);
+                        Assert.Equal(HttpStatusCode.NoContent, er.PostUplink(dev, 3, "070A0502", -80));
+                        Assert.True(LoraHelp.WaitFor(() => !DravonexPowerHttpServer.CurrentQueue.ToArray().Any(q => q.DevAddr == dev)));
+                        lock (seen)
+                        {
+                            Assert.Contains(seen, e => e.DevAddr == dev && e.Dir == 0 && e.Data == "070A0502" && e.Rssi == -80);
+                            Assert.DoesNotContain(seen, e => e.DevAddr == dev && e.Error);
+                        }
+
+                        f.Server.Stoping();
+                        Settings.Default.WanPass = "wrong";
+                        f.Server.LoadSettings();
+                        f.Server.Start();
+                        using (var db = Api.Db())
+                            Assert.Equal(failedBefore + 1, ServerCoreTests.Logged(db, failed));
+                    }
+                    finally
+                    {
+                        f.Server.OnActivityChange -= h;
+                        f.Server.Stoping();
+                    }
+            }
+            finally
+            {
+                er.Stop();
+                f.Lora.Start();
+                f.EnsureStarted();
+            }
+        });
     }
 
     static class LoraHelp
@@ -165,8 +242,10 @@ namespace PowerHttpServer.Tests
             return true;
         }
 
-        public static JObject[] Downlinks(ServerFixture f, string devaddr) =>
-            f.Lora.Downlinks.Where(d => string.Equals((string)d["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase)).ToArray();
+        public static JObject[] Downlinks(ServerFixture f, string devaddr) => Downlinks(f.Lora, devaddr);
+
+        public static JObject[] Downlinks(LoraNetwork.LoraNetworkServer lora, string devaddr) =>
+            lora.Downlinks.Where(d => string.Equals((string)d["devaddr"], devaddr, StringComparison.OrdinalIgnoreCase)).ToArray();
 
         public static Devices_Type DevType(dbPowerExtDataContext db, string guid)
         {

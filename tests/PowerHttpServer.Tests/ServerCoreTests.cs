@@ -24,7 +24,7 @@ namespace PowerHttpServer.Tests
         readonly ServerFixture f;
         public ServerCoreTests(ServerFixture f) { this.f = f; f.EnsureStarted(); }
 
-        static int Logged(dbPowerExtDataContext db, string text) => db.Query<api_logging>().ToList().Count(l => l.data == text);
+        internal static int Logged(dbPowerExtDataContext db, string text) => db.Query<api_logging>().ToList().Count(l => l.data == text);
 
         [Fact]
         public void Start_ConnectsCreatesRootAndAdminOnceLogsAndListens_StopEndsWorkersAndListener()

@@ -152,10 +152,17 @@ namespace PowerHttpServer.Controllers
                 // network server.
                 if (!real.FullDataControl())
                     return Request.CreateErrorResponse(HttpStatusCode.BadRequest, "Переданные параметры не прошли проверку");
+                // ER-Telecom registers the device through its client (ERAuthFixer.SetDevice, ThingPark
+                // POST /devices); the two branches below call the DravonexLoraWAN API.
+                if (DravonexPowerHttpServer.WanProtokol == LoraWanProtokol.ERTelecom)
+                {
+                    if (!DravonexPowerHttpServer.digest.SetDevice(new Device { DevEUI = real.SERIAL_NUM, DevAddr = real.code, AppKey = real.appkey, AppsKey = real.appskey, NwksKey = real.nwkskey, Profile = DigestAuthFixer.ParseProfile(real.profile) }))
+                        return Request.CreateErrorResponse(HttpStatusCode.InternalServerError, DravonexPowerHttpServer.digest.Error);
+                }
                 // A 16-character serial is registered with the newer network server under
                 // /api/devices. A null reply stops the request before anything is written to the
                 // local database.
-                if (!string.IsNullOrEmpty(real.SERIAL_NUM) && real.SERIAL_NUM.Length == 16)//создание устройства в новом поколении сетевого узла
+                else if (!string.IsNullOrEmpty(real.SERIAL_NUM) && real.SERIAL_NUM.Length == 16)//создание устройства в новом поколении сетевого узла
                 {
                     JObject obj = new JObject() { { "deveui", real.SERIAL_NUM }, { "appkey", real.appkey }, { "profile", real.profile } };
                     string str = DravonexPowerHttpServer.digest.GrabResponse("/api/devices", "POST", obj.ToString(Formatting.None, null));
@@ -165,7 +172,7 @@ namespace PowerHttpServer.Controllers
                 // An 8-character code is handled as the older node type, and this can run in
                 // addition to the 16-character branch above. The node is created first so that the
                 // device record fetched next can be linked to it.
-                if (!string.IsNullOrEmpty(real.code) && real.code.Length == 8)//обработка старого поколения сетевого узла
+                if (DravonexPowerHttpServer.WanProtokol != LoraWanProtokol.ERTelecom && !string.IsNullOrEmpty(real.code) && real.code.Length == 8)//обработка старого поколения сетевого узла
                 {
                     JObject obj = new JObject() { { "deveui", real.SERIAL_NUM }, { "devaddr", real.code }, { "appskey", real.appskey }, { "nwkskey", real.nwkskey }, { "profile", real.profile } };
                     string str = DravonexPowerHttpServer.digest.GrabResponse("/api/nodes", "POST", obj.ToString(Formatting.None, null));
