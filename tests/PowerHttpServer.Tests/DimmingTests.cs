@@ -27,7 +27,7 @@ namespace PowerHttpServer.Tests
             using (new SavedSettings(f))
                 try
                 {
-                    File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northbridge Labs", "APIServer", "config.cfg"), new JObject
+                    File.WriteAllText(SavedSettings.Cfg, new JObject
                     {
                         ["UseLightnessBS"] = true, ["UseMotionSens"] = true,
                         ["LightnessMAC"] = new JArray(new JObject { ["ls"] = light1, ["macs"] = new JArray(lamp1) }, new JObject { ["ls"] = light2, ["macs"] = new JArray(lamp2) }),

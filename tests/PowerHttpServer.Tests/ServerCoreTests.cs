@@ -194,7 +194,7 @@ namespace PowerHttpServer.Tests
     /// <summary>Puts back what Settings.Default.Save() in a test changes: the settings, the server's statics, config.cfg.</summary>
     sealed class SavedSettings : IDisposable
     {
-        static readonly string Cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northbridge Labs", "APIServer", "config.cfg");
+        internal static readonly string Cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northbridge Labs", "APIServer", "config.cfg");
         readonly ServerFixture f;
         readonly Dictionary<string, object> values = Settings.Default.Properties.Cast<SettingsProperty>().ToDictionary(p => p.Name, p => Settings.Default[p.Name]);
         readonly string cfg = File.Exists(Cfg) ? File.ReadAllText(Cfg) : null;
