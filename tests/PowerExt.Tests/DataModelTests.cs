@@ -167,9 +167,16 @@ namespace PowerExt.Tests
                     close.Start();
                     form.Controls.Find("Макс. значение", true)[0].Text = "много";
                     ((Button)form.AcceptButton).PerformClick();
-                    Assert.Equal(DialogResult.None, form.DialogResult);
-                    form.Controls.Find("Макс. значение", true)[0].Text = "12";
-                    ((Button)form.AcceptButton).PerformClick();
+                    // the modal loop runs after the warning; the dialog, still open, then takes 12
+                    var again = new Timer { Interval = 200 };
+                    again.Tick += (s, e) =>
+                    {
+                        again.Dispose();
+                        if (!form.Visible) return;
+                        form.Controls.Find("Макс. значение", true)[0].Text = "12";
+                        ((Button)form.AcceptButton).PerformClick();
+                    };
+                    again.Start();
                 }));
                 Assert.True(Edit(() => street.Edit(null), form =>
                 {

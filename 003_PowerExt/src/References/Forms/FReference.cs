@@ -26,14 +26,13 @@ namespace PowerExt.References.Forms
             StartPosition = FormStartPosition.CenterParent;
             MinimizeBox = MaximizeBox = ShowInTaskbar = false;
             AutoSize = true;
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+            var ok = new Button { Text = "OK" };
             var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel };
             ok.Click += (s, e) =>
             {
-                if (checks.All(c => c()))
-                    apply.ForEach(a => a());
-                else
-                    DialogResult = DialogResult.None;
+                if (!checks.All(c => c())) return;
+                apply.ForEach(a => a());
+                DialogResult = DialogResult.OK;
             };
             AcceptButton = ok;
             CancelButton = cancel;
