@@ -27,6 +27,7 @@ namespace PowerHttpServer.Tests
             using (new SavedSettings(f))
                 try
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(SavedSettings.Cfg));
                     File.WriteAllText(SavedSettings.Cfg, new JObject
                     {
                         ["UseLightnessBS"] = true, ["UseMotionSens"] = true,
