@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using Xunit;
@@ -28,12 +29,13 @@ namespace PowerHttpServer.Tests
                 db.CommitChanges();
                 adr = a.Id_PostAdress;
             }
-            string serial = Guid.NewGuid().ToString("N").Substring(0, 16).ToUpper();
-            var body = new JObject { ["serial"] = serial, ["type"] = NemaGuid, ["appkey"] = Guid.NewGuid().ToString("N"), ["address"] = new JArray(adr) };
+            string serial = Guid.NewGuid().ToString("N").Substring(0, 16).ToUpper(), code = LoraHelp.NewAddr();
+            var body = new JObject { ["serial"] = serial, ["code"] = code, ["type"] = NemaGuid, ["appkey"] = Guid.NewGuid().ToString("N"), ["address"] = new JArray(adr) };
             JToken dev = f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken, body).Json();
             Assert.Equal(serial, (string) dev["serial"]);
 
-            Assert.Contains(f.Lora.Devices, d => string.Equals((string) d["deveui"], serial, StringComparison.OrdinalIgnoreCase));
+            Assert.Contains(f.Lora.Devices, d => string.Equals((string) d["deveui"], serial, StringComparison.OrdinalIgnoreCase) && (string) d["node"] == code);
+            Assert.Equal("{\"devaddr\":\"" + code + "\",\"port\":201,\"data\":\"000400\"}", LoraHelp.Downlinks(f, code).Single()["body"].ToString(Formatting.None));
             using (var db = Api.Db())
             {
                 acc_RealDevice real = db.qit_acc_RealDevice.Single(r => r.SERIAL_NUM == serial);

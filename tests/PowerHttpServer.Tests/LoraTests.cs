@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
 using PowerHttpServer.Controllers;
@@ -182,6 +183,8 @@ namespace PowerHttpServer.Tests
                         f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken, body).Json();
                         Assert.Contains(er.Nodes, n => (string) n["devaddr"] == dev && (string) n["deveui"] == eui && (string) n["nwkskey"] == (string) body["nwkskey"]
                             && (string) n["appskey"] == (string) body["appskey"] && (string) n["profile"] == "ixlavia_nema_v2");
+                        // create's first command goes out as the client's downlink
+                        Assert.Equal("{\"port\":201,\"data\":\"000400\"}", LoraHelp.Downlinks(er, dev).Single()["body"].ToString(Formatting.None));
 
                         string group = (string) f.Send(HttpMethod.Put, "api/smartsockets/newmulticast", f.AdminToken, new JObject()).Json()["multicast_devaddr"];
                         Assert.Contains(er.MulticastChannels, c => (string) c["devaddr"] == group && (string) c["deveui"] == "02010101" + group);
@@ -190,8 +193,8 @@ namespace PowerHttpServer.Tests
 
                         f.Server.OnActivityChange += h;
                         DravonexPowerHttpServer.CurrentQueue.Add(new QueueItem(dev, 3, LoraProfiles.ixlavia_nema_v2, "{\"port\":3,\"data\":\"02\"}"));
-                        Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(er, dev).Length == 1));
-                        Assert.Equal("02", (string) LoraHelp.Downlinks(er, dev)[0]["body"]["data"]);
+                        Assert.True(LoraHelp.WaitFor(() => LoraHelp.Downlinks(er, dev).Length == 2));
+                        Assert.Equal("02", (string) LoraHelp.Downlinks(er, dev)[1]["body"]["data"]);
                         Assert.Equal(HttpStatusCode.NoContent, er.PostUplink(dev, 3, "070A0502", -80));
                         Assert.True(LoraHelp.WaitFor(() => !DravonexPowerHttpServer.CurrentQueue.ToArray().Any(q => q.DevAddr == dev)));
                         lock (seen)

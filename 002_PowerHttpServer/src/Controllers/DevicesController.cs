@@ -199,11 +199,12 @@ namespace PowerHttpServer.Controllers
                 // is sent only for a DeviceModel.
                 if (crt is DeviceModel)
                 {
-                    // These three bytes are sent to port 201 of the device at real.code. The reply
-                    // is ignored, and the created device is returned either way.
+                    // These three bytes are sent to port 201 of the device at real.code through the
+                    // client's own downlink. The reply is ignored, and the created device is returned
+                    // either way.
                     byte[] mess = {0, 4, 0};
                     JObject jtst = new JObject() { { "devaddr", real.code }, { "port", 201 }, { "data", Utils.ToByteString(mess, 0, -1) } };
-                    DravonexPowerHttpServer.digest.GrabResponse("/in/" + real.code, "POST", jtst.ToString(Formatting.None, null));
+                    DravonexPowerHttpServer.digest.SendMessage(new Queue.QueueItem(real.code, 201, DigestAuthFixer.ParseProfile(real.profile), jtst.ToString(Formatting.None, null)));
                 }
                 return crt;
             }
