@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using PowerHttpServer.Models;
 using Xunit;
@@ -40,6 +41,9 @@ namespace PowerHttpServer.Tests
                     // Night: the queue window opened an hour ago and closed two hours before that.
                     DravonexPowerHttpServer.TimeQueueFrom = DateTime.Now.AddHours(-1);
                     DravonexPowerHttpServer.TimeQueueTo = DateTime.Now.AddHours(-3);
+                    // a TimeQueueFrom later than the one the queue worker started its day with begins a new day
+                    // within its next loop (1 s), which empties the queue: let that pass before anything is queued
+                    Thread.Sleep(2500);
                     DravonexPowerHttpServer.SetLightnessDimming = new[] { new LightnessDimming(100, 0, 30), new LightnessDimming(60, 30, 50) };
                     DravonexPowerHttpServer.UseLightness = true;
                     f.Server.StopDimming();
