@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using MSSQLDrvDotNet;
 using MySqlConnector;
 using PowerExt;
+using PowerExt.References;
 using PowerExt.References.Forms;
 using SQLDriver2;
 using Xunit;
@@ -208,6 +211,32 @@ namespace PowerExt.Tests
             timer.Start();
             try { return edit(); }
             finally { timer.Dispose(); }
+        }
+
+        [Fact]
+        public void AddinParams_InUseByAnyRecord_AreKept_OnlyUnusedOnesAreCollapsed()
+        {
+            var customerParams = new AddinsParamsClass(stg, AddinsParamsClass.TableDB.Customer);
+            var typeParams = new AddinsParamsClass(stg, AddinsParamsClass.TableDB.DevicesTypes);
+            var floor = new AddinParam { Name = "Этаж", Type = AddinParamsTypes.Целое };
+            foreach (var p in new[] { new AddinParam { Name = "Подъезд", Type = AddinParamsTypes.Целое }, floor, new AddinParam { Name = "Корпус" } })
+                customerParams.AddParameter(p);
+            foreach (var p in new[] { new AddinParam { Name = "Класс точности" }, new AddinParam { Name = "Поверка", Type = AddinParamsTypes.Дата } })
+                typeParams.AddParameter(p);
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                new customers(db) { Name = "ООО Ромашка", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Подъезд\" value=\"2\"/></params>") };
+                new customers(db) { Name = "ООО Лютик", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Этаж\" value=\"3\"/></params>") };
+                new Devices_Type(db) { Name = "Счетчик тепла", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Класс точности\" value=\"2\"/></params>") };
+                db.SubmitChanges();
+            }
+            Assert.False(customerParams.CanRemove(floor));
+            customerParams.RemoveParam(floor);
+            Assert.Equal("ООО Лютик", ((List<customers>)customerParams.RefWithParam(floor).Single()).Single().Name);
+            customerParams.Collaps();
+            typeParams.Collaps();
+            Assert.Equal(new[] { "Подъезд", "Этаж" }, customerParams.GetParameters().Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Класс точности" }, typeParams.GetParameters().Select(p => p.Name));
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace PowerExt.References
         /// <summary>
         /// Returns false when disconnected. A table kind with no branch here, such as
         /// DevicesParams, always returns true. A parameter is matched by name against the first
-        /// attribute of each child element.
+        /// attribute of each child element of every record.
         /// </summary>
         public bool CanRemove(AddinParam par)
         {
@@ -82,23 +82,23 @@ namespace PowerExt.References
             if (_tableDB == TableDB.Customer)
             {
                 var obj =
-                    _storage.StorageContext.customers.Where(param => param.Addin_Params != null).Select(
+                    _storage.StorageContext.customers.Where(param => param.ADDIN_PARAMS != null).Select(
                         param => param.ADDIN_PARAMS).ToList();
-                if (obj.Any() && obj.First().Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name))
+                if (obj.Exists(o => o.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name)))
                     return false;
             } else if(_tableDB == TableDB.DevicesTypes)
             {
                 var obj =
                     _storage.StorageContext.Devices_Type.Where(param => param.ADDIN_PARAMS != null).Select(
                         param => param.ADDIN_PARAMS).ToList();
-                if (obj.Any() && obj.First().Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name))
+                if (obj.Exists(o => o.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name)))
                     return false;
             } else if (_tableDB == TableDB.acc_Devices)
             {
                 var obj =
                     _storage.StorageContext.midera_acc_Devices.Where(param => param.ADDIN_PARAMS != null).Select(
                         param => param.ADDIN_PARAMS).ToList();
-                if (obj.Any() && obj.First().Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name))
+                if (obj.Exists(o => o.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name)))
                     return false;
             }
             return true;
@@ -139,8 +139,8 @@ namespace PowerExt.References
             {
                 var q =
                     _storage.StorageContext.customers.Where(
-                        param => param.Addin_Params != null &&
-                                 ((XElement)param.ADDIN_PARAMS.FirstNode).Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
+                        param => param.ADDIN_PARAMS != null &&
+                                 param.ADDIN_PARAMS.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
                 ret = new List<object> { q.ToList() };
             }
             else if (_tableDB == TableDB.DevicesTypes)
@@ -148,7 +148,7 @@ namespace PowerExt.References
                 var q =
                     _storage.StorageContext.Devices_Type.Where(
                         param => param.ADDIN_PARAMS != null &&
-                                 ((XElement)param.ADDIN_PARAMS.FirstNode).Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
+                                 param.ADDIN_PARAMS.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
                 ret = new List<object> { q.ToList() };
             }
             else if (_tableDB == TableDB.acc_Devices)
@@ -156,7 +156,7 @@ namespace PowerExt.References
                 var q =
                     _storage.StorageContext.midera_acc_Devices.Where(
                         param => param.ADDIN_PARAMS != null &&
-                                 ((XElement)param.ADDIN_PARAMS.FirstNode).Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
+                                 param.ADDIN_PARAMS.Elements().ToList().Exists(p => p.FirstAttribute.Value == par.Name));
                 ret = new List<object> { q.ToList() };
             }
             return ret;
@@ -213,7 +213,18 @@ namespace PowerExt.References
                 {
                     // Once a parameter is found in use, it is not searched for again.
                     if (ind[i])continue;
-                    ind[i] = q.ToList().Exists(p => p.FirstAttribute.Value == list[i].Name);
+                    ind[i] = q.ToList().Exists(p => p.Elements().ToList().Exists(e => e.FirstAttribute.Value == list[i].Name));
+                }
+            }
+            if (_tableDB == TableDB.DevicesTypes)
+            {
+                var q =
+               _storage.StorageContext.Devices_Type.Where(
+                   param => param.ADDIN_PARAMS != null).Select(param => param.ADDIN_PARAMS);
+                for (int i = 0; i < list.Count; i++)
+                {
+                    if (ind[i]) continue;
+                    ind[i] = q.ToList().Exists(p => p.Elements().ToList().Exists(e => e.FirstAttribute.Value == list[i].Name));
                 }
             }
             if (_tableDB == TableDB.acc_Devices)
@@ -224,7 +235,7 @@ namespace PowerExt.References
                 for (int i = 0; i < list.Count; i++)
                 {
                     if (ind[i]) continue;
-                    ind[i] = q.ToList().Exists(p => p.FirstAttribute.Value == list[i].Name);
+                    ind[i] = q.ToList().Exists(p => p.Elements().ToList().Exists(e => e.FirstAttribute.Value == list[i].Name));
                 }
             }
             // Deletes by name and table only, not by type. Any entry still false here is removed,
