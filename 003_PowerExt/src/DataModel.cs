@@ -822,12 +822,10 @@ namespace PowerExt
 
         public bool IsParent(IReference parent)
         {
-            // Walks up the group chain one level per call by looking up the record whose Id equals
-            // parent's Group_ID. The walk ends when a null parent is reached, and then returns
-            // false. A top-level record has Group_ID 0, so the lookup finds no match unless a row
-            // with Id 0 exists. SingleOrDefault throws if more than one row matches.
-            return parent == null ? false : parent
-                .IsParent(Storage.StorageContext.okonh.SingleOrDefault(s => s.Id == parent.Group_ID()));
+            // Walks up this record's group chain one level per call through Parent and compares
+            // each group with parent by Id. The walk ends with false at a record without a group.
+            IReference up = Parent;
+            return parent == null || up == null ? false : up.Id == parent.Id || up.IsParent(parent);
         }
 
         public void Update()

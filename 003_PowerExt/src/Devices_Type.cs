@@ -209,8 +209,7 @@ namespace PowerExt
             _storage = ((dbPowerExtDataContext)session).Storage;
         }
         /// <summary>
-        /// This constructor leaves Storage unset. Assign it before calling Save, Update or
-        /// IsParent.
+        /// This constructor leaves Storage unset. Assign it before calling Save or Update.
         /// </summary>
         public Devices_Type()
         {
@@ -320,13 +319,13 @@ namespace PowerExt
         /// <returns></returns>
         public bool IsParent(IReference parent)
         {
-            // Looks up the type whose id equals parent's group and passes it on to
-            // parent.IsParent, so the check climbs the group chain. A null argument ends it with
-            // false.
-            if (parent == null)
+            // Climbs this type's group chain through Parent and compares each group with parent
+            // by Id. A null argument or a type without a group ends it with false.
+            IReference up = Parent;
+            if (parent == null || up == null)
                 return false;
             else
-                return parent.IsParent(Storage.StorageContext.Devices_Type.SingleOrDefault(s => s.Id == parent.Group_ID()));
+                return up.Id == parent.Id || up.IsParent(parent);
         }
 
         /// <summary>

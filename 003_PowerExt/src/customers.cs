@@ -136,11 +136,9 @@ namespace PowerExt {
         public bool IsParent(IReference parent)
         {
             if (parent == null) return false;
-            // The lookup matches on the unpersisted Id property, so it depends on the query
-            // running in memory; SingleOrDefault throws if more than one customer matches.
-            customers P = this.Session.Query<customers>().SingleOrDefault(s => s.Id == parent.Group_ID());
-            // Calls parent.IsParent with the customer found, not this customer.
-            return parent.IsParent(P);
+            // Climbs this customer's group chain and compares each group with parent by Id.
+            customers P = this.parent;
+            return P != null && (P.Id == parent.Id || P.IsParent(parent));
         }
 
         public void Update()

@@ -92,11 +92,12 @@ namespace PowerExt {
 
 		public bool IsParent(IReference parent)
 		{
-			if (parent == null)
+			IReference up = Parent;
+			if (parent == null || up == null)
 				return false;
-			// Looks up the record whose Id equals parent.Group_ID() and recurses on it; when none
-			// matches, the call receives null and returns false.
-			return parent.IsParent(Storage.StorageContext.property.SingleOrDefault(s => s.Id == parent.Group_ID()));
+			// Compares this node's group with parent by Id and recurses up the group chain; a node
+			// without a group returns false.
+			return up.Id == parent.Id || up.IsParent(parent);
 		}
 
 		public void Update()

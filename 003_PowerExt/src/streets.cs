@@ -185,16 +185,15 @@ namespace PowerExt
             else return false;
         }
         /// <summary>
-        /// Looks up the entry whose Id equals parent's Group_ID and passes it to parent.IsParent;
-        /// the result depends on that implementation.
+        /// True when parent is this entry's group or one of that group's groups, compared by Id.
         /// </summary>
         public bool IsParent(IReference parent)
         {
             if (parent == null) return false;
 
             IReference pp;
-            pp = (from s in (this.Session as dbPowerExtDataContext).streets where s.Id == parent.Group_ID() select s).SingleOrDefault();
-            return parent.IsParent(pp); 
+            pp = Parent;
+            return pp != null && (pp.Id == parent.Id || pp.IsParent(parent));
         }
 
         public void Update()

@@ -240,6 +240,37 @@ namespace PowerExt.Tests
         }
 
         [Fact]
+        public void IsParent_IsTrueForTheGroupsAboveTheRecordOnly()
+        {
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var chains = new[]
+                {
+                    new IReference[] { new streets(db) { Name = "Вологодская обл." }, new streets(db) { Name = "г. Вологда" }, new streets(db) { Name = "Мира" } },
+                    new IReference[] { new Devices_Type(db) { Name = "Счетчики" }, new Devices_Type(db) { Name = "Электросчетчики" }, new Devices_Type(db) { Name = "СЭТ-4ТМ" } },
+                    new IReference[] { new okonh(db) { Name = "Промышленность" }, new okonh(db) { Name = "Энергетика" }, new okonh(db) { Name = "Электростанции" } },
+                    new IReference[] { new property(db) { Name = "Государственная" }, new property(db) { Name = "Муниципальная" }, new property(db) { Name = "Городская" } },
+                    new IReference[] { new customers(db) { Name = "Холдинг" }, new customers(db) { Name = "Филиал" }, new customers(db) { Name = "Цех" } }
+                };
+                db.SubmitChanges();
+                foreach (var c in chains)
+                {
+                    c[1].set_GroupId(c[0].Id);
+                    c[2].set_GroupId(c[1].Id);
+                }
+                db.SubmitChanges();
+                foreach (var c in chains)
+                {
+                    Assert.True(c[2].IsParent(c[1]), c[2].Name);
+                    Assert.True(c[2].IsParent(c[0]), c[2].Name);
+                    Assert.False(c[1].IsParent(c[2]), c[1].Name);
+                    Assert.False(c[0].IsParent(c[1]), c[0].Name);
+                    Assert.False(c[2].IsParent(c[2]), c[2].Name);
+                }
+            }
+        }
+
+        [Fact]
         public void V2Object_WrittenWithParameters_IsReadBackWithThem()
         {
             long objectId;
