@@ -154,9 +154,10 @@ namespace PowerHttpServer {
                 SortedList<int, string> base_rec = bases[i];
                 DBInfo rec = new DBInfo();
                 proceed_base_record(base_rec, ref rec, configDir);
-                // Only entries whose CLSID is in ExtDBClsId are listed. An entry with an empty or
-                // malformed CLSID makes new Guid throw FormatException.
-                if(Enumerable.Contains(MSSQLDrvDotNet.StorageNet.ExtDBClsId,new Guid(rec.clsid))) infos.Add(rec);
+                // Only entries whose CLSID is in ExtDBClsId are listed; an entry with an empty or
+                // malformed CLSID is skipped.
+                Guid rec_clsid;
+                if(Guid.TryParse(rec.clsid, out rec_clsid) && Enumerable.Contains(MSSQLDrvDotNet.StorageNet.ExtDBClsId,rec_clsid)) infos.Add(rec);
                 }
             if(infos.Count==0) return new DBInfo[0];
             DBInfo[] mass =new DBInfo[infos.Count];

@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using MSSQLDrvDotNet;
 using MySqlConnector;
 using PowerExt;
 using PowerExt.References;
 using PowerExt.References.Forms;
+using PowerHttpServer;
 using SQLDriver2;
 using Xunit;
 
@@ -267,6 +271,36 @@ namespace PowerExt.Tests
                     Assert.False(c[0].IsParent(c[1]), c[0].Name);
                     Assert.False(c[2].IsParent(c[2]), c[2].Name);
                 }
+            }
+        }
+
+        [Fact]
+        public void EnumAvalDBs_SkipsADatabaseEntryWithoutClsid()
+        {
+            const string keyPath = @"Software\НТЦ Zendevio\Энергоресурсы";
+            string dir = Path.Combine(Path.GetTempPath(), "PowerExt.Tests." + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            string noClsid = Guid.NewGuid().ToString("B").ToUpper(), mysql = Guid.NewGuid().ToString("B").ToUpper();
+            Directory.CreateDirectory(Path.Combine(dir, "Config"));
+            File.WriteAllText(Path.Combine(dir, "Config", "Power.ini"), "[Databases]\r\n" + noClsid + "=\r\n" + mysql + "=\r\n\r\n[" + noClsid
+                + "]\r\nName_Database=Новая\r\n\r\n[" + mysql + "]\r\nName_Database=Рабочая\r\nCLSID=" + Db.MySqlClsid + "\r\n", Encoding.GetEncoding(1251));
+            object oldDir;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+            {
+                oldDir = key.GetValue("InstallDir");
+                key.SetValue("InstallDir", dir);
+            }
+            try
+            {
+                Assert.Equal(new[] { mysql + " Рабочая" }, DBInfo.enumAvalDBs().Select(d => d.id + " " + d.Name));
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+                {
+                    if (oldDir != null) key.SetValue("InstallDir", oldDir);
+                    else key.DeleteValue("InstallDir", false);
+                }
+                Directory.Delete(dir, true);
             }
         }
 
