@@ -23,9 +23,8 @@ namespace PowerExt
                         return null;
                     EAdapterType? found_ptype = null;
                     var dev = real_device;
-                    // real_device is dereferenced without a null check, so a reference with no
-                    // device throws here.
-                    if (dev.DeviceType == null || adapter == null)
+                    // Without a device, its type or an adapter there is nothing to search.
+                    if (dev == null || dev.DeviceType == null || adapter == null)
                         return null;
                     // Configurations are searched in order, and the first one holding an adapter
                     // with the same logical id decides the type.

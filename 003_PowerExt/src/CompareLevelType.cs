@@ -23,7 +23,7 @@ namespace PowerExt
 
         public int GetHashCode(acc_LevelType obj)
         {
-            return obj.GetHashCode();
+            return obj.Id_LevelType.GetHashCode();
         }
     }
 }

@@ -145,7 +145,7 @@ namespace PowerExt
             if ((value is string) && ((int)ServerType == 810))
                 return System.Text.Encoding.Default.GetBytes((string)value);
             else if ((value is string) && ((int)ServerType == 830))
-                return ((string)value).ToArray();
+                return (string)value;
             return value;
         }
         // Convert the object from the second argument type 
@@ -182,7 +182,7 @@ namespace PowerExt
         public override object ConvertToStorageType(object value)
         {
             if (value is string)
-                return ((string)value).ToArray();
+                return System.Text.Encoding.Default.GetBytes((string)value);
             return value;
         }
         // Convert the object from the second argument type 

@@ -275,6 +275,30 @@ namespace PowerExt.Tests
         }
 
         [Fact]
+        public void Converters_StoreTheirStorageType_LevelTypesEqualByIdHashAlike_BareAdapterRefHasNoType()
+        {
+            var oracle = new OracleArrayByteConverter();
+            Assert.IsType(oracle.StorageType, oracle.ConvertToStorageType("Счетчик"));
+            Assert.Equal("Счетчик", oracle.ConvertFromStorageType(oracle.ConvertToStorageType("Счетчик")));
+            var serverType = ArrayByteConverter.ServerType;
+            try
+            {
+                ArrayByteConverter.ServerType = ServerTypes.Firebird;
+                var conv = new ArrayByteConverter();
+                Assert.IsType(conv.StorageType, conv.ConvertToStorageType("Счетчик"));
+            }
+            finally { ArrayByteConverter.ServerType = serverType; }
+
+            var compare = (IEqualityComparer<acc_LevelType>)Activator.CreateInstance(typeof(acc_LevelType).Assembly.GetType("PowerExt.CompareLevelType"), true);
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var levels = new[] { new acc_LevelType(db) { Id_LevelType = 5, Name = "Этаж" }, new acc_LevelType(db) { Id_LevelType = 5, Name = "Этаж 2" } };
+                Assert.Single(levels.Distinct(compare));
+                Assert.Null(new acc_ref_adapters(db) { Name = "Суточный архив" }.AdapterType);
+            }
+        }
+
+        [Fact]
         public void EnumAvalDBs_SkipsADatabaseEntryWithoutClsid()
         {
             const string keyPath = @"Software\НТЦ Zendevio\Энергоресурсы";
