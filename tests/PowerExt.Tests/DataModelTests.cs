@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
+using System.Xml.Linq;
+using Microsoft.Win32;
 using MSSQLDrvDotNet;
 using MySqlConnector;
 using PowerExt;
+using PowerExt.References;
 using PowerExt.References.Forms;
+using PowerHttpServer;
 using SQLDriver2;
 using Xunit;
 
@@ -208,6 +215,117 @@ namespace PowerExt.Tests
             timer.Start();
             try { return edit(); }
             finally { timer.Dispose(); }
+        }
+
+        [Fact]
+        public void AddinParams_InUseByAnyRecord_AreKept_OnlyUnusedOnesAreCollapsed()
+        {
+            var customerParams = new AddinsParamsClass(stg, AddinsParamsClass.TableDB.Customer);
+            var typeParams = new AddinsParamsClass(stg, AddinsParamsClass.TableDB.DevicesTypes);
+            var floor = new AddinParam { Name = "Этаж", Type = AddinParamsTypes.Целое };
+            foreach (var p in new[] { new AddinParam { Name = "Подъезд", Type = AddinParamsTypes.Целое }, floor, new AddinParam { Name = "Корпус" } })
+                customerParams.AddParameter(p);
+            foreach (var p in new[] { new AddinParam { Name = "Класс точности" }, new AddinParam { Name = "Поверка", Type = AddinParamsTypes.Дата } })
+                typeParams.AddParameter(p);
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                new customers(db) { Name = "ООО Ромашка", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Подъезд\" value=\"2\"/></params>") };
+                new customers(db) { Name = "ООО Лютик", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Этаж\" value=\"3\"/></params>") };
+                new Devices_Type(db) { Name = "Счетчик тепла", ADDIN_PARAMS = XElement.Parse("<params><param name=\"Класс точности\" value=\"2\"/></params>") };
+                db.SubmitChanges();
+            }
+            Assert.False(customerParams.CanRemove(floor));
+            customerParams.RemoveParam(floor);
+            Assert.Equal("ООО Лютик", ((List<customers>)customerParams.RefWithParam(floor).Single()).Single().Name);
+            customerParams.Collaps();
+            typeParams.Collaps();
+            Assert.Equal(new[] { "Подъезд", "Этаж" }, customerParams.GetParameters().Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Класс точности" }, typeParams.GetParameters().Select(p => p.Name));
+        }
+
+        [Fact]
+        public void IsParent_IsTrueForTheGroupsAboveTheRecordOnly()
+        {
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var chains = new[]
+                {
+                    new IReference[] { new streets(db) { Name = "Вологодская обл." }, new streets(db) { Name = "г. Вологда" }, new streets(db) { Name = "Мира" } },
+                    new IReference[] { new Devices_Type(db) { Name = "Счетчики" }, new Devices_Type(db) { Name = "Электросчетчики" }, new Devices_Type(db) { Name = "СЭТ-4ТМ" } },
+                    new IReference[] { new okonh(db) { Name = "Промышленность" }, new okonh(db) { Name = "Энергетика" }, new okonh(db) { Name = "Электростанции" } },
+                    new IReference[] { new property(db) { Name = "Государственная" }, new property(db) { Name = "Муниципальная" }, new property(db) { Name = "Городская" } },
+                    new IReference[] { new customers(db) { Name = "Холдинг" }, new customers(db) { Name = "Филиал" }, new customers(db) { Name = "Цех" } }
+                };
+                db.SubmitChanges();
+                foreach (var c in chains)
+                {
+                    c[1].set_GroupId(c[0].Id);
+                    c[2].set_GroupId(c[1].Id);
+                }
+                db.SubmitChanges();
+                foreach (var c in chains)
+                {
+                    Assert.True(c[2].IsParent(c[1]), c[2].Name);
+                    Assert.True(c[2].IsParent(c[0]), c[2].Name);
+                    Assert.False(c[1].IsParent(c[2]), c[1].Name);
+                    Assert.False(c[0].IsParent(c[1]), c[0].Name);
+                    Assert.False(c[2].IsParent(c[2]), c[2].Name);
+                }
+            }
+        }
+
+        [Fact]
+        public void Converters_StoreTheirStorageType_LevelTypesEqualByIdHashAlike_BareAdapterRefHasNoType()
+        {
+            var oracle = new OracleArrayByteConverter();
+            Assert.IsType(oracle.StorageType, oracle.ConvertToStorageType("Счетчик"));
+            Assert.Equal("Счетчик", oracle.ConvertFromStorageType(oracle.ConvertToStorageType("Счетчик")));
+            var serverType = ArrayByteConverter.ServerType;
+            try
+            {
+                ArrayByteConverter.ServerType = ServerTypes.Firebird;
+                var conv = new ArrayByteConverter();
+                Assert.IsType(conv.StorageType, conv.ConvertToStorageType("Счетчик"));
+            }
+            finally { ArrayByteConverter.ServerType = serverType; }
+
+            var compare = (IEqualityComparer<acc_LevelType>)Activator.CreateInstance(typeof(acc_LevelType).Assembly.GetType("PowerExt.CompareLevelType"), true);
+            using (var db = dbPowerExtDataContext.PowerExt(stg))
+            {
+                var levels = new[] { new acc_LevelType(db) { Id_LevelType = 5, Name = "Этаж" }, new acc_LevelType(db) { Id_LevelType = 5, Name = "Этаж 2" } };
+                Assert.Single(levels.Distinct(compare));
+                Assert.Null(new acc_ref_adapters(db) { Name = "Суточный архив" }.AdapterType);
+            }
+        }
+
+        [Fact]
+        public void EnumAvalDBs_SkipsADatabaseEntryWithoutClsid()
+        {
+            const string keyPath = @"Software\НТЦ Zendevio\Энергоресурсы";
+            string dir = Path.Combine(Path.GetTempPath(), "PowerExt.Tests." + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            string noClsid = Guid.NewGuid().ToString("B").ToUpper(), mysql = Guid.NewGuid().ToString("B").ToUpper();
+            Directory.CreateDirectory(Path.Combine(dir, "Config"));
+            File.WriteAllText(Path.Combine(dir, "Config", "Power.ini"), "[Databases]\r\n" + noClsid + "=\r\n" + mysql + "=\r\n\r\n[" + noClsid
+                + "]\r\nName_Database=Новая\r\n\r\n[" + mysql + "]\r\nName_Database=Рабочая\r\nCLSID=" + Db.MySqlClsid + "\r\n", Encoding.GetEncoding(1251));
+            object oldDir;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+            {
+                oldDir = key.GetValue("InstallDir");
+                key.SetValue("InstallDir", dir);
+            }
+            try
+            {
+                Assert.Equal(new[] { mysql + " Рабочая" }, DBInfo.enumAvalDBs().Select(d => d.id + " " + d.Name));
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+                {
+                    if (oldDir != null) key.SetValue("InstallDir", oldDir);
+                    else key.DeleteValue("InstallDir", false);
+                }
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
