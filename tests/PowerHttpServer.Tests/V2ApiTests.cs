@@ -53,6 +53,11 @@ namespace PowerHttpServer.Tests
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Get, "apiv2/objects/" + id + "/data?begin_date=2020-01-01", root).StatusCode);
 
             Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "apiv2/objects", root, new JObject { ["name"] = "Без типа" }).StatusCode);
+            // a parameter id that is not a number: the error comes back and the object is not stored
+            Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "apiv2/objects", root,
+                new JObject { ["name"] = "Ошибка " + u, ["type_id"] = typeId, ["parameters"] = new JArray(new JObject { ["parameter_id"] = "П1", ["value"] = "1" }) }).StatusCode);
+            using (var db = V2())
+                Assert.DoesNotContain(db.QueryInTransaction<objects>(), x => x.name == "Ошибка " + u);
             Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Get, "apiv2/objects/999999/data", root).StatusCode);
         }
 

@@ -463,7 +463,7 @@ namespace PowerHttpServer.Controllers.v2 {
                     dbPower.commit();
                 }
 
-                return Ok(new ObjectModel(o, user));
+                return ans ?? Ok(new ObjectModel(o, user));
             }
         }
         /// <summary>
