@@ -71,9 +71,13 @@ namespace PowerHttpServer.Tests
             long par = (long) t["parameters"].First()["parameter_id"];
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/parameter/" + par, root).StatusCode);
             Assert.Single(f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).Json()["parameters"]);
+            // a type without parameters is still found; a deleted one is not
+            Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/parameter/" + (long) t["parameters"].Last()["parameter_id"], root).StatusCode);
+            Assert.Empty(f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).Json()["parameters"]);
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/" + typeId, root).StatusCode);
             using (var db = V2())
                 Assert.DoesNotContain(db.QueryInTransaction<objects_types>(), x => x.id_type == typeId);
+            Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Delete, "apiv2/objects/type/" + typeId, root).StatusCode);
         }
 

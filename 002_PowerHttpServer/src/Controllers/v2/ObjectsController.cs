@@ -252,12 +252,12 @@ namespace PowerHttpServer.Controllers.v2 {
                     n.Add("parameters", c);
 
                     if (id >= 0) {
-                        if (c.Count == 0)
-                            return Request.CreateResponse(HttpStatusCode.NotFound, ErrorsModel.NewError(id.ToString(), "Тип не найден", "Тип не найден", HttpStatusCode.NotFound));
                         return Ok(n);
                     }
                     ans.Add(n);
                 }
+                if (id >= 0)
+                    return Request.CreateResponse(HttpStatusCode.NotFound, ErrorsModel.NewError(id.ToString(), "Тип не найден", "Тип не найден", HttpStatusCode.NotFound));
                 return Ok(ans);
             }
         }
