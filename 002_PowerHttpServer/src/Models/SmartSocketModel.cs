@@ -283,7 +283,7 @@ namespace PowerHttpServer.Models
                         queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         // A sender is created only when none exists or the last one has stopped or
                         // never started; while one is running, no second thread is created.
@@ -312,7 +312,7 @@ namespace PowerHttpServer.Models
                         queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         send_thread = new System.Threading.Thread(SendQueue);
                         send_thread.IsBackground = true;
@@ -335,7 +335,7 @@ namespace PowerHttpServer.Models
                     // Always port 10; the individual flag is ignored here.
                     queue.Add(new Queue.QueueItem(devaddr, 10, LoraProfiles.smart_socket, lora_packet_multicast.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         send_thread = new System.Threading.Thread(SendQueue);
                         send_thread.IsBackground = true;
@@ -354,7 +354,7 @@ namespace PowerHttpServer.Models
             );
             queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet_.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
             //попытка немедленной отправки сообщения:
-            if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+            if (send_thread == null || !send_thread.IsAlive)
             {
                 send_thread = new System.Threading.Thread(SendQueue);
                 send_thread.IsBackground = true;
