@@ -280,7 +280,8 @@ namespace PowerHttpServer.Models
                             new JProperty("time", "immediately"),
                             new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(list1.ToArray(), devaddr), 0, -1)))
                         );
-                        queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                        lock (queue)
+                            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
                     if (send_thread == null || !send_thread.IsAlive)
@@ -309,7 +310,8 @@ namespace PowerHttpServer.Models
                             new JProperty("time", "immediately"),
                             new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(list1.ToArray(), devaddr), 0, -1)))
                         );
-                        queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                        lock (queue)
+                            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
                     if (send_thread == null || !send_thread.IsAlive)
@@ -333,7 +335,8 @@ namespace PowerHttpServer.Models
                         new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(bytes.ToArray(), devaddr), 0, -1)))
                     );
                     // Always port 10; the individual flag is ignored here.
-                    queue.Add(new Queue.QueueItem(devaddr, 10, LoraProfiles.smart_socket, lora_packet_multicast.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                    lock (queue)
+                        queue.Add(new Queue.QueueItem(devaddr, 10, LoraProfiles.smart_socket, lora_packet_multicast.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     //попытка немедленной отправки сообщения:
                     if (send_thread == null || !send_thread.IsAlive)
                     {
@@ -352,7 +355,8 @@ namespace PowerHttpServer.Models
                 new JProperty("time", "immediately"),
                 new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(bytes.ToArray(), devaddr), 0, -1)))
             );
-            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet_.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+            lock (queue)
+                queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet_.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
             //попытка немедленной отправки сообщения:
             if (send_thread == null || !send_thread.IsAlive)
             {
