@@ -517,6 +517,7 @@ namespace PowerHttpServer.Controllers
                     "Не найдено устройство", "Не найдено устройство в Lora-сервере", HttpStatusCode.NotFound));
                 if (!SmartSocketModel.SendCommand(dvxs[0], ESmart_Command.Read_schedule_crc, 0, 0, true))
                     return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(device.SERIAL_NUM, "Ошибка при передаче", "Ошибка при передаче комманды", HttpStatusCode.Forbidden));
+                Queue.QueueItem x;
                 while (true)
                 {
                     while (SmartSocketModel.answers.Count == 0)
@@ -524,12 +525,14 @@ namespace PowerHttpServer.Controllers
                         if (SmartSocketModel.queue.Count == 0) return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(device.SERIAL_NUM, "Не получен ответ.", "Не получен ответ от устройства.", HttpStatusCode.Forbidden));
                         Thread.Sleep(200);
                     }
-                    var res = SmartSocketModel.answers[0];
-                    if (res.ResponseContent.ToUpper().StartsWith("0B0FF30A") == false || !string.Equals(res.DevAddr, dvxs[0].DevAddr, StringComparison.OrdinalIgnoreCase)) SmartSocketModel.answers.RemoveAt(0);
-                    else break;
+                    lock (SmartSocketModel.answers)
+                    {
+                        if (SmartSocketModel.answers.Count == 0) continue;
+                        x = SmartSocketModel.answers[0];
+                        SmartSocketModel.answers.RemoveAt(0);
+                    }
+                    if (x.ResponseContent.ToUpper().StartsWith("0B0FF30A") && string.Equals(x.DevAddr, dvxs[0].DevAddr, StringComparison.OrdinalIgnoreCase)) break;
                 }
-                var x = SmartSocketModel.answers[0];
-                SmartSocketModel.answers.RemoveAt(0);
                 byte[] b = Utils.ToByteArray(x.ResponseContent);
                 if (b.Length < 9 || b[4] > 0)
                     return Request.CreateResponse(HttpStatusCode.Forbidden, ErrorsModel.NewError(b.ElementAtOrDefault(4).ToString(), "Ошибка в ответе.", "Ошибка:" + smrtdev.ErrorCode(b.ElementAtOrDefault(4)), HttpStatusCode.Forbidden));
