@@ -68,6 +68,30 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void AddressTree_AddKeepsFilledChildren_ToListGivesAddresses()
+        {
+            string u = LoraHelp.NewAddr();
+            using (var db = Api.Db())
+            {
+                var city = new acc_PostAdress(db) { Name = "Город " + u };
+                var street = new acc_PostAdress(db) { Name = "Улица " + u, Parent_Id = city };
+                var house = new acc_PostAdress(db) { Name = "Дом " + u, Parent_Id = street };
+                var point = new acc_Point(db) { Name = "Точка " + u, Id_Adress = house };
+                db.SubmitChanges();
+                var tree = new ObjectsTree(city);
+                tree.FillTree();
+                tree.Add(new ObjectsTree(point));
+                Assert.Equal(new[] { "Улица " + u, "Точка " + u }, tree.childrens.Select(c => c.Name));
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, tree.ToList().Select(a => a.Name));
+                // as api/smartsockets/addresses builds it: a root wrapping a string, a chain per address
+                var root = new ObjectsTree("");
+                root.AddLeaf(house);
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, root.ToList().Select(a => a.Name));
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, new DataTree(root).ToAddressList().Select(a => a.Name));
+            }
+        }
+
+        [Fact]
         public void ServiceTypesAndEventsOnMonth()
         {
             string dev = LoraHelp.NewAddr();

@@ -272,9 +272,10 @@ namespace PowerHttpServer.Models
         public List<acc_PostAdress> ToAddressList()
         {
             var lst = new List<acc_PostAdress>();
-            // Every node must hold an acc_PostAdress or null. Any other object makes the cast
-            // throw InvalidCastException.
-            lst.Add((acc_PostAdress)GetObject());
+            // Only nodes holding an acc_PostAdress are listed; a root wrapping a string and points
+            // are skipped.
+            if (GetObject() is acc_PostAdress)
+                lst.Add((acc_PostAdress)GetObject());
 
             if (childrens != null)
                 lst.AddRange(childrens.SelectMany(c => c.ToAddressList()));
@@ -488,9 +489,7 @@ namespace PowerHttpServer.Models
                 foreach (acc_PostAdress p in pnt.acc_PostAdressCollection)
                 {
                     var c = new ObjectsTree(p);
-                    // Children added here go into childrens only, not Items, so their parent stays
-                    // unset.
-                    childrens.Add(c);
+                    Add(c);
                     c.FillTree();
                 }
             }
@@ -525,7 +524,8 @@ namespace PowerHttpServer.Models
         public List<acc_PostAdress> ToList()
         {
             var lst = new List<acc_PostAdress>();
-            lst.Add((acc_PostAdress)GetObject());
+            if (GetObject() is acc_PostAdress)
+                lst.Add((acc_PostAdress)GetObject());
 
             if (childrens != null)
                 lst.AddRange(childrens.SelectMany(c => c.ToList()));
