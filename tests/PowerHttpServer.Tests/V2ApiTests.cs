@@ -1,7 +1,9 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
+using PowerHttpServer.Models;
 using SQLDriver2;
 using Xunit;
 
@@ -51,6 +53,11 @@ namespace PowerHttpServer.Tests
             Assert.Equal("43", (string) o["parameters"].Single()["values"].Single()["value"]);
             Assert.Contains(f.Send(HttpMethod.Get, "apiv2/objects", root).Json(), x => (long) x["object_id"] == id);
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Get, "apiv2/objects/" + id + "/data?begin_date=2020-01-01", root).StatusCode);
+            // a reading of an "updated" parameter; an end of DateTime.MinValue means no upper bound
+            long current = (long) t["parameters"].First(p => (string) p["name"] == "Ток")["parameter_id"];
+            f.Send(HttpMethod.Put, "apiv2/objects/" + id, root, new JObject { ["label"] = "Метка", ["parameters"] = new JArray(new JObject { ["parameter_id"] = current, ["value"] = "5" }) }).Json();
+            using (var db = V2())
+                Assert.Equal("5", new ObjectModel(db.GetObjectByKey<objects>(id), db.QueryInTransaction<user_accounts>().First(x => x.Login == "Root"), DateTime.MinValue, DateTime.MinValue).parameters.Single().values.Single().value);
 
             Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "apiv2/objects", root, new JObject { ["name"] = "Без типа" }).StatusCode);
             // a parameter id that is not a number: the error comes back and the object is not stored

@@ -135,8 +135,10 @@ namespace PowerHttpServer.Models
         {
             // Moving the end to midnight after its own date makes a date-only end cover that whole
             // day. An end of day D at 15:00 becomes D+1 at 00:00. An end on the last representable
-            // day makes AddDays throw ArgumentOutOfRangeException.
-            end = end.Date.AddDays(1);
+            // day makes AddDays throw ArgumentOutOfRangeException. An end of DateTime.MinValue
+            // stays, meaning no upper bound.
+            if (end > DateTime.MinValue)
+                end = end.Date.AddDays(1);
             var query = obj.Session.QueryInTransaction<param_data>()
                  .Where(d => d.Object == obj && d.Parameter == obj_param)
                  .OrderBy(d => d.datetime);
