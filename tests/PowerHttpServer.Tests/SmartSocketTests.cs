@@ -99,8 +99,11 @@ namespace PowerHttpServer.Tests
             using (var db = Api.Db())
             {
                 var type = new acc_EventType(db) { Name = "Замена лампы " + dev };
-                new acc_realdevice_history(db) { event_type = type, device = db.GetObjectByKey<acc_RealDevice>(id), event_begin = new DateTime(2019, 3, 14, 10, 0, 0) };
+                var real = db.GetObjectByKey<acc_RealDevice>(id);
+                new acc_realdevice_history(db) { event_type = type, device = real, event_begin = new DateTime(2019, 3, 14, 10, 0, 0) };
                 db.SubmitChanges();
+                // not ended yet, so no end date
+                Assert.Null(new GroupedEvents(real, db.QueryInTransaction<acc_realdevice_history>().Where(h => h.device == real).GroupBy(h => h.device).Single()).events.Single().end_date);
             }
             Assert.Contains(JArray.Parse(f.Get("api/smartsockets/servicetypes")), t => (string)t["name"] == "Замена лампы " + dev);
             Assert.Contains(new DateTime(2019, 3, 14).ToShortDateString(), JArray.Parse(f.Get("api/smartsockets/events_on_month?id=2019-03-20")).Select(t => (string)t));

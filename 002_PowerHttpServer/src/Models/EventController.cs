@@ -34,7 +34,7 @@ namespace PowerHttpServer.Models
         [System.Runtime.Serialization.DataMemberAttribute]
         public DateTime begin_date;
         [System.Runtime.Serialization.DataMemberAttribute]
-        public DateTime end_date;
+        public DateTime? end_date;
         [System.Runtime.Serialization.DataMemberAttribute]
         public string comment;
 
@@ -42,10 +42,11 @@ namespace PowerHttpServer.Models
         public Event(acc_realdevice_history ev)
         {
             name = ev.event_type.Name;
-            // event_begin and event_end must both be set, because .Value on a null one throws
-            // InvalidOperationException. event_type must not be null either.
+            // event_begin must be set, because .Value on a null one throws
+            // InvalidOperationException. event_type must not be null either. An event not ended
+            // yet has no end_date.
             begin_date = ev.event_begin.Value;
-            end_date = ev.event_end.Value;
+            end_date = ev.event_end;
             comment = ev.comment;
         }
     }
