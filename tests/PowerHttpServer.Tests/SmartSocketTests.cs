@@ -68,6 +68,30 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void AddressTree_AddKeepsFilledChildren_ToListGivesAddresses()
+        {
+            string u = LoraHelp.NewAddr();
+            using (var db = Api.Db())
+            {
+                var city = new acc_PostAdress(db) { Name = "Город " + u };
+                var street = new acc_PostAdress(db) { Name = "Улица " + u, Parent_Id = city };
+                var house = new acc_PostAdress(db) { Name = "Дом " + u, Parent_Id = street };
+                var point = new acc_Point(db) { Name = "Точка " + u, Id_Adress = house };
+                db.SubmitChanges();
+                var tree = new ObjectsTree(city);
+                tree.FillTree();
+                tree.Add(new ObjectsTree(point));
+                Assert.Equal(new[] { "Улица " + u, "Точка " + u }, tree.childrens.Select(c => c.Name));
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, tree.ToList().Select(a => a.Name));
+                // as api/smartsockets/addresses builds it: a root wrapping a string, a chain per address
+                var root = new ObjectsTree("");
+                root.AddLeaf(house);
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, root.ToList().Select(a => a.Name));
+                Assert.Equal(new[] { "Город " + u, "Улица " + u, "Дом " + u }, new DataTree(root).ToAddressList().Select(a => a.Name));
+            }
+        }
+
+        [Fact]
         public void ServiceTypesAndEventsOnMonth()
         {
             string dev = LoraHelp.NewAddr();
@@ -75,8 +99,11 @@ namespace PowerHttpServer.Tests
             using (var db = Api.Db())
             {
                 var type = new acc_EventType(db) { Name = "Замена лампы " + dev };
-                new acc_realdevice_history(db) { event_type = type, device = db.GetObjectByKey<acc_RealDevice>(id), event_begin = new DateTime(2019, 3, 14, 10, 0, 0) };
+                var real = db.GetObjectByKey<acc_RealDevice>(id);
+                new acc_realdevice_history(db) { event_type = type, device = real, event_begin = new DateTime(2019, 3, 14, 10, 0, 0) };
                 db.SubmitChanges();
+                // not ended yet, so no end date
+                Assert.Null(new GroupedEvents(real, db.QueryInTransaction<acc_realdevice_history>().Where(h => h.device == real).GroupBy(h => h.device).Single()).events.Single().end_date);
             }
             Assert.Contains(JArray.Parse(f.Get("api/smartsockets/servicetypes")), t => (string)t["name"] == "Замена лампы " + dev);
             Assert.Contains(new DateTime(2019, 3, 14).ToShortDateString(), JArray.Parse(f.Get("api/smartsockets/events_on_month?id=2019-03-20")).Select(t => (string)t));

@@ -1,7 +1,9 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
+using PowerHttpServer.Models;
 using SQLDriver2;
 using Xunit;
 
@@ -51,8 +53,18 @@ namespace PowerHttpServer.Tests
             Assert.Equal("43", (string) o["parameters"].Single()["values"].Single()["value"]);
             Assert.Contains(f.Send(HttpMethod.Get, "apiv2/objects", root).Json(), x => (long) x["object_id"] == id);
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Get, "apiv2/objects/" + id + "/data?begin_date=2020-01-01", root).StatusCode);
+            // a reading of an "updated" parameter; an end of DateTime.MinValue means no upper bound
+            long current = (long) t["parameters"].First(p => (string) p["name"] == "Ток")["parameter_id"];
+            f.Send(HttpMethod.Put, "apiv2/objects/" + id, root, new JObject { ["label"] = "Метка", ["parameters"] = new JArray(new JObject { ["parameter_id"] = current, ["value"] = "5" }) }).Json();
+            using (var db = V2())
+                Assert.Equal("5", new ObjectModel(db.GetObjectByKey<objects>(id), db.QueryInTransaction<user_accounts>().First(x => x.Login == "Root"), DateTime.MinValue, DateTime.MinValue).parameters.Single().values.Single().value);
 
             Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "apiv2/objects", root, new JObject { ["name"] = "Без типа" }).StatusCode);
+            // a parameter id that is not a number: the error comes back and the object is not stored
+            Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "apiv2/objects", root,
+                new JObject { ["name"] = "Ошибка " + u, ["type_id"] = typeId, ["parameters"] = new JArray(new JObject { ["parameter_id"] = "П1", ["value"] = "1" }) }).StatusCode);
+            using (var db = V2())
+                Assert.DoesNotContain(db.QueryInTransaction<objects>(), x => x.name == "Ошибка " + u);
             Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Get, "apiv2/objects/999999/data", root).StatusCode);
         }
 
@@ -66,9 +78,13 @@ namespace PowerHttpServer.Tests
             long par = (long) t["parameters"].First()["parameter_id"];
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/parameter/" + par, root).StatusCode);
             Assert.Single(f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).Json()["parameters"]);
+            // a type without parameters is still found; a deleted one is not
+            Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/parameter/" + (long) t["parameters"].Last()["parameter_id"], root).StatusCode);
+            Assert.Empty(f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).Json()["parameters"]);
             Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Delete, "apiv2/objects/type/" + typeId, root).StatusCode);
             using (var db = V2())
                 Assert.DoesNotContain(db.QueryInTransaction<objects_types>(), x => x.id_type == typeId);
+            Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Get, "apiv2/objects/type/" + typeId, root).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Delete, "apiv2/objects/type/" + typeId, root).StatusCode);
         }
 

@@ -135,8 +135,10 @@ namespace PowerHttpServer.Models
         {
             // Moving the end to midnight after its own date makes a date-only end cover that whole
             // day. An end of day D at 15:00 becomes D+1 at 00:00. An end on the last representable
-            // day makes AddDays throw ArgumentOutOfRangeException.
-            end = end.Date.AddDays(1);
+            // day makes AddDays throw ArgumentOutOfRangeException. An end of DateTime.MinValue
+            // stays, meaning no upper bound.
+            if (end > DateTime.MinValue)
+                end = end.Date.AddDays(1);
             var query = obj.Session.QueryInTransaction<param_data>()
                  .Where(d => d.Object == obj && d.Parameter == obj_param)
                  .OrderBy(d => d.datetime);
@@ -272,9 +274,10 @@ namespace PowerHttpServer.Models
         public List<acc_PostAdress> ToAddressList()
         {
             var lst = new List<acc_PostAdress>();
-            // Every node must hold an acc_PostAdress or null. Any other object makes the cast
-            // throw InvalidCastException.
-            lst.Add((acc_PostAdress)GetObject());
+            // Only nodes holding an acc_PostAdress are listed; a root wrapping a string and points
+            // are skipped.
+            if (GetObject() is acc_PostAdress)
+                lst.Add((acc_PostAdress)GetObject());
 
             if (childrens != null)
                 lst.AddRange(childrens.SelectMany(c => c.ToAddressList()));
@@ -488,9 +491,7 @@ namespace PowerHttpServer.Models
                 foreach (acc_PostAdress p in pnt.acc_PostAdressCollection)
                 {
                     var c = new ObjectsTree(p);
-                    // Children added here go into childrens only, not Items, so their parent stays
-                    // unset.
-                    childrens.Add(c);
+                    Add(c);
                     c.FillTree();
                 }
             }
@@ -525,7 +526,8 @@ namespace PowerHttpServer.Models
         public List<acc_PostAdress> ToList()
         {
             var lst = new List<acc_PostAdress>();
-            lst.Add((acc_PostAdress)GetObject());
+            if (GetObject() is acc_PostAdress)
+                lst.Add((acc_PostAdress)GetObject());
 
             if (childrens != null)
                 lst.AddRange(childrens.SelectMany(c => c.ToList()));

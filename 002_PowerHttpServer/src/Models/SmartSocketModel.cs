@@ -280,10 +280,11 @@ namespace PowerHttpServer.Models
                             new JProperty("time", "immediately"),
                             new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(list1.ToArray(), devaddr), 0, -1)))
                         );
-                        queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                        lock (queue)
+                            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         // A sender is created only when none exists or the last one has stopped or
                         // never started; while one is running, no second thread is created.
@@ -309,10 +310,11 @@ namespace PowerHttpServer.Models
                             new JProperty("time", "immediately"),
                             new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(list1.ToArray(), devaddr), 0, -1)))
                         );
-                        queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                        lock (queue)
+                            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     }
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         send_thread = new System.Threading.Thread(SendQueue);
                         send_thread.IsBackground = true;
@@ -333,9 +335,10 @@ namespace PowerHttpServer.Models
                         new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(bytes.ToArray(), devaddr), 0, -1)))
                     );
                     // Always port 10; the individual flag is ignored here.
-                    queue.Add(new Queue.QueueItem(devaddr, 10, LoraProfiles.smart_socket, lora_packet_multicast.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+                    lock (queue)
+                        queue.Add(new Queue.QueueItem(devaddr, 10, LoraProfiles.smart_socket, lora_packet_multicast.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
                     //попытка немедленной отправки сообщения:
-                    if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+                    if (send_thread == null || !send_thread.IsAlive)
                     {
                         send_thread = new System.Threading.Thread(SendQueue);
                         send_thread.IsBackground = true;
@@ -352,9 +355,10 @@ namespace PowerHttpServer.Models
                 new JProperty("time", "immediately"),
                 new JProperty("data", (Utils.ToByteString(Utils.Data_with_CryptoLora(bytes.ToArray(), devaddr), 0, -1)))
             );
-            queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet_.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
+            lock (queue)
+                queue.Add(new Queue.QueueItem(devaddr, individual ? 3 : 2, LoraProfiles.smart_socket, lora_packet_.ToString(Newtonsoft.Json.Formatting.None), 0, false, false, false));
             //попытка немедленной отправки сообщения:
-            if (send_thread == null || send_thread.ThreadState == System.Threading.ThreadState.Stopped || send_thread.ThreadState == System.Threading.ThreadState.Unstarted)
+            if (send_thread == null || !send_thread.IsAlive)
             {
                 send_thread = new System.Threading.Thread(SendQueue);
                 send_thread.IsBackground = true;
