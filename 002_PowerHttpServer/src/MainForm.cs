@@ -66,8 +66,8 @@ namespace PowerHttpServer
         }
 
         /// <summary>
-        /// Any exception during startup is swallowed. The tray icon stays, but the server may not
-        /// be running.
+        /// An exception during startup is shown. The tray icon stays only if the server was
+        /// created, so Start can retry it; otherwise the form closes.
         /// </summary>
         private void Main_Load(object sender, EventArgs e)
         {
@@ -124,8 +124,10 @@ namespace PowerHttpServer
                     server.Start();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Ошибка запуска", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (server == null) Close();
             }
         }
 
@@ -205,8 +207,8 @@ namespace PowerHttpServer
 
         private void contextMenuStrip_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // The server can still be null if Main_Load closed early or threw. The menu items then
-            // keep their current state.
+            // The server is still null only if Main_Load closed early. The menu items then keep
+            // their current state.
             if (server == null) return;
             // Stop and Restart are enabled only while the server is working, and Start only while
             // it is not.

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using PowerExt;
@@ -66,6 +68,27 @@ namespace PowerHttpServer.Tests
                 }
             }
             finally { SynchronizationContext.SetSynchronizationContext(new SynchronizationContext()); f.EnsureStarted(); }
+        });
+
+        [Fact]
+        public void TrayStart_AnErrorBeforeTheServerIsCreatedIsShown_AndTheTrayCloses() => Ui.Run(() =>
+        {
+            string ini = Path.Combine(f.InstallDir, "Config", "Power.ini");
+            string kept = File.ReadAllText(ini, Encoding.GetEncoding(1251));
+            using (new SavedSettings(f))
+            try
+            {
+                // a database entry whose CLSID is no GUID: DBInfo.enumAvalDBs throws
+                File.AppendAllText(ini, "[{bad}]\r\nName_Database=bad\r\nCLSID=bad\r\n", Encoding.GetEncoding(1251));
+                using (var form = new MainForm((DravonexPowerHttpServer) null))
+                {
+                    string text = Ui.Modal(() => Ui.Call(form, "Main_Load", form, EventArgs.Empty));
+                    Assert.False(string.IsNullOrEmpty(text));
+                    Assert.True(form.IsDisposed);
+                    Assert.Null(Ui.Get<DravonexPowerHttpServer>(form, "server"));
+                }
+            }
+            finally { File.WriteAllText(ini, kept, Encoding.GetEncoding(1251)); }
         });
     }
 }
