@@ -195,9 +195,9 @@ namespace PowerHttpServer
 
       DravonexPowerHttpServer.UseMulticastDevice = cbUseMultDevice.Checked;
 
-      // -1 means no start-value definition is chosen, for example when the definitions tab was
-      // never opened.
-      if (cbDefStartValue.SelectedItem == null)
+      // -1 means the definitions were listed and none is chosen. A tab never opened keeps
+      // startvalue_id: the stored id, or -1 after the database changed.
+      if (cbDefStartValue.Items.Count > 0 && cbDefStartValue.SelectedItem == null)
         DravonexPowerHttpServer.DefinitionStartValueId = -1;
       else
         DravonexPowerHttpServer.DefinitionStartValueId = startvalue_id;

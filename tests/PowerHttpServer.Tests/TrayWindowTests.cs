@@ -70,6 +70,7 @@ namespace PowerHttpServer.Tests
             using (new SavedSettings(f))
             using (var frm = new SettingsServer())
             {
+                DravonexPowerHttpServer.DefinitionStartValueId = 5;
                 frm.Show();
                 Ui.Get<TextBox>(frm, "tbPass").Text = "wrong";
                 Ui.Call(frm, "bControlDB_Click", null, EventArgs.Empty);
@@ -85,6 +86,7 @@ namespace PowerHttpServer.Tests
                 Assert.Equal(f.Port + 1, DravonexPowerHttpServer.Port);
                 Assert.Equal(5, DravonexPowerHttpServer.WanCounts);
                 Assert.Equal(f.Port + 1, Settings.Default.Port);
+                Assert.Equal(5, DravonexPowerHttpServer.DefinitionStartValueId);     // the definitions tab was not opened
             }
         });
 
