@@ -61,6 +61,7 @@ namespace PowerHttpServer
         }
         public static void StartAction(string devaddr, List<dynamic> macs) 
         {
+          lock (InAction)
           if (InAction.Any(a => a.DevAddr == devaddr))
             {
               var old = InAction.First(a => a.DevAddr == devaddr);
@@ -93,7 +94,13 @@ namespace PowerHttpServer
         static List<Motion> InAction = new List<Motion>();
         private static void Motion_MotionStop(object sender, EventArgs e)
         {
-            InAction.Remove(sender as Motion);
+            // The motion's other timers are released with it, so they send no second stop.
+            lock (InAction)
+            {
+                InAction.Remove(sender as Motion);
+                foreach (var timer in ((Motion)sender).bs.Values)
+                    timer.Dispose();
+            }
         }
     }
 }

@@ -83,6 +83,30 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void MotionEnd_TheFirstLampsWaitReturnsAllItsLampsToAutoOnce()
+        {
+            string motion = LoraHelp.NewAddr("0D"), lamp1 = LoraHelp.NewAddr(), lamp2 = LoraHelp.NewAddr();
+            Func<string, int> autos = lamp => LoraHelp.Downlinks(f, lamp).Count(d => ((string)d["body"]["data"]).StartsWith("070A0501"));
+            using (new SavedSettings(f))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SavedSettings.Cfg));
+                File.WriteAllText(SavedSettings.Cfg, new JObject
+                {
+                    ["UseMotionSens"] = true,
+                    ["MotionMAC"] = new JArray(new JObject { ["ls"] = motion, ["macs"] = new JArray(
+                        new JObject { ["mac"] = lamp1, ["wait"] = 1 }, new JObject { ["mac"] = lamp2, ["wait"] = 2 }) })
+                }.ToString());
+                f.Server.LoadSettings();
+                Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(motion, 2, "01"));
+                Assert.True(LoraHelp.WaitFor(() => autos(lamp1) == 1 && autos(lamp2) == 1, 90));
+                // lamp2's own wait ends a minute later: the motion is over, nothing more is sent
+                Thread.Sleep(65000);
+                Assert.Equal(1, autos(lamp1));
+                Assert.Equal(1, autos(lamp2));
+            }
+        }
+
+        [Fact]
         public void MeterSchedule_PadsMonthsWithLastEvent_SendsOnlyChangedMonths()
         {
             var lines = new List<string>();
