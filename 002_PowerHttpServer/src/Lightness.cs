@@ -16,11 +16,11 @@ namespace PowerHttpServer {
 			get => _strt;
 			set {
 				_strt = value;
-				// The evening window is the LightnessInterval minutes before TimeQueueFrom, and
+				// The evening window is the LightnessInterval minutes after TimeQueueFrom, and
 				// the morning window is the minutes after TimeQueueTo. _curve resets only when a
 				// window is entered or left, so the ramp keeps counting across calls inside one
 				// window.
-				if (_strt.TimeOfDay <= DravonexPowerHttpServer.TimeQueueFrom.TimeOfDay && _strt.TimeOfDay >= DravonexPowerHttpServer.TimeQueueFrom.AddMinutes(-DravonexPowerHttpServer.LightnessInterval).TimeOfDay) {
+				if (_strt.TimeOfDay >= DravonexPowerHttpServer.TimeQueueFrom.TimeOfDay && _strt.TimeOfDay <= DravonexPowerHttpServer.TimeQueueFrom.AddMinutes(DravonexPowerHttpServer.LightnessInterval).TimeOfDay) {
 					IsMorning = false;
 					if (!IsEvening) _curve = 0;
 					IsEvening = true;
@@ -128,8 +128,8 @@ namespace PowerHttpServer {
 					}
 				} else {
 					var item = Controllers.FirstOrDefault(m => m.Id == devaddr);
-					// An unknown devaddr gets a new entry with a null reading list.
-					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, null));
+					// An unknown devaddr gets a new entry with an empty reading list.
+					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, new List<float>()));
 					foreach (var item1 in Controllers.Where(m => m.Id == devaddr)) {
 						item.Dimming = _curve >= curve ? 0
 							: Math.Max((int)dimm * (curve - _curve) / curve, 20);
@@ -145,7 +145,7 @@ namespace PowerHttpServer {
 					}
 				} else {
 					var item = Controllers.FirstOrDefault(m => m.Id == devaddr);
-					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, null));
+					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, new List<float>()));
 					foreach (var item1 in Controllers.Where(m => m.Id == devaddr)) {
 						item.Dimming = _curve > curve ? (int)dimm
 							: Math.Max((int)dimm * _curve / curve, 20);
@@ -157,7 +157,7 @@ namespace PowerHttpServer {
 						item.Dimming = (int)dimm;
 				} else {
 					var item = Controllers.FirstOrDefault(m => m.Id == devaddr);
-					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, null));
+					if (item == null) Controllers.Add(item = new LightnessItem(DateTime.MinValue, devaddr, new List<float>()));
 					foreach (var item1 in Controllers.Where(m => m.Id == devaddr)) {
 						item1.Dimming = (int)dimm;
 					}

@@ -107,6 +107,35 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void Lightness_EveningRampRisesAfterTimeQueueFrom_ALampWithoutReadingsGetsTheDarkBand()
+        {
+            string lamp = LoraHelp.NewAddr();
+            using (new SavedSettings(f))
+            {
+                DravonexPowerHttpServer.TimeQueueFrom = DateTime.Now.AddMinutes(-1);
+                DravonexPowerHttpServer.TimeQueueTo = DateTime.Now.AddHours(-3);
+                // the queue worker's new day (see above) passes before the next test queues anything
+                Thread.Sleep(2500);
+                DravonexPowerHttpServer.LightnessInterval = 30;
+                DravonexPowerHttpServer.LightnessWait = 5;
+                DravonexPowerHttpServer.UseMulticastLightness = false;
+                DravonexPowerHttpServer.SetLightnessDimming = new[] { new LightnessDimming(70, 0, 10) };
+                var work = new Lightness();
+                var ramp = new List<float>();
+                work.Start(5);
+                for (int i = 0; i < 7; i++)
+                {
+                    work.SetDimming(80, lamp);
+                    ramp.Add(work.Controllers.Single(c => c.Id == lamp).Dimming);
+                    work.Start(5);
+                }
+                Assert.Equal(new float[] { 20, 26, 40, 53, 66, 80, 80 }, ramp);
+                Assert.Equal(70, work.GetDimming(lamp, out float level));
+                Assert.Equal(0, level);
+            }
+        }
+
+        [Fact]
         public void MeterSchedule_PadsMonthsWithLastEvent_SendsOnlyChangedMonths()
         {
             var lines = new List<string>();
