@@ -34,6 +34,7 @@ namespace PowerHttpServer.Admin
                 if (value == null)
                 {
                     _link.ParameterDaily = null;
+                    ((dbPowerExtDataContext)_resurs.Session).SubmitChanges();
                     return;
                 }
                 var acc = value.ObjectDB as acc_ref_parameter;
@@ -65,6 +66,7 @@ namespace PowerHttpServer.Admin
                 if (value == null)
                 {
                     _link.ParameterHourly = null;
+                    ((dbPowerExtDataContext)_resurs.Session).SubmitChanges();
                     return;
                 }
                 var acc = value.ObjectDB as acc_ref_parameter;
@@ -97,7 +99,7 @@ namespace PowerHttpServer.Admin
         {
             get
             {
-                return RealDevice.Name;
+                return RealDevice == null ? "" : RealDevice.Name;
             }
         }
 
