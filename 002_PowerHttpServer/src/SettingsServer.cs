@@ -405,7 +405,7 @@ namespace PowerHttpServer
 
     private void cbDefStartValue_SelectedIndexChanged(object sender, EventArgs e)
     {
-      startvalue_id = ((Def_Value)cbDefStartValue.SelectedItem).item.ID;
+      startvalue_id = cbDefStartValue.SelectedItem == null ? -1 : ((Def_Value)cbDefStartValue.SelectedItem).item.ID;
     }
 
     protected override void Dispose(bool disposing)
