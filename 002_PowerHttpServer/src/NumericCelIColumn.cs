@@ -34,8 +34,8 @@ namespace PowerHttpServer
           ctl.Minimum = (Decimal) ((NumericColumn) OwningColumn).Minimum;
           ctl.Maximum = (Decimal) ((NumericColumn) OwningColumn).Maximum;
           ctl.DecimalPlaces = ((NumericColumn) OwningColumn).Decimal ;
-          // A null cell starts at zero. Any type not listed here, such as decimal or long, leaves
-          // the control's previous value in place.
+          // A null cell starts at zero. Any type not listed here, such as long, leaves the
+          // control's previous value in place.
           if (Value == null)
               ctl.Value = (decimal)DefaultNewRowValue;
           else if (Value is int)
@@ -48,6 +48,8 @@ namespace PowerHttpServer
               ctl.Value = (decimal)(double)Value;
           else if( Value is float   )
               ctl.Value = (decimal)(float)Value;
+          else if (Value is decimal)
+              ctl.Value = (decimal)Value;
           
           }
 
