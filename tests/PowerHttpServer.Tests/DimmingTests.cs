@@ -83,6 +83,59 @@ namespace PowerHttpServer.Tests
         }
 
         [Fact]
+        public void MotionEnd_TheFirstLampsWaitReturnsAllItsLampsToAutoOnce()
+        {
+            string motion = LoraHelp.NewAddr("0D"), lamp1 = LoraHelp.NewAddr(), lamp2 = LoraHelp.NewAddr();
+            Func<string, int> autos = lamp => LoraHelp.Downlinks(f, lamp).Count(d => ((string)d["body"]["data"]).StartsWith("070A0501"));
+            using (new SavedSettings(f))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SavedSettings.Cfg));
+                File.WriteAllText(SavedSettings.Cfg, new JObject
+                {
+                    ["UseMotionSens"] = true,
+                    ["MotionMAC"] = new JArray(new JObject { ["ls"] = motion, ["macs"] = new JArray(
+                        new JObject { ["mac"] = lamp1, ["wait"] = 1 }, new JObject { ["mac"] = lamp2, ["wait"] = 2 }) })
+                }.ToString());
+                f.Server.LoadSettings();
+                Assert.Equal(HttpStatusCode.NoContent, f.Lora.PostUplink(motion, 2, "01"));
+                Assert.True(LoraHelp.WaitFor(() => autos(lamp1) == 1 && autos(lamp2) == 1, 90));
+                // lamp2's own wait ends a minute later: the motion is over, nothing more is sent
+                Thread.Sleep(65000);
+                Assert.Equal(1, autos(lamp1));
+                Assert.Equal(1, autos(lamp2));
+            }
+        }
+
+        [Fact]
+        public void Lightness_EveningRampRisesAfterTimeQueueFrom_ALampWithoutReadingsGetsTheDarkBand()
+        {
+            string lamp = LoraHelp.NewAddr();
+            using (new SavedSettings(f))
+            {
+                DravonexPowerHttpServer.TimeQueueFrom = DateTime.Now.AddMinutes(-1);
+                DravonexPowerHttpServer.TimeQueueTo = DateTime.Now.AddHours(-3);
+                // the queue worker's new day (see above) passes before the next test queues anything
+                Thread.Sleep(2500);
+                DravonexPowerHttpServer.LightnessInterval = 30;
+                DravonexPowerHttpServer.LightnessWait = 5;
+                DravonexPowerHttpServer.UseMulticastLightness = false;
+                DravonexPowerHttpServer.SetLightnessDimming = new[] { new LightnessDimming(70, 0, 10) };
+                var work = new Lightness();
+                var ramp = new List<float>();
+                work.Start(5);
+                for (int i = 0; i < 7; i++)
+                {
+                    work.SetDimming(80, lamp);
+                    ramp.Add(work.Controllers.Single(c => c.Id == lamp).Dimming);
+                    work.Start(5);
+                }
+                Assert.Equal(new float[] { 20, 26, 40, 53, 66, 80, 80 }, ramp);
+                Assert.Equal(70, work.GetDimming(lamp, out float level));
+                Assert.Equal(0, level);
+            }
+        }
+
+        [Fact]
         public void MeterSchedule_PadsMonthsWithLastEvent_SendsOnlyChangedMonths()
         {
             var lines = new List<string>();
