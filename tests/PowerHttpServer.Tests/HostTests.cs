@@ -5,8 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using PowerHttpServer.Models;
+using SQLDriver2;
 using Xunit;
 
 namespace PowerHttpServer.Tests
@@ -82,6 +86,34 @@ namespace PowerHttpServer.Tests
 
             Assert.Equal(HttpStatusCode.Unauthorized, f.Send(HttpMethod.Get, "api/user").StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, f.Send(HttpMethod.Get, "api/admin/state").StatusCode);
+
+            // Two callers of one controller at once keep their own sessions: Root (v2 authority) sends
+            // its new object's body only after Admin's request has passed the same filter.
+            using (var db = new dbPowerv2((dbPowerv2.ServerTypes) DravonexPowerHttpServer.Stg.SType, DravonexPowerHttpServer.Stg.Storage))
+            {
+                db.QueryInTransaction<user_accounts>().First(u => u.Login == "Root").authority = true;
+                db.commit();
+            }
+            string root = f.RootToken;
+            var type = new JObject { ["name"] = "Тип " + Api.Uid(), ["parameters"] = new JArray(new JObject { ["name"] = "П", ["type"] = "constant" }) };
+            int typeId = (int) f.Send(HttpMethod.Post, "apiv2/objects/type", root, type).Json()["type_id"];
+            Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Get, "apiv2/objects", token).StatusCode);
+            AuthUser rootSession = DravonexPowerHttpServer.SessionsList.Single(s => s.Tokens.Access_token == new Guid(root));
+            var before = rootSession.User;
+            byte[] body = Encoding.UTF8.GetBytes(new JObject { ["name"] = "Объект", ["type_id"] = typeId }.ToString());
+            using (var tcp = new TcpClient("127.0.0.1", f.Port))
+            {
+                NetworkStream stream = tcp.GetStream();
+                byte[] head = Encoding.ASCII.GetBytes("POST /apiv2/objects HTTP/1.1\r\nHost: 127.0.0.1\r\nAuthorization: Bearer " + root +
+                    "\r\nContent-Type: application/json\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                stream.Write(head, 0, head.Length);
+                for (int i = 0; i < 100 && rootSession.User == before; i++)   // the filter refreshes the session's user
+                    Thread.Sleep(50);
+                Thread.Sleep(200);
+                Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Get, "apiv2/objects", token).StatusCode);
+                stream.Write(body, 0, body.Length);
+                Assert.Equal("HTTP/1.1 200 OK", new StreamReader(stream).ReadLine());
+            }
         }
     }
 }

@@ -20,6 +20,9 @@ namespace Unity.SelfHostWebApiOwin
 
         public override void OnActionExecuting(HttpActionContext actionContext)
         {
+            // The attribute, and the Session injected into it, serve every request to the action at
+            // once: a controller's own session (ISession, one per request) is the one filled.
+            ISessionClass Session = actionContext.ControllerContext.Controller is ISession ? ((ISession)actionContext.ControllerContext.Controller).Session : this.Session;
 
             // Reset first so no earlier state survives an early return. A missing Authorization
             // header leaves the request anonymous rather than rejected.
@@ -67,7 +70,7 @@ namespace Unity.SelfHostWebApiOwin
                     Session.AccessExpired = false;
                     Session.SessParam = SessParam;
                 }
-                // The cast throws if the injected ISessionClass is not a SessionClass.
+                // Session is here the controller's own, filled above.
                 if (actionContext.ControllerContext.Controller is ISession)
                     ((ISession)actionContext.ControllerContext.Controller).Session = (SessionClass)Session;
         }
