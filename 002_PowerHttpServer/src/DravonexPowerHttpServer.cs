@@ -1063,9 +1063,9 @@ namespace PowerHttpServer
                 return;
             }
 
-            var input = new byte[request.ContentLength64];
-            request.InputStream.Read(input, 0, (int) request.ContentLength64);
-            string data = request.ContentEncoding.GetString(input);
+            string data;
+            using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
+                data = reader.ReadToEnd();
 
             UplinkController.ErTelecomPost(data);
 

@@ -202,6 +202,13 @@ namespace PowerHttpServer.Tests
                             Assert.Contains(seen, e => e.DevAddr == dev && e.Dir == 0 && e.Data == "070A0502" && e.Rssi == -80);
                             Assert.DoesNotContain(seen, e => e.DevAddr == dev && e.Error);
                         }
+                        // an uplink sent chunked, without a Content-Length, is read whole
+                        var chunked = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:8080/") { Content = new StringContent(new JObject { ["DevEUI_uplink"] =
+                            new JObject { ["DevAddr"] = dev, ["DevEUI"] = eui, ["FPort"] = 3, ["payload_hex"] = "070A0503" } }.ToString(), Encoding.UTF8, "application/json") };
+                        chunked.Headers.TransferEncodingChunked = true;
+                        Assert.Equal(HttpStatusCode.NoContent, f.Http.SendAsync(chunked).Result.StatusCode);
+                        lock (seen)
+                            Assert.Contains(seen, e => e.DevAddr == dev && e.Data == "070A0503");
 
                         f.Server.Stoping();
                         Settings.Default.WanPass = "wrong";
