@@ -1046,10 +1046,19 @@ namespace PowerHttpServer
 
         private void ErTelecomUplink(IAsyncResult result)
         {
-            if (_uplink == null)
+            HttpListener uplink = _uplink;
+            if (uplink == null)
                 return;
 
-            HttpListenerContext context = _uplink.EndGetContext(result);
+            HttpListenerContext context;
+            try
+            {
+                context = uplink.EndGetContext(result);
+            }
+            catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
+            {
+                return; // слушатель остановлен, пока ждал запрос
+            }
             HttpListenerRequest request = context.Request;
             //получаем объект ответа
             HttpListenerResponse response = context.Response;
