@@ -69,8 +69,7 @@ namespace PowerHttpServer
 
         /// <summary>
         /// Extracts a quoted value such as realm="x" from a WWW-Authenticate header. Throws
-        /// ApplicationException when it is absent, so a challenge without realm or nonce escapes to
-        /// the caller as an exception.
+        /// ApplicationException when it is absent; Auth and GrabResponse then fail with it in Error.
         /// </summary>
         string GrabHeaderVar(string varName, string header)
         {
@@ -132,8 +131,17 @@ namespace PowerHttpServer
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
                     var header = response.Headers.WwwAuthenticate.ToString();
-                    _realm = GrabHeaderVar("realm", header);
-                    _nonce = GrabHeaderVar("nonce", header);
+                    try
+                    {
+                        _realm = GrabHeaderVar("realm", header);
+                        _nonce = GrabHeaderVar("nonce", header);
+                    }
+                    catch (ApplicationException e)
+                    {
+                        _busy = false;
+                        this.Error = e.Message;
+                        return false;
+                    }
 
                     
                     // Reset so the counter restarts at 1 for the new server nonce.
@@ -241,8 +249,17 @@ namespace PowerHttpServer
                 {
                     System.Diagnostics.Debug.Write($"Авторизация на сервере Lora\r\n");
                     var header = response.Headers.WwwAuthenticate.ToString();
-                    _realm = GrabHeaderVar("realm", header);
-                    _nonce = GrabHeaderVar("nonce", header);
+                    try
+                    {
+                        _realm = GrabHeaderVar("realm", header);
+                        _nonce = GrabHeaderVar("nonce", header);
+                    }
+                    catch (ApplicationException e)
+                    {
+                        _busy = false;
+                        this.Error = e.Message;
+                        return null;
+                    }
 
                     
                     _nc = 0;

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
@@ -111,6 +112,34 @@ namespace PowerHttpServer.Tests
         {
             Assert.False(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, "wrong"));
             Assert.True(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+
+            // a server that asks for Basic authentication (no nonce) is refused, and the next request is not held up
+            var basic = new HttpListener();
+            string url = "http://127.0.0.1:" + ServerFixture.FreePort();
+            basic.Prefixes.Add(url + "/");
+            basic.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = basic.GetContext();
+                        c.Response.StatusCode = 401;
+                        c.Response.AddHeader("WWW-Authenticate", "Basic realm=\"lora\"");
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                var digest = new DigestAuthFixer();
+                Assert.False(digest.Init(url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+                Assert.Null(digest.GrabResponse("/api/nodes"));
+                Assert.True(Task.Run(() => digest.GrabResponse("/api/nodes")).Wait(20000));
+            }
+            finally { basic.Close(); }
         }
 
         [Fact]
