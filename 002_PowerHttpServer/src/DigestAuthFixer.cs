@@ -340,7 +340,7 @@ namespace PowerHttpServer
             string result;
             lock (DravonexPowerHttpServer.This.LockWan)
             {
-                result = GrabResponse("/multicast_channels/" + devaddr, "DELETE");
+                result = GrabResponse("/api/multicast_channels/" + devaddr, "DELETE");
             }
             if (result == null)
                 return false;

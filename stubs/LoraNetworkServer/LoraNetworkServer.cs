@@ -261,8 +261,7 @@ namespace LoraNetwork
                 }
                 return 405;
             }
-            // DigestAuthFixer.DeleteMulticast calls /multicast_channels/{devaddr} (without api/); both are served.
-            if ((first == "api" && s.Length == 3 && second == "multicast_channels") || (first == "multicast_channels" && s.Length == 2))
+            if (first == "api" && s.Length == 3 && second == "multicast_channels")
             {
                 if (method != "DELETE")
                     return 405;

@@ -113,6 +113,15 @@ namespace PowerHttpServer.Tests
             Assert.False(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, "wrong"));
             Assert.True(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
 
+            // a multicast channel it creates it also deletes
+            var lora = new DigestAuthFixer();
+            Assert.True(lora.Init(f.Lora.Url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+            string group = LoraHelp.NewAddr("FF");
+            Assert.True(lora.SetMulticast(new Multicast { DevAddr = group, Profiles = new[] { LoraProfiles.smart_socket }, NwksKey = "11", AppsKey = "22" }));
+            Assert.Contains(f.Lora.MulticastChannels, c => (string) c["devaddr"] == group);
+            Assert.True(lora.DeleteMulticast(group));
+            Assert.DoesNotContain(f.Lora.MulticastChannels, c => (string) c["devaddr"] == group);
+
             // a server that asks for Basic authentication (no nonce) is refused, and the next request is not held up
             var basic = new HttpListener();
             string url = "http://127.0.0.1:" + ServerFixture.FreePort();
