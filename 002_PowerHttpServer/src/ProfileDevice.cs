@@ -126,9 +126,9 @@ namespace PowerHttpServer
             else
             {
                 devtype = _db.Devices_Type.FirstOrDefault(d => d.Type_Guid.ToUpper() == clsid.ToUpper());
-                // SetProfile reads devtype.Type_Guid, so it relies on the lookup above having
-                // found a row. An unrecognised GUID leaves the profile at nothing.
-                if (profile == LoraProfiles.nothing) SetProfile();
+                // SetProfile reads devtype.Type_Guid, so it runs only when the lookup above found
+                // a row. A GUID without a row, or an unrecognised one, leaves the profile at nothing.
+                if (profile == LoraProfiles.nothing && devtype != null) SetProfile();
             }
 
             // This must run after SetProfile, because the resource type is chosen from the profile
