@@ -1114,7 +1114,7 @@ namespace PowerHttpServer
                 StopDimming();
                 server.Dispose();
 
-                if (WanProtokol == LoraWanProtokol.ERTelecom)
+                if (_uplink != null)
                     ErTelecomListenerStop();
             }
 

@@ -59,6 +59,14 @@ namespace PowerHttpServer.Tests
                     Assert.Equal(stoppedBefore + 1, Logged(db, stopped));
                     Assert.NotEqual(0, Logged(db, "Lora-сервер подключен."));
                 }
+
+                // the settings dialog sets another protocol on the running server, then stops it
+                using (new SavedSettings(f))
+                {
+                    DravonexPowerHttpServer.WanProtokol = LoraWanProtokol.ERTelecom;
+                    Ui.Run(f.Server.Stoping);
+                    Assert.False(f.Server.IsWorking);
+                }
             }
             finally { Ui.Run(f.EnsureStarted); }
         }
