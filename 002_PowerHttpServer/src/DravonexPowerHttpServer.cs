@@ -1046,10 +1046,19 @@ namespace PowerHttpServer
 
         private void ErTelecomUplink(IAsyncResult result)
         {
-            if (_uplink == null)
+            HttpListener uplink = _uplink;
+            if (uplink == null)
                 return;
 
-            HttpListenerContext context = _uplink.EndGetContext(result);
+            HttpListenerContext context;
+            try
+            {
+                context = uplink.EndGetContext(result);
+            }
+            catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
+            {
+                return; // слушатель остановлен, пока ждал запрос
+            }
             HttpListenerRequest request = context.Request;
             //получаем объект ответа
             HttpListenerResponse response = context.Response;
@@ -1063,9 +1072,9 @@ namespace PowerHttpServer
                 return;
             }
 
-            var input = new byte[request.ContentLength64];
-            request.InputStream.Read(input, 0, (int) request.ContentLength64);
-            string data = request.ContentEncoding.GetString(input);
+            string data;
+            using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
+                data = reader.ReadToEnd();
 
             UplinkController.ErTelecomPost(data);
 
@@ -1105,7 +1114,7 @@ namespace PowerHttpServer
                 StopDimming();
                 server.Dispose();
 
-                if (WanProtokol == LoraWanProtokol.ERTelecom)
+                if (_uplink != null)
                     ErTelecomListenerStop();
             }
 

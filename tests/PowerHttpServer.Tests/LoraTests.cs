@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PowerExt;
@@ -111,6 +112,43 @@ namespace PowerHttpServer.Tests
         {
             Assert.False(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, "wrong"));
             Assert.True(new DigestAuthFixer().Init(f.Lora.Url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+
+            // a multicast channel it creates it also deletes
+            var lora = new DigestAuthFixer();
+            Assert.True(lora.Init(f.Lora.Url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+            string group = LoraHelp.NewAddr("FF");
+            Assert.True(lora.SetMulticast(new Multicast { DevAddr = group, Profiles = new[] { LoraProfiles.smart_socket }, NwksKey = "11", AppsKey = "22" }));
+            Assert.Contains(f.Lora.MulticastChannels, c => (string) c["devaddr"] == group);
+            Assert.True(lora.DeleteMulticast(group));
+            Assert.DoesNotContain(f.Lora.MulticastChannels, c => (string) c["devaddr"] == group);
+
+            // a server that asks for Basic authentication (no nonce) is refused, and the next request is not held up
+            var basic = new HttpListener();
+            string url = "http://127.0.0.1:" + ServerFixture.FreePort();
+            basic.Prefixes.Add(url + "/");
+            basic.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = basic.GetContext();
+                        c.Response.StatusCode = 401;
+                        c.Response.AddHeader("WWW-Authenticate", "Basic realm=\"lora\"");
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                var digest = new DigestAuthFixer();
+                Assert.False(digest.Init(url, ServerFixture.LoraUser, ServerFixture.LoraPassword));
+                Assert.Null(digest.GrabResponse("/api/nodes"));
+                Assert.True(Task.Run(() => digest.GrabResponse("/api/nodes")).Wait(20000));
+            }
+            finally { basic.Close(); }
         }
 
         [Fact]
@@ -202,6 +240,13 @@ namespace PowerHttpServer.Tests
                             Assert.Contains(seen, e => e.DevAddr == dev && e.Dir == 0 && e.Data == "070A0502" && e.Rssi == -80);
                             Assert.DoesNotContain(seen, e => e.DevAddr == dev && e.Error);
                         }
+                        // an uplink sent chunked, without a Content-Length, is read whole
+                        var chunked = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:8080/") { Content = new StringContent(new JObject { ["DevEUI_uplink"] =
+                            new JObject { ["DevAddr"] = dev, ["DevEUI"] = eui, ["FPort"] = 3, ["payload_hex"] = "070A0503" } }.ToString(), Encoding.UTF8, "application/json") };
+                        chunked.Headers.TransferEncodingChunked = true;
+                        Assert.Equal(HttpStatusCode.NoContent, f.Http.SendAsync(chunked).Result.StatusCode);
+                        lock (seen)
+                            Assert.Contains(seen, e => e.DevAddr == dev && e.Data == "070A0503");
 
                         f.Server.Stoping();
                         Settings.Default.WanPass = "wrong";
