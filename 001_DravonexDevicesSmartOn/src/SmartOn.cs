@@ -76,6 +76,8 @@ namespace Dravonex.Devices.SmartOn
         bool _openExchange = false;
         [NonSerialized]
         string _passwords = string.Empty;
+        [NonSerialized]
+        bool _secondaryInit = false;
 
         private Nullable<AccessType> _accType = null;
         private uint _autoCloseAccess = 58000;
@@ -277,8 +279,8 @@ namespace Dravonex.Devices.SmartOn
         {
             Bin2 answer;
             bool forceOpenEchange = false;
-            // This repeats until an answer arrives or reopening fails. If a query keeps getting no
-            // answer but reopening keeps succeeding, the loop never ends.
+            // A missing answer is retried once after the channel is reopened; if that try gets no
+            // answer either, or reopening fails, null is returned.
             while (true)
             {
                 // The stream is locked for one exchange only. The 5 s wait and the reopen below
@@ -289,7 +291,7 @@ namespace Dravonex.Devices.SmartOn
                 }
                 // A null answer on a query that doesn't wait is expected, so it is returned as-is
                 // with no retry.
-                if (answer == null && wait_answer)
+                if (answer == null && wait_answer && !forceOpenEchange)
                 {
                     callDebugMsg(DateTime.Now.ToString("O") + " Пробуем открыть канал");
                     System.Threading.Thread.Sleep(5000);
@@ -486,8 +488,8 @@ namespace Dravonex.Devices.SmartOn
                     {
                         // Addresses 248..253 are secondary addresses. No answer on one of them
                         // means the meter first has to be bound to that address by its serial
-                        // number.
-                        if (NetAdress > 247 && NetAdress < 254)
+                        // number, unless this runs inside the binding's own InitMeter.
+                        if (NetAdress > 247 && NetAdress < 254 && !_secondaryInit)
                         {
                             if (!UseSecondaryAddress(IOS, Serial, NetAdress))
                             {
@@ -552,10 +554,10 @@ namespace Dravonex.Devices.SmartOn
                 }
                 else
                 {
-                    if (NetAdress > 247 && NetAdress < 254)
+                    if (NetAdress > 247 && NetAdress < 254 && !_secondaryInit)
                     {
-                        // UseSecondaryAddress calls InitMeter, which calls this method again. A
-                        // meter that never answers can make the two recurse into each other.
+                        // UseSecondaryAddress calls InitMeter, which calls this method again;
+                        // there a missing answer is not met with another binding.
                         if (!UseSecondaryAddress(io, Serial, NetAdress))
                         {
                             string sMess = "Запрос на подключение - ошибка вторичной адресации";
@@ -1036,8 +1038,13 @@ namespace Dravonex.Devices.SmartOn
                 return false;
             NetAdress = net;
             Thread.Sleep(100);
-            if (!InitMeter(io))
-                return false;
+            _secondaryInit = true;
+            try
+            {
+                if (!InitMeter(io))
+                    return false;
+            }
+            finally { _secondaryInit = false; }
             return true;
         }
         /// <summary>

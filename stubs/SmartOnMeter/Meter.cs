@@ -70,6 +70,8 @@ namespace SmartOnMeter
         public decimal Voltage = 230.15m, Current = 4.321m, PowerFactor = 0.950m, Frequency = 50.00m;
         /// <summary>The next so many readings requests are answered "busy" (code 5).</summary>
         public int Busy;
+        /// <summary>Requests with this code get no answer (-1: every request is answered).</summary>
+        public int Silent = -1;
         public int Port { get; private set; }
         public event Action<string> Log;
 
@@ -159,7 +161,7 @@ namespace SmartOnMeter
             byte[] answer;
             lock (_sync) answer = Execute(code, data, out result);
             Say(string.Format("запрос {0:X2} [{1}] -> код {2}, {3} байт", code, BitConverter.ToString(data), result, answer.Length));
-            if (noAnswer) return new byte[0];
+            if (noAnswer || code == Silent) return new byte[0];
             return Bin2Frame.Encode(req[1], Address, (byte)(0x40 | (req[2] & 0x3F)), result, answer);
         }
 
@@ -176,6 +178,10 @@ namespace SmartOnMeter
                     return data.Length > 0 && data[0] == 1 ? BitConverter.GetBytes(Revision) : Encoding.ASCII.GetBytes(Version);
                 case 0x03:   // serial number
                     return BitConverter.GetBytes(Serial);
+                case 0x04:   // secondary address {net, 0x32, serial}: taken if the serial is this meter's
+                    if (data.Length == 6 && BitConverter.ToUInt32(data, 2) == Serial) Address = data[0];
+                    else if (data.Length != 0) result = 2;
+                    return new byte[0];
                 case 0x05:   // network address kept for secondary addressing: none
                     return new byte[] { 0 };
                 case 0x44:   // configuration: bit 3 = 100 A

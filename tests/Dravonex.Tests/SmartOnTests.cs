@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Dravonex.Devices.SmartOn;
 using SmartOnMeter;
 using Xunit;
@@ -75,6 +76,48 @@ namespace Dravonex.Tests
                 Assert.Equal(230.15m, afterThree[ActualReadings.U]);
                 Assert.Null(afterFour);
                 Assert.Equal(0, meter.Busy);
+            }
+        }
+
+        [Fact]
+        public void SmartOn_QueryWithoutAnswer_GivesNoResultAfterOneReopen()
+        {
+            using (var meter = new Meter { Address = 7, Silent = 0xC2 }.Start())
+            {
+                var io = new IOStream(ConnectionType.Socket, "127.0.0.1", meter.Port, 500);
+                var driver = Driver();
+
+                var calls = Task.Run(() =>
+                {
+                    var readings = driver.ActualReadings(io, ActualReadings.U);
+                    meter.Silent = 0x42;
+                    return Tuple.Create(readings, driver.GetCalibration(io), driver.SetVerification(io, SmartOn.CalibrType.Active));
+                });
+                bool ended = calls.Wait(60000);
+
+                io.Close();
+                Assert.True(ended);
+                Assert.Null(calls.Result.Item1);
+                Assert.Null(calls.Result.Item2);
+                Assert.False(calls.Result.Item3);
+            }
+        }
+
+        [Fact]
+        public void SmartOn_SecondaryAddressWithoutVersionAnswer_InitFails()
+        {
+            using (var meter = new Meter { Address = 7, Serial = 87654321, Silent = 0x0A }.Start())
+            {
+                var io = new IOStream(ConnectionType.Socket, "127.0.0.1", meter.Port, 500);
+                var driver = new SmartOn { NetAdress = 250, Serial = 87654321, DefPass = "01010101", AccType = SmartOn.AccessType.Пользователь };
+
+                var init = Task.Run(() => driver.InitMeter(io));
+                bool ended = init.Wait(30000);
+
+                io.Close();
+                Assert.True(ended);
+                Assert.False(init.Result);
+                Assert.Equal(250, meter.Address);
             }
         }
     }
