@@ -54,6 +54,23 @@ namespace Dravonex.Tests
         }
 
         [Fact]
+        public void Bin2_EncryptedData_IsReadBackFromEverySendAndAfterRefresh()
+        {
+            byte[] plain = Hex("01 02 03 04 05");
+            var query = new Bin2 { DS = 5, Code = 0x42, CryptoKey = "01010101", Encrypt = true, Data = (byte[])plain.Clone() };
+
+            foreach (byte[] sent in new[] { query.GetBytes4Send(), query.GetBytes4Send() })
+            {
+                var received = new Bin2 { CryptoKey = "01010101" };
+                Assert.True(received.LoadCommand(sent));
+                Assert.True(received.Encrypt);
+                Assert.Equal(plain, received.Data);
+            }
+            query.Refresh();
+            Assert.Equal(plain, query.Data);
+        }
+
+        [Fact]
         public void Bin_Frame_IsBuiltAndReplyFromTheAddressedDeviceIsTaken()
         {
             var query = new Bin { AdressLength = 1, DS = new byte[] { 7 }, SS = new byte[] { 0 }, Code = 0x10, Data = new byte[] { 1, 2 } };

@@ -192,7 +192,7 @@ namespace Dravonex.Protocols
                 if (_crc != tmp_crc) { ErrorOnLoad = true; return false; }
                 if (Encrypt)
                 {
-                    if (IsReply) _data = deCoder(_data); else _data = coder(_data);
+                    _data = deCoder(_data);
                 }
                 _len = (ushort)_data.Length;
                 return true;
@@ -236,10 +236,9 @@ namespace Dravonex.Protocols
             ret.Add(_code);
             if (_data != null && _data.Length != 0)
             {
-                if (this.Encrypt)
-                    _data = coder(_data);
-                ret.AddRange(BitConverter.GetBytes(Len));
-                ret.AddRange(_data);
+                byte[] data = this.Encrypt ? coder((byte[])_data.Clone()) : _data;
+                ret.AddRange(BitConverter.GetBytes((ushort)data.Length));
+                ret.AddRange(data);
             }
             else
                 ret.AddRange(BitConverter.GetBytes(Len));
