@@ -71,6 +71,16 @@ namespace Dravonex.Tests
         }
 
         [Fact]
+        public void Bin2_DeviceErrorCode_Throws()
+        {
+            Bin2ExceptionFactory.throwByResult((int)Result.Success);
+            Assert.Throws<Bin2InvalidCommandException>(() => Bin2ExceptionFactory.throwByResult((int)Result.InvalidCommand));
+            foreach (Result error in new[] { Result.InvalidMode, Result.DeviceIsBusy, Result.AccessLevelError })
+                Assert.Equal("Ошибка выполнения команды, код " + (int)error,
+                    Assert.Throws<Bin2Exception>(() => Bin2ExceptionFactory.throwByResult((int)error)).Message);
+        }
+
+        [Fact]
         public void Bin_Frame_IsBuiltAndReplyFromTheAddressedDeviceIsTaken()
         {
             var query = new Bin { AdressLength = 1, DS = new byte[] { 7 }, SS = new byte[] { 0 }, Code = 0x10, Data = new byte[] { 1, 2 } };

@@ -16,6 +16,8 @@ namespace Dravonex.Protocols
         {
             case Result.InvalidCommand: throw new Bin2InvalidCommandException();
             case Result.InvalidData: throw new Bin2InvalidDataException();
+            case Result.Success: break;
+            default: throw new Bin2Exception("Ошибка выполнения команды, код " + resultCode);
         }
     }
   }
