@@ -93,6 +93,13 @@ namespace Dravonex.Tests
             Assert.Equal(7UL, answer.SourceAddress);
             Assert.Equal(new byte[] { 5 }, answer.Data);
             Assert.True(answer.CheckCrc());
+
+            query.Data = Hex("1B 00 00 00 00 05");
+            Assert.Equal(Hex("1B 01 07 00 10 1B 1B 1B 04 05 F6 1B 00"), query.GetBytes4Send());
+            Assert.True(query.CheckAnswer(Hex("1B 01 00 07 10 1B 04 1B 1B 00 05 F6 1B 00"), out start, out len, out answer));
+            Assert.Equal(14, len);
+            Assert.Equal(Hex("00 00 00 00 1B 00 05"), answer.Data);
+            Assert.True(answer.CheckCrc());
         }
 
         [Fact]

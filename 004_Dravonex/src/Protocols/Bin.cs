@@ -80,7 +80,7 @@ namespace Dravonex.Protocols
         /// получение байт-команды из объекта
         /// </summary>
         /// <param name="withBrkt">со скобками или нет - 1B-01, 1B-00</param>
-        /// <param name="withCRC">с контрольной суммой или нет</param>
+        /// <param name="withCRC">с контрольной суммой или нет (при байт-стаффинге она есть всегда)</param>
         /// <param name="byteStaff">включать байт-стаффинг или нет</param>
         /// <returns></returns>
         public byte[] GetBytes(bool withBrkt = false, bool withCRC = false, bool byteStaff = false)
@@ -92,16 +92,9 @@ namespace Dravonex.Protocols
             t.Add(this.Code);
             t.AddRange(this.Data);
 
-            if (byteStaff) t = Utils.BytesToList(ByteStaff(t.ToArray()));
-
-            if (withCRC)
+            if (byteStaff) t = Utils.BytesToList(ByteStaff(t.ToArray())); // с контрольной суммой
+            else if (withCRC)
                 t.Add(new BinCRC(t.ToArray()).getResult());
-            else
-            {
-                byte[] barr = new byte[t.Count - 1];
-                Array.Copy(t.ToArray(), barr, t.Count - 1);
-                t = Utils.BytesToList(barr);
-            }
 
             if (withBrkt)
             {
@@ -225,7 +218,7 @@ namespace Dravonex.Protocols
 
             byte[] brktStart = { 0x1B, 0x01 };
             byte[] brktEnd = { 0x1B, 0x00 };
-            _data = Utils.ConcatBytes(ref brktStart, Utils.ConcatBytes(ref _data, brktEnd));
+            if (WithBrkts) _data = Utils.ConcatBytes(ref brktStart, Utils.ConcatBytes(ref _data, brktEnd));
 
             return _data;
         }
@@ -349,12 +342,12 @@ namespace Dravonex.Protocols
         public bool CheckCrc()
         {
             if (ErrorOnLoad) return false;
-            return (this.GetBytes(false, true).Last() == this.CRC[0]);
+            return (new BinCRC(this.GetBytes()).getResult() == this.CRC[0]);
         }
 
         public byte[] GetBytes4Send(bool byte_staffing = true)
         {
-            return this.GetBytes(true, true, false);
+            return this.GetBytes(true, true, byte_staffing);
         }
 
         public bool CheckAnswer(byte[] buffer, out int start_index, out int length, out IDravonexProtocol answer, bool AnotherNet = false, int destAdr = -1)
@@ -387,15 +380,16 @@ namespace Dravonex.Protocols
                     prev = curr;
                     curr = buffer[i];
                     if (prev == 0x1b && curr == 0x00) { brktok = true; i++; break; }
+                    if (prev == 0x1b) curr = 0x00; // пара 1B-xx байт-стаффинга
                     i++;
                 }
                 if (!brktok) return ret;
                 end = i - 1;
 
-                byte[] r = new byte[end - start - 3];
-                Array.Copy(buffer, start + 2, r, 0, end - start - 3);
+                byte[] r = new byte[end - start + 1];
+                Array.Copy(buffer, start, r, 0, end - start + 1);
 
-                Bin bin = new Bin(r, this.AdressLength);
+                Bin bin = new Bin(ByteStaff(r, false), this.AdressLength);
 
                 if (bin.ErrorOnLoad) continue;
 
