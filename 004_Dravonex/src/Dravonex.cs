@@ -192,7 +192,7 @@ namespace Dravonex
 		public static DateTime Get_FullDateTime(byte[] Data)
 		{
 			byte[] BCD_Data = Utils.BCDToBytes(Data);
-			if ((BCD_Data[1] < 1) || (BCD_Data[1] > 12) || (BCD_Data[2] < 1) || (BCD_Data[2] > 31))
+			if ((BCD_Data[1] < 1) || (BCD_Data[1] > 12) || (BCD_Data[2] < 1) || (BCD_Data[2] > DateTime.DaysInMonth(2000 + BCD_Data[0], BCD_Data[1])))
 			{
 				BCD_Data[0] = 0;
 				BCD_Data[1] = BCD_Data[2] = 1;
@@ -892,12 +892,12 @@ namespace Dravonex.Protocols
 
 		/// <summary>
 		/// Parses a received frame: anything before '/' is skipped, the hex text up to '!' is the
-		/// body and the text after '!' is the checksum. A buffer that is null or shorter than two
-		/// bytes sets ErrorOnLoad and returns false.
+		/// body and the text after '!' is the checksum. A buffer that is null, shorter than two
+		/// bytes or without '!' sets ErrorOnLoad and returns false.
 		/// </summary>
 		public bool FillAscii(byte[] buf)
 		{
-			if (buf == null || buf.Length < 2)
+			if (buf == null || buf.Length < 2 || Array.IndexOf(buf, (byte)'!') < 0)
 			{
 				ErrorOnLoad = true;
 				return false;

@@ -131,6 +131,15 @@ namespace Dravonex.Tests
             Assert.Equal(2, start);
             Assert.Equal(0x10, answer.Code);
             Assert.Equal(new byte[] { 0xCD }, answer.Data);
+            Assert.True(new Ascii(Encoding.ASCII.GetBytes("/020110CD\r\n")).ErrorOnLoad);
+        }
+
+        [Fact]
+        public void MeterDate_IsReadAndADayOutsideItsMonthGivesTheFallback()
+        {
+            Assert.Equal(new System.DateTime(2024, 2, 29, 13, 45, 10), Utils.Get_FullDateTime(Hex("24 02 29 13 45 10")));
+            Assert.Equal(new System.DateTime(2000, 1, 1), Utils.Get_FullDateTime(Hex("24 04 31 13 45 00")));
+            Assert.Equal(new System.DateTime(2000, 1, 1), Utils.Get_FullDateTime(Hex("23 02 29 08 00 00")));
         }
     }
 }
