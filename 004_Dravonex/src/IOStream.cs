@@ -199,7 +199,8 @@ namespace Dravonex
         }
         /// <summary>
         /// Without a live SerialPort, the getter reports None and the setter does nothing. The
-        /// value from the format string only takes effect when CreatePort runs.
+        /// value from the format string only takes effect when CreatePort runs. A different value
+        /// on an open port closes it (as DataBitPort does); the next open builds the port anew.
         /// </summary>
         public Parity ParityPort
         {
@@ -216,7 +217,8 @@ namespace Dravonex
                 {
                     if ((ParityPort != value) && IsConnected)
                         SwitchConnection(false);
-                    _ComPort.Parity = value;
+                    else
+                        _ComPort.Parity = value;
                 }
             }
         }
@@ -235,7 +237,8 @@ namespace Dravonex
                 {
                     if ((DataBitPort != value) && IsConnected)
                         SwitchConnection(false);
-                    _ComPort.DataBits = value;
+                    else
+                        _ComPort.DataBits = value;
                 }
             }
         }
