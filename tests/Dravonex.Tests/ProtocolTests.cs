@@ -54,6 +54,33 @@ namespace Dravonex.Tests
         }
 
         [Fact]
+        public void Bin2_EncryptedData_IsReadBackFromEverySendAndAfterRefresh()
+        {
+            byte[] plain = Hex("01 02 03 04 05");
+            var query = new Bin2 { DS = 5, Code = 0x42, CryptoKey = "01010101", Encrypt = true, Data = (byte[])plain.Clone() };
+
+            foreach (byte[] sent in new[] { query.GetBytes4Send(), query.GetBytes4Send() })
+            {
+                var received = new Bin2 { CryptoKey = "01010101" };
+                Assert.True(received.LoadCommand(sent));
+                Assert.True(received.Encrypt);
+                Assert.Equal(plain, received.Data);
+            }
+            query.Refresh();
+            Assert.Equal(plain, query.Data);
+        }
+
+        [Fact]
+        public void Bin2_DeviceErrorCode_Throws()
+        {
+            Bin2ExceptionFactory.throwByResult((int)Result.Success);
+            Assert.Throws<Bin2InvalidCommandException>(() => Bin2ExceptionFactory.throwByResult((int)Result.InvalidCommand));
+            foreach (Result error in new[] { Result.InvalidMode, Result.DeviceIsBusy, Result.AccessLevelError })
+                Assert.Equal("Ошибка выполнения команды, код " + (int)error,
+                    Assert.Throws<Bin2Exception>(() => Bin2ExceptionFactory.throwByResult((int)error)).Message);
+        }
+
+        [Fact]
         public void Bin_Frame_IsBuiltAndReplyFromTheAddressedDeviceIsTaken()
         {
             var query = new Bin { AdressLength = 1, DS = new byte[] { 7 }, SS = new byte[] { 0 }, Code = 0x10, Data = new byte[] { 1, 2 } };
@@ -65,6 +92,13 @@ namespace Dravonex.Tests
             Assert.True(query.CheckAnswer(Hex("1B 01 00 07 10 05 ED 1B 00"), out start, out len, out answer));
             Assert.Equal(7UL, answer.SourceAddress);
             Assert.Equal(new byte[] { 5 }, answer.Data);
+            Assert.True(answer.CheckCrc());
+
+            query.Data = Hex("1B 00 00 00 00 05");
+            Assert.Equal(Hex("1B 01 07 00 10 1B 1B 1B 04 05 F6 1B 00"), query.GetBytes4Send());
+            Assert.True(query.CheckAnswer(Hex("1B 01 00 07 10 1B 04 1B 1B 00 05 F6 1B 00"), out start, out len, out answer));
+            Assert.Equal(14, len);
+            Assert.Equal(Hex("00 00 00 00 1B 00 05"), answer.Data);
             Assert.True(answer.CheckCrc());
         }
 
@@ -97,6 +131,15 @@ namespace Dravonex.Tests
             Assert.Equal(2, start);
             Assert.Equal(0x10, answer.Code);
             Assert.Equal(new byte[] { 0xCD }, answer.Data);
+            Assert.True(new Ascii(Encoding.ASCII.GetBytes("/020110CD\r\n")).ErrorOnLoad);
+        }
+
+        [Fact]
+        public void MeterDate_IsReadAndADayOutsideItsMonthGivesTheFallback()
+        {
+            Assert.Equal(new System.DateTime(2024, 2, 29, 13, 45, 10), Utils.Get_FullDateTime(Hex("24 02 29 13 45 10")));
+            Assert.Equal(new System.DateTime(2000, 1, 1), Utils.Get_FullDateTime(Hex("24 04 31 13 45 00")));
+            Assert.Equal(new System.DateTime(2000, 1, 1), Utils.Get_FullDateTime(Hex("23 02 29 08 00 00")));
         }
     }
 }
