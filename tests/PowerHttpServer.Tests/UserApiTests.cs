@@ -61,6 +61,11 @@ namespace PowerHttpServer.Tests
             JArray addresses = (JArray) f.Send(HttpMethod.Get, "api/user/addresses?address_id=" + adr1, token).Json();
             Assert.Equal(cust, (int) Assert.Single(addresses)["customer_id"]);
             Assert.Contains("Счетчик 1 " + u, f.Send(HttpMethod.Get, "api/user/devices?address_id=" + adr1, token).Json().ToString());
+            // an address that is not in the database: nothing found
+            HttpResponseMessage none = f.Send(HttpMethod.Get, "api/user/customers?address_id=" + int.MaxValue, token);
+            Assert.Equal(HttpStatusCode.OK, none.StatusCode);
+            Assert.Equal("", none.Content.ReadAsStringAsync().Result);
+            Assert.Empty(f.Send(HttpMethod.Get, "api/user/addresses?address_id=" + int.MaxValue, token).Json());
         }
 
         [Fact]
@@ -81,6 +86,7 @@ namespace PowerHttpServer.Tests
             HttpResponseMessage log = f.Send(HttpMethod.Get, "api/user/operationlog/" + id + "/1", token);
             Assert.Equal(HttpStatusCode.InternalServerError, log.StatusCode);
             Assert.Contains("Нет лога", log.Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.Unauthorized, f.Send(HttpMethod.Get, "api/user/operationlog/" + id + "/1").StatusCode);
         }
     }
 

@@ -10,6 +10,7 @@ using System.Security.Claims;
 using System.Diagnostics;
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Unity.SelfHostWebApiOwin;
 
 using PowerExt;
@@ -66,9 +67,16 @@ namespace PowerHttpServer.Controllers
                 }
                 obj2.Init(pDev);
                 TListener listener = new TListener(obj2) { log = logItem };
-                PowerCommon.TDeviceActionResult result = obj2.ExecuteAction(obj.OpType, obj.Options.Replace("\\r\\n", "\r\n"));
-                logItem.Finish(LogKey);
-                listener.Clear();
+                PowerCommon.TDeviceActionResult result;
+                try
+                {
+                    result = obj2.ExecuteAction(obj.OpType, obj.Options.Replace("\\r\\n", "\r\n"));
+                }
+                finally
+                {
+                    logItem.Finish(LogKey);
+                    listener.Clear();
+                }
                 int removed;
                 bool removeok = DravonexPowerHttpServer.ActiveDevList.TryRemove(DevID, out removed);
             }
@@ -146,13 +154,17 @@ namespace PowerHttpServer.Controllers
         {
             LogData log;
             var key = id+(id2<<24);
-            if ((DravonexPowerHttpServer.ActionsLogs == null) || !DravonexPowerHttpServer.ActionsLogs.TryGetValue(key, out log))
+            if (!Session.Authority && Session.AccessExpired)
+                return Request.CreateResponse(System.Net.HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Просроченный токен", ""));
+            else if (!Session.Authority)
+                return Request.CreateResponse(System.Net.HttpStatusCode.Unauthorized, ServerErrorsModel.NewAuthError("Невалидный токен", ""));
+            else if ((DravonexPowerHttpServer.ActionsLogs == null) || !DravonexPowerHttpServer.ActionsLogs.TryGetValue(key, out log))
                 return Request.CreateResponse(HttpStatusCode.InternalServerError, ErrorsModel.NewError("server", "Ошибка лога", "Нет лога для этого устройства", HttpStatusCode.InternalServerError));
             else
             {
                 lock (log)
                 {
-                    return Ok(log);
+                    return Ok(JObject.FromObject(log));
                 }
             }
         }
@@ -505,6 +517,11 @@ namespace PowerHttpServer.Controllers
 
 						List<acc_PostAdress> list = new List<acc_PostAdress>();
 						list.Add(stg.GetObjectByKey<acc_PostAdress>(i_sup));
+						if (list[0] == null)
+						{
+							ids.Add(i_sup); // нет такого адреса - по нему ничего не найдется
+							continue;
+						}
 						list.AddRange(list[0].GetChildAddresses());
 						ids.AddRange(list.Select(a => a.Id_PostAdress));
 					}
@@ -569,6 +586,11 @@ namespace PowerHttpServer.Controllers
 
 						List<acc_PostAdress> list = new List<acc_PostAdress>();
 						list.Add(stg.GetObjectByKey<acc_PostAdress>(i_sup));
+						if (list[0] == null)
+						{
+							ids.Add(i_sup); // нет такого адреса - по нему ничего не найдется
+							continue;
+						}
 						list.AddRange(list[0].GetChildAddresses());
 						ids.AddRange(list.Select(a => a.Id_PostAdress));
 					}
