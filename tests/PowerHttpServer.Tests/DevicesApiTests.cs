@@ -52,6 +52,35 @@ namespace PowerHttpServer.Tests
             body.Remove("type");
             Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken, body).StatusCode);
             Assert.DoesNotContain(f.Lora.Devices, d => string.Equals((string) d["deveui"], (string) body["serial"], StringComparison.OrdinalIgnoreCase));
+
+            // a serial that is not a deveui, without an app key; a code that is not a devaddr, without session keys
+            Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken,
+                new JObject { ["serial"] = "SN-" + Api.Uid(), ["type"] = NemaGuid, ["address"] = new JArray(adr) }).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken,
+                new JObject { ["code"] = "ZZ" + Api.Uid(), ["type"] = NemaGuid, ["address"] = new JArray(adr) }).StatusCode);
+
+            // the network server changes its realm once the device is read back, and again on the call that links it to its
+            // node: that call is refused, nothing is stored
+            serial = Guid.NewGuid().ToString("N").Substring(0, 16).ToUpper();
+            body = new JObject { ["serial"] = serial, ["code"] = LoraHelp.NewAddr(), ["type"] = NemaGuid, ["appkey"] = Guid.NewGuid().ToString("N"), ["address"] = new JArray(adr) };
+            string realm = f.Lora.Realm;
+            Action<string> refuse = line =>
+            {
+                if (line.StartsWith("GET /api/devices/" + serial) && line.EndsWith("-> 200") || line.StartsWith("POST /api/devices ") && line.Contains("\"node\"") && line.EndsWith("-> 401"))
+                    f.Lora.Realm += "-";
+            };
+            f.Lora.Log += refuse;
+            try
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, f.Send(HttpMethod.Post, "api/devices/create", f.AdminToken, body).StatusCode);
+            }
+            finally
+            {
+                f.Lora.Log -= refuse;
+                f.Lora.Realm = realm;
+            }
+            using (var db = Api.Db())
+                Assert.False(db.qit_acc_RealDevice.Any(r => r.SERIAL_NUM == serial));
         }
 
         [Fact]

@@ -191,6 +191,8 @@ namespace PowerHttpServer.Controllers
                     else
                         obj["node"].Replace(new JValue(real.code));
                     str = DravonexPowerHttpServer.digest.GrabResponse("/api/devices", "POST", obj.ToString(Formatting.None, null));
+                    if (str == null)
+                        return Request.CreateErrorResponse(HttpStatusCode.InternalServerError, DravonexPowerHttpServer.digest.Error);
                 }
                 // The local record is written only after every checked network-server call has
                 // succeeded.

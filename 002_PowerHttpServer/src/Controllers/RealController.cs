@@ -66,12 +66,12 @@ namespace PowerHttpServer.Controllers
             }
             if ((!string.IsNullOrEmpty(SERIAL_NUM) && string.IsNullOrEmpty(appkey))&&
                 !Utils.IsHex(SERIAL_NUM) &&
-                SERIAL_NUM.Length != 16 && (!Utils.IsHex(appkey) && appkey.Length != 32))
+                SERIAL_NUM.Length != 16 && (appkey == null || !Utils.IsHex(appkey) && appkey.Length != 32))
                 return false;
             if(!string .IsNullOrEmpty(code) && !(Utils.IsHex(code)) &&code.Length!= 8 && 
                 (string.IsNullOrEmpty(appskey) || string.IsNullOrEmpty ( nwkskey))&&
-                (!Utils.IsHex (appskey) && appskey.Length!= 32)&&
-                (!Utils.IsHex(nwkskey) && nwkskey.Length != 32))
+                (appskey == null || !Utils.IsHex (appskey) && appskey.Length!= 32)&&
+                (nwkskey == null || !Utils.IsHex(nwkskey) && nwkskey.Length != 32))
                     return false;
 
             foreach (var v in Children)
