@@ -20,7 +20,7 @@ namespace PowerHttpServer.Tests
         [Fact]
         public void RunAndDownload_OwnerGetsTheFileOnce()
         {
-            string u = Api.Uid(), old = DravonexPowerHttpServer.SmartReporterPath;
+            string u = Api.Uid(), old = DravonexPowerHttpServer.SmartReporterPath, script = Path.Combine(Path.GetTempPath(), "report-" + u + ".sh");
             int report;
             Guid binding = Guid.NewGuid();
             using (var db = Api.Db())
@@ -53,13 +53,30 @@ namespace PowerHttpServer.Tests
                 Assert.Contains("Отчет " + u, file.Content.ReadAsStringAsync().Result);
                 Assert.Equal(HttpStatusCode.Conflict, f.Send(HttpMethod.Post, "api/reports/download", admin, download).StatusCode);
 
+                // a generator that writes two files: each is downloaded once
+                File.WriteAllText(script, "#!/bin/sh\nf=$(mono '" + DravonexPowerHttpServer.SmartReporterPath + "' \"$1\") && cp \"$f\" \"${f%.xml} 2.xml\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+                DravonexPowerHttpServer.SmartReporterPath = script;
+                files = f.Send(HttpMethod.Post, "api/reports/run", admin, run).Json()["data"];
+                Assert.Equal(2, files["attributes"]["files"].Count());
+                foreach (JToken id in files["attributes"]["files"])
+                {
+                    download = Attrs(new JObject { ["id"] = files["id"], ["file_id"] = id });
+                    Assert.Equal(HttpStatusCode.OK, f.Send(HttpMethod.Post, "api/reports/download", admin, download).StatusCode);
+                }
+                Assert.Equal(HttpStatusCode.Conflict, f.Send(HttpMethod.Post, "api/reports/download", admin, download).StatusCode);
+
                 run["data"]["attributes"]["Id"] = 999999;
                 Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Post, "api/reports/run", admin, run).StatusCode);
                 run["data"]["attributes"]["Id"] = report;
                 Assert.Equal(HttpStatusCode.NotFound, f.Send(HttpMethod.Post, "api/reports/run", root, run).StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, f.Send(HttpMethod.Post, "api/reports/run", admin, new JObject { ["data"] = new JObject() }).StatusCode);
             }
-            finally { DravonexPowerHttpServer.SmartReporterPath = old; }
+            finally
+            {
+                DravonexPowerHttpServer.SmartReporterPath = old;
+                File.Delete(script);
+            }
         }
     }
 }

@@ -96,6 +96,10 @@ namespace PowerHttpServer.Controllers
         static Dictionary<int, SmartReport> reports = new Dictionary<int, SmartReport>();
         static Dictionary<int, object> reportOwners = new Dictionary<int, object>();
         /// <summary>
+        /// Ids of the files already handed out, kept until their run is removed.
+        /// </summary>
+        static HashSet<Guid> downloaded = new HashSet<Guid>();
+        /// <summary>
         /// Run ids start at 1 and grow by one per run. They are never reused while the process
         /// lives.
         /// </summary>
@@ -189,18 +193,25 @@ namespace PowerHttpServer.Controllers
                 lock (reports)
                 {
                     // Lookup, owner check and removal share one lock, so two requests cannot both
-                    // take the same run.
+                    // take the same file.
                     int repId = Convert.ToInt32(dimf.id);
                     object owner;
                     // A run owned by someone else is treated as not found. Both cases end as 409
                     // below.
                     if (!reportOwners.TryGetValue(repId, out owner) || !Equals(owner, Session.SessParam.User.id))
                         throw new KeyNotFoundException();
-                    // The run is removed on its first download, so only one download request per
-                    // run id succeeds, even if the run produced several files.
+                    // Each file of the run is handed out once; the run is removed with its last
+                    // file.
                     smart = reports[repId];
-                    reports.Remove(repId);
-                    reportOwners.Remove(repId);
+                    var fileId = new Guid(dimf.file_id);
+                    if (smart.Find(fileId) == null || !downloaded.Add(fileId))
+                        throw new KeyNotFoundException();
+                    if (smart.All(s => downloaded.Contains(s.FileInfo.Id)))
+                    {
+                        reports.Remove(repId);
+                        reportOwners.Remove(repId);
+                        downloaded.ExceptWith(smart.Select(s => s.FileInfo.Id));
+                    }
                     a.download_id = smart.Report.ID_REPORT;
                 }
                 var id = new Guid(dimf.file_id);
