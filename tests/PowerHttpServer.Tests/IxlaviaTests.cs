@@ -58,14 +58,14 @@ namespace PowerHttpServer.Tests
                 Func<string, HttpResponseMessage> load = q =>
                 {
                     var req = new HttpRequestMessage(HttpMethod.Post, f.BaseUrl + "api/ixlavia_device/load/1?address=" + reg.Address + q)
-                    { Content = new StringContent("qr" + dev + ";55.5;37.5\nNOPE" + dev + ";1;2\nbad;x;y", Encoding.UTF8, "text/plain") };
+                    { Content = new StringContent("qr" + dev + ";55.5;37.5\nNOPE" + dev + ";1;2\nbad;x;y\nshort;1\n\n", Encoding.UTF8, "text/plain") };
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", f.AdminToken);
                     return f.Http.SendAsync(req).Result;
                 };
                 HttpResponseMessage r = load("&user=reg&pass=reg-pass");
                 Assert.Equal(HttpStatusCode.OK, r.StatusCode);
                 var failed = JArray.Parse(r.Content.ReadAsStringAsync().Result).Select(t => (string)t).ToArray();
-                Assert.Equal(new[] { "не найден в БД - NOPE" + dev + ";1;2", "bad;x;y" }, failed);
+                Assert.Equal(new[] { "не найден в БД - NOPE" + dev + ";1;2", "bad;x;y", "short;1", "" }, failed);
                 JObject device = reg.Devices.Single(d => (string)d["devaddr"] == dev);
                 Assert.Equal("ixlavia_nema_v2", (string)device["profile"]);
                 Assert.Equal(55.5, (double)device["lat"]);

@@ -463,6 +463,11 @@ namespace PowerHttpServer.Controllers
                     while ((sstr = sr.ReadLine()) != null) // прочитали строку
                     {
                         string[] val = sstr.Split(';'); // разберем строку на значения
+                        if (val.Length <= (int) columns.Max())
+                        {
+                            lst.Add(sstr);
+                            continue;
+                        }
                         string qr = val[(int) columns[0]].ToUpper(); //ищем qr по заводскому номеру
                         double width; // Широта
                         if (!double.TryParse(val[(int) columns[1]], out width))
