@@ -69,7 +69,7 @@ namespace PowerHttpServer.Tests
         [Fact]
         public void Options_PreflightsAnswerWithTheirMethods()
         {
-            foreach (string path in new[] { "api/auth/token", "api/user/devices", "api/admin/state", "api/tp", "apiv2/objects/type", "apiv2/users/all/permissions",
+            foreach (string path in new[] { "api/auth/token", "api/auth/refresh-token", "api/user/devices", "api/admin/state", "api/tp", "apiv2/objects/type", "apiv2/users/all/permissions",
                 "api/data/bydeviceid", "api/devices/create", "api/reports/run" })
             {
                 var r = f.Send(new HttpMethod("OPTIONS"), path);

@@ -43,7 +43,7 @@ namespace PowerHttpServer.Controllers
             return responseMessage;
         }
        
-        [HttpOptions, ResponseType(typeof(void))]
+        [HttpOptions, ActionName("refresh-token"), ResponseType(typeof(void))]
         public dynamic Refresh_token()
         {
             var responseMessage = Request.CreateResponse();
