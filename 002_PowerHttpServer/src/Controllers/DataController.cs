@@ -99,6 +99,7 @@ namespace PowerHttpServer.Controllers {
                 begdate = enddate = DateTime.Today;
 
             foreach(var adr in adrList) {
+                int first = ((List<SupplyDataModel>)data.data).Count;
                 foreach(var point in adr.acc_Points) {
                     foreach(var resurs in point.acc_AP_Resurss) {
                         foreach(var deviceric in resurs.acc_Devicess) {
@@ -123,7 +124,7 @@ namespace PowerHttpServer.Controllers {
                         ((List<SupplyDataModel>)data.data).AddSupply(collection, adr.Session, true);
                     }
                 }
-                ((List<SupplyDataModel>)data.data).ForEach(d => d.address_id = adr.Id_PostAdress);
+                ((List<SupplyDataModel>)data.data).Skip(first).ToList().ForEach(d => d.address_id = adr.Id_PostAdress);
             }
             return data;
         }
@@ -291,6 +292,7 @@ namespace PowerHttpServer.Controllers {
                 begdate = enddate = DateTime.Today;
 
             foreach(var adr in adrList) {
+                int first = ((List<SupplyDataModel>)data.data).Count;
                 foreach(var point in adr.acc_Points) {
                     foreach(var resurs in point.acc_AP_Resurss) {
                         foreach(var deviceric in resurs.acc_Devicess) {
@@ -313,7 +315,7 @@ namespace PowerHttpServer.Controllers {
                     collection.ForEach(d => d.address_id = adr.Id_PostAdress);
                     ((List<SupplyDataModel>)data.data).AddSupply(collection, adr.Session, true);
                 }
-                ((List<SupplyDataModel>)data.data).ForEach(d => d.address_id = adr.Id_PostAdress);
+                ((List<SupplyDataModel>)data.data).Skip(first).ToList().ForEach(d => d.address_id = adr.Id_PostAdress);
 
             }
             return data;
@@ -360,7 +362,7 @@ namespace PowerHttpServer.Controllers {
                     if(list.Count > 0) {
                         var customers = data.data.Where(d => d.customer_id >= 0).Select(d => d.customer_id).ToList();
                         if(customers.Contains(list[0].customer_id)) {
-                            var rem = new List<int>();
+                            var rem = new List<CustomerDataModel>();
                             foreach(var dataModel in list) {
                                 foreach(var d in data.data.Where(d => d.customer_id == dataModel.customer_id && d.supply_id == dataModel.supply_id)) {
                                     foreach(var values in d.current) {
@@ -368,11 +370,11 @@ namespace PowerHttpServer.Controllers {
                                         if(v != null)
                                             values.value += v.value;
                                     }
-                                    rem.Add(list.IndexOf(dataModel));
+                                    rem.Add(dataModel);
                                 }
                             }
                             while(rem.Count > 0) {
-                                list.RemoveAt(rem[0]);
+                                list.Remove(rem[0]);
                                 rem.RemoveAt(0);
                             }
                             data.data.AddRange(list);
@@ -399,7 +401,7 @@ namespace PowerHttpServer.Controllers {
                     if(list.Count > 0) {
                         var customers = data.data.Select(d => d.customer_id).ToList();
                         if(customers.Contains(list[0].customer_id)) {
-                            var rem = new List<int>();
+                            var rem = new List<CustomerDataModel>();
                             foreach(var dataModel in list) {
                                 foreach(var d in data.data.Where(d => d.customer_id == dataModel.customer_id && d.supply_id == dataModel.supply_id)) {
                                     foreach(var values in d.current) {
@@ -407,11 +409,11 @@ namespace PowerHttpServer.Controllers {
                                         if(v != null)
                                             values.value += v.value;
                                     }
-                                    rem.Add(list.IndexOf(dataModel));
+                                    rem.Add(dataModel);
                                 }
                             }
                             while(rem.Count > 0) {
-                                list.RemoveAt(rem[0]);
+                                list.Remove(rem[0]);
                                 rem.RemoveAt(0);
                             }
                             data.data.AddRange(list);
