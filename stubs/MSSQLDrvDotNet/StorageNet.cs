@@ -11,7 +11,7 @@ using PowerCommon;
 namespace MSSQLDrvDotNet
 {
     /// <summary>Server kinds. PowerExt's ArrayByteConverter stores text as bytes for 810 and as
-    /// characters for 830.</summary>
+    /// a string for 830.</summary>
     public enum ServerTypes
     {
         MSSQL = 810,
